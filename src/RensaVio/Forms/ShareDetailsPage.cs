@@ -1,0 +1,206 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Globalization;
+using System.Net.Http;
+using System.Text.Json;
+using System.Windows.Forms;
+using RensaVio.Services;
+using RensaVio.UI;
+
+namespace RensaVio.Forms;
+
+/// <summary>
+/// M4 — Share Details: the commission chain (brokerage and profit/loss percentages for each level).
+/// Read: GET api/user/{id}/sharing, two blocks:
+/// pl_sharing: {"person":"Admin ( DEMO90 )","share":"1%"}.
+/// brokerage_sharing: {"person":"Admin ( DEMO90 )","share":"400"}.
+/// Each entry is shown as label(person) + read-only input(share).
+/// Rows are kept in the order they arrive.
+/// </summary>
+public sealed class ShareDetailsPage : System.Windows.Forms.Panel
+{
+    private readonly ApiClient _api;
+    private readonly bool _preview;
+    private readonly UserListRow _user;
+    private bool _busy;
+
+    public ShareDetailsPage(ApiClient api, bool preview, UserListRow user)
+    {
+        _api = api;
+        _preview = preview;
+        _user = user;
+        Dock = System.Windows.Forms.DockStyle.Fill;
+        BackColor = System.Drawing.Color.White;
+        Font = Theme.Ui(9f);
+        Padding = new System.Windows.Forms.Padding(Dpi.S(10));
+        var plBox = Box("P & L Sharing", _pl);
+        var brkBox = Box("Brk Sharing", _brk);
+        plBox.Dock = System.Windows.Forms.DockStyle.Top;
+        plBox.Height = Dpi.S(150);
+        brkBox.Dock = System.Windows.Forms.DockStyle.Top;
+        brkBox.Height = Dpi.S(150);
+        _status.Dock = System.Windows.Forms.DockStyle.Top;
+        _status.Height = Dpi.S(24);
+        Controls.Add(_status);
+        Controls.Add(brkBox);
+        Controls.Add(plBox);
+        VisibleChanged += async (_, _) =>
+        {
+            if (Visible)
+            {
+                await LoadAsync();
+            }
+        };
+    }
+
+    private readonly FlowLayoutPanel _pl = Row();
+    private readonly FlowLayoutPanel _brk = Row();
+    private readonly System.Windows.Forms.Label _status = new()
+    {
+        AutoSize = false,
+        TextAlign = System.Drawing.ContentAlignment.MiddleCenter,
+        ForeColor = System.Drawing.Color.FromArgb(170, 30, 30)
+    };
+
+    private async System.Threading.Tasks.Task LoadAsync()
+    {
+        if (_busy)
+        {
+            return;
+        }
+        _busy = true;
+        _status.Text = "";
+        try
+        {
+            if (_preview)
+            {
+                FillSlots(_pl, Sample("10.00", "90.00", "0.00"));
+                FillSlots(_brk, Sample("10.00", "90.00", "0.00"));
+                return;
+            }
+            using var doc = await _api.GetJsonAsync("api/user/" + _user.Id.ToString(CultureInfo.InvariantCulture) + "/sharing");
+            var root = doc.RootElement;
+            FillSlots(_pl, Read(root, "pl_sharing"));
+            FillSlots(_brk, Read(root, "brokerage_sharing"));
+        }
+        catch (Exception ex) when (ex is ApiException or System.Net.Http.HttpRequestException or System.Threading.Tasks.TaskCanceledException)
+        {
+            _status.Text = ex is ApiException ae ? ae.Message : "Cannot reach the server.";
+            FillSlots(_pl, []);
+            FillSlots(_brk, []);
+        }
+        finally
+        {
+            _busy = false;
+        }
+    }
+
+    private static void FillSlots(FlowLayoutPanel host, List<ShareSlot> slots)
+    {
+        host.SuspendLayout();
+        host.Controls.Clear();
+        foreach (var s in slots)
+        {
+            var tile = new System.Windows.Forms.Panel
+            {
+                Width = Dpi.S(168),
+                Height = Dpi.S(72),
+                Margin = new System.Windows.Forms.Padding(Dpi.S(8), Dpi.S(8), Dpi.S(16), Dpi.S(8)),
+                BackColor = System.Drawing.Color.White
+            };
+            var caption = new System.Windows.Forms.Label
+            {
+                Text = s.Person,
+                AutoSize = false,
+                Font = Theme.Ui(8.5f),
+                ForeColor = System.Drawing.Color.FromArgb(60, 64, 72)
+            };
+            caption.SetBounds(0, 0, tile.Width, Dpi.S(20));
+            var box = new System.Windows.Forms.TextBox
+            {
+                Text = s.Share,
+                ReadOnly = true,
+                BorderStyle = System.Windows.Forms.BorderStyle.FixedSingle,
+                BackColor = System.Drawing.Color.FromArgb(245, 246, 248),
+                Font = Theme.Ui(9f),
+                TextAlign = System.Windows.Forms.HorizontalAlignment.Left
+            };
+            box.SetBounds(0, Dpi.S(24), Dpi.S(118), Dpi.S(26));
+            tile.Controls.Add(caption);
+            tile.Controls.Add(box);
+            host.Controls.Add(tile);
+        }
+        host.ResumeLayout();
+    }
+
+    private readonly record struct ShareSlot(string Person, string Share);
+
+    private static List<ShareSlot> Read(JsonElement root, string name)
+    {
+        var slots = new List<ShareSlot>();
+        if (!root.TryGetProperty(name, out var arr) || arr.ValueKind != JsonValueKind.Array)
+        {
+            return slots;
+        }
+        foreach (var node in arr.EnumerateArray())
+        {
+            // No spaces inside the brackets.
+            var person = Txt(node, "person");
+            person = person.Replace(" ( ", " (", StringComparison.Ordinal)
+                           .Replace(" )", ")", StringComparison.Ordinal);
+            slots.Add(new ShareSlot(person, Pct(Txt(node, "share"))));
+        }
+        return slots;
+    }
+
+    private static List<ShareSlot> Sample(string admin, string master, string client) => new()
+    {
+        new ShareSlot("Admin", Pct(admin)),
+        new ShareSlot("Master (DEMO90)", Pct(master)),
+        new ShareSlot("Client (CL90)", Pct(client))
+    };
+
+    /// <summary>Bare numbers get a percent sign; "1%" passes through unchanged.</summary>
+    private static string Pct(string raw)
+    {
+        if (raw.EndsWith('%'))
+        {
+            return raw;
+        }
+        return double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out var d)
+            ? d.ToString("0.00", CultureInfo.InvariantCulture) + "%"
+            : raw + (raw.Length > 0 ? "%" : "0.00%");
+    }
+
+    private static string Txt(JsonElement obj, string name) =>
+        obj.ValueKind == JsonValueKind.Object && obj.TryGetProperty(name, out var v) ? v.ValueKind switch
+        {
+            JsonValueKind.String => v.GetString() ?? "",
+            JsonValueKind.Number => v.ToString(),
+            _ => ""
+        } : "";
+
+    private static System.Windows.Forms.FlowLayoutPanel Row() => new()
+    {
+        Dock = System.Windows.Forms.DockStyle.Fill,
+        FlowDirection = System.Windows.Forms.FlowDirection.LeftToRight,
+        WrapContents = true,
+        Padding = new System.Windows.Forms.Padding(Dpi.S(8)),
+        BackColor = System.Drawing.Color.White
+    };
+
+    private static System.Windows.Forms.GroupBox Box(string title, System.Windows.Forms.Control body)
+    {
+        var g = new System.Windows.Forms.GroupBox
+        {
+            Text = title,
+            Font = Theme.Ui(8.5f, FontStyle.Bold),
+            ForeColor = System.Drawing.Color.FromArgb(40, 44, 52),
+            Padding = new System.Windows.Forms.Padding(Dpi.S(8))
+        };
+        body.Dock = System.Windows.Forms.DockStyle.Fill;
+        g.Controls.Add(body);
+        return g;
+    }
+}

@@ -1,0 +1,6 @@
+namespace RensaVio.Services;
+
+public sealed record UserOption(long Id, string Label)
+{
+    public override string ToString() => Label;
+}
