@@ -15,7 +15,7 @@ public sealed class OrdersPage : ReportPageBase
 
     protected override string ReportTitle => "Orders";
 
-    protected override (string Header, float Weight, int MinWidth)[] ColumnDefs =>
+    protected override (string Header, float Fill, int MinDip)[] ColumnDefs =>
     [
         ("", 3, 30),
         ("Username", 9, 84),

@@ -33,7 +33,7 @@ public sealed class UserListPage : ReportPageBase
     public Action<string>? Navigate { get; set; }
 
     protected override string ReportTitle => "User List";
-    protected override (string Header, float Weight, int Width)[] ColumnDefs => new[]
+    protected override (string Header, float Fill, int MinDip)[] ColumnDefs => new[]
     {
         ("Edit", 3F, 44), ("Action", 4F, 54), ("Username", 9F, 110),
         ("Name", 9F, 100), ("Type", 5F, 60), ("Parent", 9F, 100), ("Credit", 6F, 74),

@@ -1,5 +1,5 @@
 /// <summary>
-/// Bootstrap for visual styles, text rendering and DPI mode.
+/// Bootstrap for visual styles and text rendering (.NET Framework takes its DPI mode from the manifest).
 /// </summary>
 internal static class ApplicationConfiguration
 {
@@ -7,6 +7,5 @@ internal static class ApplicationConfiguration
     {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.SystemAware);
     }
 }

@@ -348,7 +348,7 @@ internal static class Program
             }
         }
         File.AppendAllText(Path.ChangeExtension(path, ".txt"),
-            $"{form.GetType().Name} dpi={form.DeviceDpi} cur={form.CurrentAutoScaleDimensions} " +
+            $"{form.GetType().Name} dpi={RensaVio.UI.Dpi.S(96)} cur={form.CurrentAutoScaleDimensions} " +
             $"mode={form.AutoScaleMode} size={form.Size} client={form.ClientSize} font={form.Font.Size}pt\r\n");
         using var bmp = new Bitmap(form.Width, form.Height);
         form.DrawToBitmap(bmp, new Rectangle(0, 0, form.Width, form.Height)); // full bounds: window chrome + content

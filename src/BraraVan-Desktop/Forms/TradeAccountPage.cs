@@ -58,7 +58,7 @@ public sealed class TradeAccountPage : ReportPageBase
 
     // Username, ParentUser, P/L, Brk, Balance, M2M P/L, Net P/L, Credit, Equity,
     // MarginUsed, FreeMargin, MarginLevel.
-    protected override (string Name, float Weight, int MinWidth)[] ColumnDefs =>
+    protected override (string Header, float Fill, int MinDip)[] ColumnDefs =>
     [
         ("Username", 12, 110), ("ParentUser", 12, 110), ("PL", 8, 80), ("Brk", 8, 70),
         ("Balance", 10, 90), ("M2M P/L", 9, 90), ("Net P/L", 9, 90), ("Credit", 9, 90),

@@ -37,7 +37,7 @@ public sealed class UserDetailsCreditPage : ReportPageBase
     protected override int FilterWidthDip => 214;
     protected override int LabelWidthDip => 84;
 
-    protected override (string Header, float Fill, int Min)[] ColumnDefs => new[]
+    protected override (string Header, float Fill, int MinDip)[] ColumnDefs => new[]
     {
         ("Date Time",      16f, 150),
         ("Opening",        10f,  80),

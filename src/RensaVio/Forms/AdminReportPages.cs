@@ -8,13 +8,13 @@ namespace RensaVio.Forms;
 // Weekly Admin — filtered by user, plus 3 admin/commission columns
 public sealed class WeeklyAdminPage : ReportPageBase
 {
-    readonly ComboBox _user = MakeCombo(allowEmpty: false);
+    readonly ComboBox _user = MakeCombo();
     readonly ToggleSwitch _auto = new();
     readonly Label _autoLabel = new() { Text = "Auto Refresh", AutoSize = false, TextAlign = ContentAlignment.MiddleLeft, BackColor = Color.Transparent };
     readonly System.Windows.Forms.Timer _timer = new() { Interval = 8000 };
     readonly UserOption _allUsers = new(0, "All Users");
     protected override string ReportTitle => "Weekly Admin";
-    protected override (string name, float weight, int minPx)[] ColumnDefs => new[]
+    protected override (string Header, float Fill, int MinDip)[] ColumnDefs => new[]
     {
         ("Username", 11f, 110), ("Name", 11f, 110), ("ParentUser", 11f, 110), ("Admin %", 8f, 72),
         ("Admin Brk %", 9f, 90), ("Realised P/L", 10f, 100), ("M2M P/L", 9f, 90), ("Total P/L", 9f, 90),

@@ -32,7 +32,7 @@ public sealed class AnalyticsIpPage : ReportPageBase
     protected override int FilterWidthDip => 214;
     protected override int LabelWidthDip  => 84;
 
-    protected override (string Header, float Weight, int MinWidth)[] ColumnDefs =>
+    protected override (string Header, float Fill, int MinDip)[] ColumnDefs =>
     [
         ("View",           8,  64),
         ("Execution Time", 28, 170),
@@ -42,10 +42,10 @@ public sealed class AnalyticsIpPage : ReportPageBase
 
     public AnalyticsIpPage(ApiClient api, Session session) : base(api, session)
     {
-        _user  = MakeCombo(allowText: false);
+        _user  = MakeCombo();
         _from  = Date();
         _to    = Date();
-        _type  = MakeCombo(allowText: false);
+        _type  = MakeCombo();
 
         AddField("Username :", _user);
         AddField("From :", _from);

@@ -9,7 +9,7 @@ public sealed class CfMarginUsersPage : ReportPageBase
     protected override string ReportTitle => "CF Margin On Users";
     protected override bool ShowExport => false;
 
-    protected override (string Header, float Weight, int Min)[] ColumnDefs => new[]
+    protected override (string Header, float Fill, int MinDip)[] ColumnDefs => new[]
     {
         ("View", 8f, 60), ("User", 22f, 140), ("Parent User", 22f, 140),
     };

@@ -9,9 +9,9 @@ public sealed class LoginForm : Form
     public Session? Session { get; private set; }
 
     private readonly ComboBox _server = new() { DropDownStyle = ComboBoxStyle.DropDownList };
-    private readonly TextBox _userId = new() { PlaceholderText = "User ID" };
-    private readonly TextBox _password = new() { PlaceholderText = "Password", UseSystemPasswordChar = true };
-    private readonly TextBox _otp = new() { PlaceholderText = "6-digit Authenticator code", Visible = false };
+    private readonly TextBox _userId = new();
+    private readonly TextBox _password = new() { UseSystemPasswordChar = true };
+    private readonly TextBox _otp = new() { Visible = false };
     private readonly Label _otpHint = new() { Visible = false, AutoSize = false };
     private readonly Button _login = new() { Text = "Login" };
     private readonly Label _error = new();
@@ -66,6 +66,7 @@ public sealed class LoginForm : Form
         Place(_server, x, 118, w); Place(_userId, x, 168, w);
         Place(_password, x, 218, w); Place(_otp, x, 268, w);
         _otp.MaxLength = 8;
+        Hint(_userId, "User ID"); Hint(_password, "Password"); Hint(_otp, "6-digit Authenticator code");
         _otpHint.SetBounds(x, 300, w, 36);
         _otpHint.Font = Theme.Ui(8);
         _otpHint.ForeColor = Theme.TextDark;
@@ -101,6 +102,16 @@ public sealed class LoginForm : Form
 
     private void PositionVersion() => _version.Location = new Point(ClientSize.Width - _version.PreferredWidth - Dpi.S(14),
         ClientSize.Height - _version.PreferredHeight - Dpi.S(10));
+
+    /// <summary>Grey hint text inside an empty box (.NET Framework's TextBox has no placeholder).</summary>
+    private static void Hint(TextBox box, string text)
+    {
+        var hint = new Label { Text = text, ForeColor = Theme.TextMuted, BackColor = Color.White, AutoSize = true, Location = new Point(2, 3), Cursor = Cursors.IBeam };
+        hint.Click += (_, _) => box.Focus();
+        box.TextChanged += (_, _) => hint.Visible = box.TextLength == 0;
+        box.Controls.Add(hint);
+        hint.Visible = box.TextLength == 0;
+    }
 
     private static void Place(Control c, int x, int y, int w)
     {

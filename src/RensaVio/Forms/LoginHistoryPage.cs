@@ -19,7 +19,7 @@ namespace RensaVio.Forms;
 /// </summary>
 public sealed class LoginHistoryPage : ReportPageBase
 {
-    private readonly ComboBox _user = MakeCombo(dropDown: true);
+    private readonly ComboBox _user = MakeCombo(editable: true);
     private readonly TextBox _search = new() { BorderStyle = BorderStyle.FixedSingle };
     private readonly UserOption _all = new(0, "All Users");
 

@@ -17,7 +17,7 @@ public sealed class RejectionLogPage : ReportPageBase
 
     protected override string ReportTitle => "Rejection Log";
 
-    protected override (string Header, float Weight, int Min)[] ColumnDefs => new[]
+    protected override (string Header, float Fill, int MinDip)[] ColumnDefs => new[]
     {
         ("Date", 12f, 124),
         ("Message", 24f, 150),

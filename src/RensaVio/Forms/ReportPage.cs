@@ -53,6 +53,13 @@ public abstract class ReportPageBase : Panel
 
     protected static int S(int v) => Dpi.S(v);
 
+    protected ReportPageBase(ApiClient api, Session session)
+    {
+        Api = api;
+        Preview = session.Token == "preview";
+        Dock = DockStyle.Fill;
+    }
+
     /// <summary>Width of the filter labels, in device-independent pixels.</summary>
     protected virtual int LabelWidthDip => 84;
 
@@ -309,7 +316,7 @@ public abstract class ReportPageBase : Panel
         _fields.Add((l, field));
     }
 
-    protected static ComboBox MakeCombo(bool editable)
+    protected static ComboBox MakeCombo(bool editable = false)
     {
         var c = new ComboBox
         {

@@ -12,7 +12,7 @@ public sealed class SettlementPage : ReportPageBase
     private readonly UserListRow? _focus;
 
     protected override string ReportTitle => "Settlement";
-    protected override (string Header, float Weight, int Pct)[] ColumnDefs => [("", 1f, 20)];
+    protected override (string Header, float Fill, int MinDip)[] ColumnDefs => [("", 1f, 20)];
 
     public SettlementPage(ApiClient api, Session session) : this(api, session, null) { }
 
@@ -121,7 +121,7 @@ public sealed class SettlementPage : ReportPageBase
             _profitFoot.Text = "";
             _lossFoot.Text = "";
             SetRecords(0);
-            SetStatus(ErrorText(ex), isError: true);
+            SetStatus(ErrorText(ex), error: true);
         }
         finally
         {

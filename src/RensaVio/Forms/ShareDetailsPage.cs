@@ -147,8 +147,8 @@ public sealed class ShareDetailsPage : System.Windows.Forms.Panel
         {
             // No spaces inside the brackets.
             var person = Txt(node, "person");
-            person = person.Replace(" ( ", " (", StringComparison.Ordinal)
-                           .Replace(" )", ")", StringComparison.Ordinal);
+            person = person.Replace(" ( ", " (")
+                           .Replace(" )", ")");
             slots.Add(new ShareSlot(person, Pct(Txt(node, "share"))));
         }
         return slots;

@@ -23,7 +23,7 @@ public sealed class StatusWiseUsersPage : ReportPageBase
 
     protected override string ReportTitle => "StatusWise Users";
 
-    protected override (string Header, float Fill, int MinWidth)[] ColumnDefs =>
+    protected override (string Header, float Fill, int MinDip)[] ColumnDefs =>
     [
         ("", 2f, 36),
         ("User", 18f, 140),

@@ -60,7 +60,7 @@ public sealed partial class UserDetailsForm : Form
 
         _trades = new UserDetailsTradesPage(api, session, user) { Visible = false, Dock = DockStyle.Fill };
         _deleted = new DeletedTradesPage(api, session, user) { Visible = false, Dock = DockStyle.Fill };
-        _scripts = new ScriptMasterPage(api, session, userPageMode: true) { Visible = false, Dock = DockStyle.Fill };
+        _scripts = new ScriptMasterPage(api, session, userDetails: true) { Visible = false, Dock = DockStyle.Fill };
         _groups = new GroupSettingsPage(api, session.Token == "preview", user) { Visible = false, Dock = DockStyle.Fill };
         _qty = new QuantitySettingsPage(api, session.Token == "preview", user) { Visible = false, Dock = DockStyle.Fill };
         _brk = new BrkSettingsPage(api, session, user) { Visible = false, Dock = DockStyle.Fill };

@@ -177,7 +177,7 @@ public sealed class UserWisePositionPage : ReportPageBase
         }
         catch (Exception ex) when (IsNetworkError(ex))
         {
-            SetStatus(ErrorText(ex), isError: true);
+            SetStatus(ErrorText(ex), error: true);
         }
     }
 
@@ -283,7 +283,7 @@ public sealed class UserWisePositionPage : ReportPageBase
         {
             Grid.Rows.Clear();
             SetRecords(0);
-            SetStatus(ErrorText(ex), isError: true);
+            SetStatus(ErrorText(ex), error: true);
         }
         finally
         {

@@ -34,15 +34,15 @@ public sealed class OrderData
 					UserId: Long(row, "user_id"),
 					Username: Str(row, "username").ToUpperInvariant(),
 					Symbol: expiry.Length > 0 ? symbol + " " + expiry : symbol,
-					Script: symbol,
+					BareSymbol: symbol,
 					Exchange: Str(row, "exchange").ToUpperInvariant(),
-					Side: Str(row, "trade_type").ToUpperInvariant(),
-					Qty: Num(row, "qty"),
-					Rate: Num(row, "price"),
-					Brk: Num(row, "brk"),
+					Type: Str(row, "trade_type").ToUpperInvariant(),
+					Quantity: Num(row, "qty"),
+					Price: Num(row, "price"),
+					Brokerage: Num(row, "brk"),
 					OrderTime: when,
-					Ip: Str(row, "ip_address"),
-					Device: device == "—" ? "" : device,
+					IpAddress: Str(row, "ip_address"),
+					DeviceId: device == "—" ? "" : device,
 					ReferencePrice: Num(row, "reference_price"),
 					Method: Str(row, "method")));
 			}
@@ -55,13 +55,13 @@ public sealed class OrderData
 		var data = new OrderData();
 		var now = DateTime.Now;
 		data.Rows.Add(new OrderRow(
-			Id: 1, UserId: 3, Username: "TRADER01", Symbol: "GOLD Dec 2026", Script: "GOLD", Exchange: "MCX",
-			Side: "BUY", Qty: 1, Rate: 128500, Brk: 40, OrderTime: now.AddMinutes(-35),
-			Ip: "203.0.113.20", Device: "W-DESK-01", ReferencePrice: 128920, Method: "Self"));
+			Id: 1, UserId: 3, Username: "TRADER01", Symbol: "GOLD Dec 2026", BareSymbol: "GOLD", Exchange: "MCX",
+			Type: "BUY", Quantity: 1, Price: 128500, Brokerage: 40, OrderTime: now.AddMinutes(-35),
+			IpAddress: "203.0.113.20", DeviceId: "W-DESK-01", ReferencePrice: 128920, Method: "Self"));
 		data.Rows.Add(new OrderRow(
-			Id: 2, UserId: 4, Username: "TRADER02", Symbol: "NIFTY Oct 2026", Script: "NIFTY", Exchange: "NSE",
-			Side: "SELL", Qty: 50, Rate: 24700, Brk: 20, OrderTime: now.AddMinutes(-12),
-			Ip: "203.0.113.7", Device: "Android", ReferencePrice: 24610, Method: "Admin"));
+			Id: 2, UserId: 4, Username: "TRADER02", Symbol: "NIFTY Oct 2026", BareSymbol: "NIFTY", Exchange: "NSE",
+			Type: "SELL", Quantity: 50, Price: 24700, Brokerage: 20, OrderTime: now.AddMinutes(-12),
+			IpAddress: "203.0.113.7", DeviceId: "Android", ReferencePrice: 24610, Method: "Admin"));
 		return data;
 	}
 

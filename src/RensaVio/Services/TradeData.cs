@@ -3,29 +3,6 @@ using System.Text.Json;
 
 namespace RensaVio.Services;
 
-/// <summary>Fleet/partner positions/order-book rows from the API (`trades` key).</summary>
-public sealed record TradeRow(
-    long Id,
-    long UserId,
-    string User,
-    string Symbol,
-    string Underlying,
-    string Exchange,
-    string Side,
-    double Qty,
-    double Price,
-    double Brk,
-    double? Display,
-    DateTime? OrderTime,
-    DateTime? OpenTime,
-    DateTime? CloseTime,
-    string IpAddress,
-    string Device,
-    double ExitPx,
-    string Method,
-    string Status,
-    string OrderType);
-
 public sealed class TradeData
 {
     public List<TradeRow> Rows { get; } = [];

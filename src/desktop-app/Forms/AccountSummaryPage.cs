@@ -25,7 +25,7 @@ public sealed class AccountSummaryPage : ReportPageBase
     private Dictionary<string, string> _types = new(StringComparer.OrdinalIgnoreCase);
 
     protected override string ReportTitle => "Account Summary";
-    protected override (string Name, float Fill, int MinWidth)[] ColumnDefs =>
+    protected override (string Header, float Fill, int MinDip)[] ColumnDefs =>
     [
         ("No.", 4f, 46), ("Date & Time", 16f, 150), ("Username", 12f, 110), ("User Type", 8f, 80),
         ("Type", 10f, 100), ("Debit", 9f, 80), ("Credit", 9f, 80), ("Closing", 10f, 90),

@@ -9,7 +9,7 @@ public sealed class PositionsPage : ReportPageBase
 {
     protected override string ReportTitle => "Positions";
 
-    protected override (string Header, float Fill, int MinWidth)[] ColumnDefs => new[]
+    protected override (string Header, float Fill, int MinDip)[] ColumnDefs => new[]
     {
         ("View", 5f, 44), ("Exchange", 10f, 80), ("Symbol", 22f, 130), ("Position", 8f, 64),
         ("Quantity", 10f, 72), ("Average Rate", 12f, 96), ("Bid / Ask", 11f, 88), ("Profit / Loss", 14f, 100),
@@ -69,7 +69,7 @@ public sealed class PositionsPage : ReportPageBase
         };
         Grid.CellMouseMove += (_, e) => Grid.Cursor = e.ColumnIndex == 0 && e.RowIndex >= 0 ? Cursors.Hand : Cursors.Default;
 
-        SetFooter("Total P/L : 0.00", 0, w: 150);
+        SetFooter("Total P/L : 0.00", 0, rightPadDip: 150);
 
         // The P/L column recomputes on the shared hub tick - no own polling. Without a hub, a local
         // sub-second timer repaints instead.

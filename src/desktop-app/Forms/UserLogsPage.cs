@@ -18,7 +18,7 @@ public sealed class UserLogsPage : ReportPageBase
     protected override string ReportTitle => "User Logs New";
     protected override int FilterWidthDip => 214;
     protected override int LabelWidthDip => 84;
-    protected override (string Name, float Weight, int MinWidth)[] ColumnDefs =>
+    protected override (string Header, float Fill, int MinDip)[] ColumnDefs =>
     [
         ("Name", 10, 90),
         ("Old Bet", 8, 78),

@@ -854,7 +854,7 @@ public sealed class MainForm : Form
             }
 
             g.SmoothingMode = SmoothingMode.AntiAlias;
-            var dpi = Math.Max(1, DeviceDpi / 96f);
+            var dpi = Math.Max(1, Dpi.K);
             using var pen = new Pen(_hover ? Color.White : Color.FromArgb(186, 202, 224),
                 Math.Max(1.8f, 2f * dpi)) { StartCap = LineCap.Round, EndCap = LineCap.Round };
             var cx = Width / 2;
@@ -947,7 +947,7 @@ public sealed class MainForm : Form
         if (!_bookM2mPinned) { _bookM2mSnap = m2m; _bookM2mPinned = true; }
         var (pl, parity) = (_bookPl + (m2m - _bookM2mSnap), m2m);
 
-        _totals.Text = string.Create(CultureInfo.InvariantCulture, $"PL : {pl:0.00}      M2M : {parity:0.00}      REAL : {_bookRealised:0.00}      BK : {_bookBk:0.00}      BAL : {_bookBal:0.00}");
+        _totals.Text = FormattableString.Invariant($"PL : {pl:0.00}      M2M : {parity:0.00}      REAL : {_bookRealised:0.00}      BK : {_bookBk:0.00}      BAL : {_bookBal:0.00}");
         _totals.ForeColor = Math.Abs(pl) < 0.005
             ? Color.FromArgb(30, 34, 40)
             : (pl > 0 ? Theme.Up : Theme.Down);

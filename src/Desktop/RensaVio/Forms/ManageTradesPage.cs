@@ -49,7 +49,7 @@ public sealed class ManageTradesPage : ReportPageBase
     protected override IconKind PrimaryExportIcon => IconKind.Html;
     protected override string PrimaryExportTip => "Export to HTML";
 
-    protected override (string Title, float FillWeight, int MinWidth)[] ColumnDefs { get; } =
+    protected override (string Header, float Fill, int MinDip)[] ColumnDefs { get; } =
     [
         ("Username", 9, 90), ("Symbol", 12, 110), ("Type", 5, 52), ("Quantity", 7, 72),
         ("Price", 8, 76), ("Brk", 6, 56), ("Deal", 8, 76), ("Duration", 9, 90),
@@ -88,7 +88,7 @@ public sealed class ManageTradesPage : ReportPageBase
             _pl.Value = 10;
             _advance = false;
             Show(_loaded);
-            SetStatus();
+            SetStatus("");
         };
 
         _time.CheckedChanged += (_, _) =>
@@ -233,7 +233,7 @@ public sealed class ManageTradesPage : ReportPageBase
             _loaded = rows;
             Show(_advance ? Narrowed(rows) : rows);
             RememberChoices(rows);
-            SetStatus();
+            SetStatus("");
         }
         catch (Exception ex) when (IsNetworkError(ex))
         {
@@ -384,7 +384,7 @@ public sealed class ManageTradesPage : ReportPageBase
         _loaded.Clear();
         Grid.Rows.Clear();
         SetRecords(0);
-        SetStatus();
+        SetStatus("");
     }
 
     private bool _advance;

@@ -21,7 +21,7 @@ public sealed class UserDetailsTradesPage : ReportPageBase
     /// Name · Symbol · Type · Quantity · Price · Brk · Deal · Duration · Status · Order Time ·
     /// Execution Time · IPAddress · DeviceId · Reference Price · Order Method.
     /// </summary>
-    protected override (string Header, float Fill, int Min)[] ColumnDefs => new[]
+    protected override (string Header, float Fill, int MinDip)[] ColumnDefs => new[]
     {
         ("Name", 8f, 84), ("Symbol", 12f, 120), ("Type", 5f, 52), ("Quantity", 6f, 70),
         ("Price", 7f, 76), ("Brk", 5f, 52), ("Deal", 7f, 76), ("Duration", 8f, 80),

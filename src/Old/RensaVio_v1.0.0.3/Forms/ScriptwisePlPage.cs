@@ -12,7 +12,7 @@ public sealed class ScriptwisePlPage : ReportPageBase
 {
     protected override string ReportTitle => "Scriptwise P&L Summary";
 
-    protected override (string Header, float Weight, int MinWidth)[] ColumnDefs =>
+    protected override (string Header, float Fill, int MinDip)[] ColumnDefs =>
     [
         ("Description", 16, 140), ("Profit & Loss", 10, 100), ("Brk", 8, 70),
         ("Others", 8, 70), ("Total", 8, 70), ("M2MPL", 8, 80), ("NetPL", 8, 80), ("Trades", 7, 64),

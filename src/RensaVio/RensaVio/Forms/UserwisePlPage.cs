@@ -11,7 +11,7 @@ public sealed class UserwisePlPage : ReportPageBase
 {
     protected override string ReportTitle => "Userwise P&L Summary";
 
-    protected override (string Header, float Fill, int Min)[] ColumnDefs => new[]
+    protected override (string Header, float Fill, int MinDip)[] ColumnDefs => new[]
     {
         ("View",        6f, 52),
         ("Username",   12f, 110),

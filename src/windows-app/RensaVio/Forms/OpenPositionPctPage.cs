@@ -13,15 +13,15 @@ namespace RensaVio.Forms;
 public sealed class OpenPositionPctPage : ReportPageBase
 {
     protected override string ReportTitle => "% Open Position";
-    protected override (string Header, float Weight, int Alignment)[] ColumnDefs => OpenPctData.Columns;
+    protected override (string Header, float Fill, int MinDip)[] ColumnDefs => OpenPctData.Columns;
 
     private const string AllExchanges = "All Exchanges";
     private const string AllSymbols = "All Symbols";
 
     private readonly Session _session;
-    private readonly ComboBox _user = MakeCombo(searchable: false);
-    private readonly ComboBox _exchange = MakeCombo(searchable: false);
-    private readonly ComboBox _symbol = MakeCombo(searchable: false);
+    private readonly ComboBox _user = MakeCombo();
+    private readonly ComboBox _exchange = MakeCombo();
+    private readonly ComboBox _symbol = MakeCombo();
     private readonly UserOption _allUsers = new(0, "All Users");
 
     public OpenPositionPctPage(ApiClient api, Session session) : base(api, session)

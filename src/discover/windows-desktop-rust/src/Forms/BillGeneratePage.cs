@@ -18,7 +18,7 @@ public sealed class BillGeneratePage : ReportPageBase
     private readonly UserListRow? _focus;
 
     protected override string ReportTitle => "Bill Generate";
-    protected override (string name, float weight, int minWidth)[] ColumnDefs => OpenPctData.Columns;
+    protected override (string Header, float Fill, int MinDip)[] ColumnDefs => OpenPctData.Columns;
 
     public BillGeneratePage(ApiClient api, Session session)
         : this(api, session, null)
