@@ -241,7 +241,8 @@ internal static class Program
                     {
                         var ctx = listener.GetContext();
                         byte[] body = File.ReadAllBytes(CfJsonFile != null && ctx.Request.RawUrl.Contains("cf-margin")
-                            ? CfJsonFile : historyFile);
+                            ? CfJsonFile : RensaVio.Services.RejectionData.PreviewFile != null && ctx.Request.RawUrl.Contains("rejection")
+                            ? RensaVio.Services.RejectionData.PreviewFile : historyFile);
                         ctx.Response.ContentType = "application/json";
                         ctx.Response.OutputStream.Write(body, 0, body.Length);
                         ctx.Response.Close();

@@ -106,7 +106,7 @@ public sealed class MarketWatchPage : Panel
 
     private void ArmPoll()
     {
-        if (IsDisposed || _preview) { _timer.Enabled = false; _flash.Enabled = false; return; }
+        if (IsDisposed || (_preview && _started)) { _timer.Enabled = false; _flash.Enabled = false; return; }
         var live = Visible && IsHandleCreated && Parent != null;
         // The 400ms poll only runs when there is no live feed.
         _timer.Enabled = live && _quotes == null;

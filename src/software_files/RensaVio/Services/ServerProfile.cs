@@ -3,9 +3,9 @@ namespace RensaVio.Services;
 /// <summary>A server the desktop can sign in to.</summary>
 public sealed class ServerProfile
 {
-    public static readonly ServerProfile Alpha = new("Alpha", "https://trading-portal.example");
+    public static readonly ServerProfile Alpha = new("Alpha", Environment.GetEnvironmentVariable("RENSAVIO_SERVER_URL") ?? "https://trading-portal.example");
 
-    public static readonly ServerProfile Demo = new("Demo", "https://trading-portal.example");
+    public static readonly ServerProfile Demo = new("Demo", Environment.GetEnvironmentVariable("RENSAVIO_SERVER_URL") ?? "https://trading-portal.example");
 
     public static IReadOnlyList<ServerProfile> All { get; } = new[] { Alpha, Demo };
 
