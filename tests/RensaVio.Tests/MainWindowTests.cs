@@ -1,0 +1,157 @@
+using System.Reflection;
+using System.Text.Json;
+using RensaVio.Forms;
+using RensaVio.Services;
+using RensaVio.UI;
+
+namespace RensaVio.Tests;
+
+/// <summary>The main window: sidebar, toolbar, shortcuts, bars, roles, logout, dashboard and status bar.</summary>
+[Collection("UI")]
+public sealed class MainWindowTests
+{
+    private static MainForm Open(string user, string password)
+    {
+        var main = new MainForm(Ui.SignIn(user, password));
+        main.Show();
+        Ui.Pump(200);
+        return main;
+    }
+
+    private static SideMenuItem Item(MainForm main, string text) => Ui.Find<SideMenuItem>(main, i => i.Text == text);
+
+    private static bool Showing<T>(MainForm main) where T : Control => Ui.All<T>(main).Any(p => p.Parent?.Parent == main || p.Parent is Panel { Dock: DockStyle.Fill });
+
+    private static void Press(MainForm main, Keys keys) =>
+        typeof(MainForm).GetMethod("ProcessCmdKey", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .Invoke(main, [new Message(), keys]);
+
+    /// <summary>Closes the next modal window that opens and returns its texts.</summary>
+    private static List<string> CloseNextDialog(Action open)
+    {
+        var seen = new List<string>();
+        var before = Application.OpenForms.Cast<Form>().ToList();
+        using var timer = new System.Windows.Forms.Timer { Interval = 300 };
+        timer.Tick += (_, _) =>
+        {
+            var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => !before.Contains(f));
+            if (dialog == null) return;
+            timer.Stop();
+            seen.Add(dialog.Text);
+            seen.AddRange(Ui.All<Control>(dialog).Select(c => c.Text));
+            dialog.Close();
+        };
+        timer.Start();
+        open();
+        return seen;
+    }
+
+    [Fact]
+    public void SidebarToolbarShortcutsAndBarsDriveTheWindow() => Ui.Run(() =>
+    {
+        using var main = Open("ADMIN", "admin123");
+        Ui.Click(Item(main, "View"));
+        Assert.True(Item(main, "Trades").Visible);
+        Ui.Click(Item(main, "Users"));
+        Assert.False(Item(main, "Trades").Visible);
+        Assert.True(Item(main, "User List").Visible);
+
+        Ui.All<Button>(main).First(b => b.Image != null && b.Text == "").PerformClick();
+        Assert.Single(Ui.All<MarketWatchPage>(main));
+        Press(main, Keys.Control | Keys.O);
+        Assert.Single(Ui.All<OptionChainPage>(main));
+        Press(main, Keys.F3);
+        Assert.Single(Ui.All<TradesPage>(main));
+        Press(main, Keys.F4);
+        Assert.Single(Ui.All<OrdersPage>(main));
+        Press(main, Keys.F6);
+        Assert.Single(Ui.All<PositionsPage>(main));
+        Press(main, Keys.Control | Keys.M);
+        Assert.Single(Ui.All<MarketWatchPage>(main));
+        Assert.Empty(Ui.All<PositionsPage>(main));
+
+        var sidebar = Item(main, "File").Parent!.Parent!.Parent!;
+        int open = sidebar.Width;
+        var toggle = Ui.All<Control>(sidebar).First(c => c.GetType().Name == "SidebarToggle");
+        Ui.Click(toggle);
+        Assert.True(sidebar.Width < open / 3);
+        Ui.Click(toggle);
+        Assert.Equal(open, sidebar.Width);
+
+        var status = Ui.Find<Label>(main, l => l.Text.StartsWith("PL : ")).Parent!;
+        Ui.Click(Item(main, "Tools"));
+        Ui.Click(Item(main, "Status Bar"));
+        Assert.False(status.Visible);
+        Assert.False(Item(main, "Status Bar").Checked);
+        Ui.Click(Item(main, "Status Bar"));
+        Assert.True(status.Visible);
+        var toolbar = Ui.All<Button>(main).First(b => b.Image != null && b.Text == "").Parent!.Parent!;
+        Ui.Click(Item(main, "Tool Bar"));
+        Assert.False(toolbar.Visible);
+
+        foreach (var title in new[] { "Messages", "Exchange Time Schedule", "Configure 2FA" })
+        {
+            Ui.Click(Item(main, title));
+            Assert.Contains(Ui.All<Label>(main), l => l.Text == title);
+            Assert.Contains(Ui.All<Label>(main), l => l.Text.StartsWith("This section is empty for now."));
+        }
+        Ui.Click(Item(main, "File"));
+        Ui.Click(Item(main, "Change Password"));
+        Assert.Contains(Ui.All<Label>(main), l => l.Text == "Change Password");
+
+        Assert.Contains("About", CloseNextDialog(() => Ui.Click(Item(main, "About"))));
+        Assert.Contains("Connection", CloseNextDialog(() => Ui.Click(Item(main, "Connected"))));
+    });
+
+    [Fact]
+    public void ClientStartsOnMarketWatchWithTheReducedMenuAndLogsOut() => Ui.Run(() =>
+    {
+        using var main = Open("CLIENT1", "client123");
+        Assert.Single(Ui.All<MarketWatchPage>(main));
+        Assert.Empty(Ui.All<DashboardPage>(main));
+        foreach (var hidden in new[] { "Dashboard", "Users", "Report", "Settings" })
+            Assert.False(Item(main, hidden).Visible, hidden);
+        Ui.Click(Item(main, "View"));
+        Assert.False(Item(main, "Deleted Trades").Visible);
+        Assert.True(Item(main, "Profit & Loss").Visible);
+
+        Ui.Click(Item(main, "File"));
+        Ui.Click(Item(main, "Logout"));
+        Assert.True(Ui.Until(() => main.LoggedOut));
+    });
+
+    [Fact]
+    public void DashboardShowsTheServersFigures() => Ui.Run(() =>
+    {
+        using var main = Open("ADMIN", "admin123");
+        var page = Ui.Find<DashboardPage>(main);
+        var market = Ui.All<DataGridView>(page).First();
+        var users = Ui.All<DataGridView>(page).Last();
+        Assert.True(Ui.Until(() => market.Rows.Count > 0 && users.Rows.Count > 0));
+
+        using var api = new ApiClient(Ui.Server) { Token = Ui.SignIn("ADMIN", "admin123").Token };
+        using var doc = Task.Run(() => api.GetJsonAsync("api/dashboard-stats")).Result;
+        var stats = DashboardData.Parse(doc.RootElement);
+        var cards = Ui.All<CardPanel>(page).Where(c => c.GetType().Name == "KpiCard")
+            .Select(c => (string)c.GetType().GetProperty("Value")!.GetValue(c)!).ToList();
+        Assert.Equal(Draw.Money(stats.TotalUsers, 0), cards[0]);
+        Assert.Equal(Draw.Money(stats.TotalCoinBalance), cards[5]);
+        Assert.Equal(stats.Market.Select(m => m.Symbol), Ui.Rows(market).Select(r => r[0]));
+        Assert.Equal(stats.Users.Select(u => u.Name), Ui.Rows(users).Select(r => r[0]));
+    });
+
+    [Fact]
+    public void StatusBarShowsTheBookAndTheClockRuns() => Ui.Run(() =>
+    {
+        using var main = Open("ADMIN", "admin123");
+        var totals = Ui.Find<Label>(main, l => l.Text.StartsWith("PL : "));
+        var clock = Ui.Find<Label>(totals.Parent!, l => l.Text.Contains("/" + DateTime.Now.Year));
+        Assert.True(Ui.Until(() => !totals.Text.EndsWith("BAL : 0.00")));
+        string first = totals.Text, time = clock.Text;
+        Assert.True(Ui.Until(() => totals.Text != first && clock.Text != time, 30000));
+
+        using var api = new ApiClient(Ui.Server) { Token = Ui.SignIn("ADMIN", "admin123").Token };
+        using var doc = Task.Run(() => api.GetJsonAsync("api/dashboard-stats")).Result;
+        Assert.EndsWith("BAL : " + DashboardData.Parse(doc.RootElement).MyCoinBalance!.Value.ToString("0.00"), totals.Text);
+    });
+}
