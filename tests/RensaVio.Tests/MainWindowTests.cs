@@ -50,6 +50,7 @@ public sealed class MainWindowTests
     public void SidebarToolbarShortcutsAndBarsDriveTheWindow() => Ui.Run(() =>
     {
         using var main = Open("ADMIN", "admin123");
+        Assert.True(Item(main, "File").Parent!.Height >= 7 * Item(main, "File").Height);
         Ui.Click(Item(main, "View"));
         Assert.True(Item(main, "Trades").Visible);
         Ui.Click(Item(main, "Users"));
@@ -149,6 +150,7 @@ public sealed class MainWindowTests
         Assert.True(Ui.Until(() => !totals.Text.EndsWith("BAL : 0.00")));
         string first = totals.Text, time = clock.Text;
         Assert.True(Ui.Until(() => totals.Text != first && clock.Text != time, 30000));
+        Assert.True(totals.Right < totals.Parent!.Width);
 
         using var api = new ApiClient(Ui.Server) { Token = Ui.SignIn("ADMIN", "admin123").Token };
         using var doc = Task.Run(() => api.GetJsonAsync("api/dashboard-stats")).Result;

@@ -449,6 +449,7 @@ public sealed class MainForm : Form
         _menuHost.Resize += (_, _) => FitMenu();
         _sidebar.Controls.Add(_menuHost);
         FitMenu();
+        _relayout.Add(FitMenu);
 
         // A dark rule along the sidebar's right edge.
         _sidebar.Paint += (_, e) =>
@@ -1005,6 +1006,7 @@ public sealed class MainForm : Form
 
         bar.Controls.AddRange(new Control[] { _clock, version, _totals, dot });
         bar.Resize += (_, _) => PlaceFooter();
+        _totals.TextChanged += (_, _) => PlaceFooter();
         _relayout.Add(PlaceFooter);
 
         return bar;
@@ -1073,7 +1075,10 @@ public sealed class MainForm : Form
 
         if (page is not null)
         {
+            // Mono raises no VisibleChanged for a child added to a shown window; the pages start on it.
+            page.Visible = false;
             _content.Controls.Add(page);
+            page.Visible = true;
             _content.ResumeLayout();
 
             foreach (var t in _topItems) t.Selected = false;
