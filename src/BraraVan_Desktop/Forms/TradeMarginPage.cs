@@ -246,12 +246,12 @@ public sealed class TradeMarginPage : ReportPageBase
         SetStatus("Saving…", error: false);
         try
         {
+            var type = _marginType.SelectedItem as string ?? "Percentage";
+            var cfType = _cfType.SelectedItem as string ?? "Percentage";
             // Load any saved per-script values first so this save merges into them rather
             // than overwriting everything else.
             await LoadSettingsAsync();
 
-            var type = _marginType.SelectedItem as string ?? "Percentage";
-            var cfType = _cfType.SelectedItem as string ?? "Percentage";
             foreach (var row in targets)
             {
                 if (trade.Length > 0 && row.Id.Length > 0) _tradeValues[row.Id] = trade;

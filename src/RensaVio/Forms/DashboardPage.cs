@@ -148,11 +148,12 @@ public sealed class DashboardPage : Panel
         AutoScrollPosition = Point.Empty;
         int height = Controls.Cast<Control>().Max(c => c.Bottom) + Dpi.S(20);
         AutoScroll = false;
+        Dock = DockStyle.None;
         Size = new Size(size.Width, Math.Max(size.Height, height));
         using var bmp = new Bitmap(Width, Height);
         DrawToBitmap(bmp, new Rectangle(Point.Empty, Size));
         bmp.Save(path);
-        Size = size;
+        Dock = DockStyle.Fill;
         AutoScroll = true;
     }
 

@@ -12,7 +12,7 @@ public sealed class SettlementPage : ReportPageBase
     private readonly UserListRow? _focus;
 
     protected override string ReportTitle => "Settlement";
-    protected override (string Header, float Fill, int MinDip)[] ColumnDefs => [("", 1f, 20)];
+    protected override (string Header, float Fill, int MinDip)[] ColumnDefs => [("Side", 6f, 60), ("Username", 16f, 100), ("P/L", 8f, 80), ("Brk", 8f, 80), ("Total", 8f, 80)];
 
     public SettlementPage(ApiClient api, Session session) : this(api, session, null) { }
 
@@ -109,6 +109,7 @@ public sealed class SettlementPage : ReportPageBase
             {
                 return;
             }
+            Grid.Rows.Clear();
             Fill(_profit, _profitFoot, profit);
             Fill(_loss, _lossFoot, loss);
             SetRecords(profit.Rows.Count + loss.Rows.Count);
@@ -118,6 +119,7 @@ public sealed class SettlementPage : ReportPageBase
         {
             _profit.Rows.Clear();
             _loss.Rows.Clear();
+            Grid.Rows.Clear();
             _profitFoot.Text = "";
             _lossFoot.Text = "";
             SetRecords(0);
@@ -141,13 +143,14 @@ public sealed class SettlementPage : ReportPageBase
         _without.Checked = true;
         _profit.Rows.Clear();
         _loss.Rows.Clear();
+        Grid.Rows.Clear();
         _profitFoot.Text = "";
         _lossFoot.Text = "";
         SetRecords(0);
         SetStatus("");
     }
 
-    private static void Fill(DataGridView grid, Label foot, SettleSide side)
+    private void Fill(DataGridView grid, Label foot, SettleSide side)
     {
         static string Money(double v) => v.ToString("N2", Draw.In);
 
@@ -155,10 +158,12 @@ public sealed class SettlementPage : ReportPageBase
         foreach (var row in side.Rows)
         {
             int i = grid.Rows.Add(row.Username, Money(row.Pl), Money(row.Brk), Money(row.Total));
+            Grid.Rows.Add(grid == _profit ? "Profit" : "Loss", row.Username, Money(row.Pl), Money(row.Brk), Money(row.Total));
             Paint(grid.Rows[i].Cells[1], row.Pl);
             Paint(grid.Rows[i].Cells[3], row.Total);
         }
         grid.ClearSelection();
+        if (side.Rows.Count > 0) Grid.Rows.Add(grid == _profit ? "Profit" : "Loss", "Total", Money(side.Pl), Money(side.Brk), Money(side.Total));
 
         // The footer is one line of totals under the table.
         foot.Text = side.Rows.Count == 0 ? "" : $"{Money(side.Pl)}    {Money(side.Brk)}    {Money(side.Total)}";

@@ -186,7 +186,6 @@ public sealed class UserWisePositionPage : ReportPageBase
         if (Busy) return;
         Busy = true;
         ViewButton.Enabled = false;
-        _advance = false;
         SetStatus("Loading…");
 
         var user = _user.SelectedItem as UserOption;
