@@ -178,7 +178,7 @@ public sealed partial class QuantitySettingsPage : Panel
             script[exchange] = excOnly;
             detail["script_quantity_settings"] = script;
             var group = detail["group_quantity_settings"] as JsonObject ?? new JsonObject();
-            group[exchange] = excOnly;
+            group[exchange] = ToMapObject(items); // a node can't sit under two parents
             detail["group_quantity_settings"] = group;
 
             await _api.PutJsonAsync("api/user/" + _user.Id.ToString(CultureInfo.InvariantCulture),

@@ -553,7 +553,7 @@ public sealed class CreateUserPage : Panel
             _master.Items.Add(sid.ToUpperInvariant());
         }
         _master.SelectedIndex = 0;
-        _master.Enabled = false;                       // enabled only once "Create Account for User" ticks
+        _master.Enabled = _createFor.Checked && _isSuperAdmin; // enabled only once "Create Account for User" ticks
         _createFor.Enabled = _isSuperAdmin;            // admins/managers are always creating under themselves
     }
 
