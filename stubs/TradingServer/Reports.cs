@@ -29,7 +29,7 @@ public static class Reports
                 return new
                 {
                     user_id = u.Id, username = u.Username, name = u.Name, parent_user = ParentName(u), parent = ParentName(u), pl, brk = -brk,
-                    realized_pl = R(pl - brk), mtm_pl = m2m, m2m_pl = m2m, netpl = R(pl - brk + m2m), total_pl = R(pl + m2m),
+                    realized_pl = R(pl - brk), mtm_pl = m2m, netpl = R(pl - brk + m2m), total_pl = R(pl + m2m),
                     coin_balance = CoinBalance(u.Id), trades = mine.Count,
                 };
             }).ToList();

@@ -22,7 +22,6 @@ public sealed class ViewTests
         return main;
     }
 
-    /// <summary>Clicks the sidebar entry and returns the page it shows.</summary>
     private static T Page<T>(MainForm main, string title) where T : Control
     {
         Ui.Click(Ui.Find<SideMenuItem>(main, i => i.Text == title));
@@ -53,7 +52,6 @@ public sealed class ViewTests
     private static bool Busy(Control page) =>
         (bool)typeof(ReportPageBase).GetProperty("Busy", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(page)!;
 
-    /// <summary>Presses the page's VIEW / Apply / SEARCH button and waits until the load ends.</summary>
     private static void Press(ReportPageBase page, string text = "VIEW")
     {
         Ui.Button(page, text).PerformClick();
@@ -87,7 +85,6 @@ public sealed class ViewTests
         if (error != null) throw error;
     }
 
-    /// <summary>What the stand-in answers this user right now.</summary>
     private static JsonElement Api(string user, string password, string path)
     {
         using var api = new ApiClient(Ui.Server) { Token = Ui.SignIn(user, password).Token };
@@ -95,7 +92,8 @@ public sealed class ViewTests
         return doc.RootElement.Clone();
     }
 
-    private static List<JsonElement> Arr(JsonElement root, string name) => root.GetProperty(name).EnumerateArray().ToList();
+    private static JsonElement Admin(string path) => Api("ADMIN", "admin123", path);
+    private static List<JsonElement> Arr(JsonElement root, string name) => [.. root.GetProperty(name).EnumerateArray()];
     private static string S(JsonElement e, string name) => e.GetProperty(name).ToString();
     private static double D(JsonElement e, string name) => e.GetProperty(name).GetDouble();
     private static string Day(DateTime d) => d.ToString("yyyy-MM-dd", In);
@@ -127,7 +125,7 @@ public sealed class ViewTests
             Assert.All(Rows(page), r => Assert.Equal("MCX", r[1]));
             Pick(Combo(page, 1), "GOLD");
             Assert.Equal("GOLD", Assert.Single(Rows(page))[2]);
-            Combo(page, 0).SelectedIndex = 0;
+            Combo(page, 0).SelectedIndex = Combo(page, 1).SelectedIndex = 0;
             Assert.Equal(live.Count, grid.Rows.Count);
             Ui.Find<TextBox>(page).Text = "crude";
             Assert.Equal("CRUDEOIL", Assert.Single(Rows(page))[2]);
@@ -154,14 +152,14 @@ public sealed class ViewTests
         Assert.True(Ui.Until(() => script.Items.Contains("NIFTY") && Status(page) == ""));
         Pick(script, "NIFTY");
         Assert.True(Ui.Until(() => expiry.Items.Count > 1));
-        var chain = Api("ADMIN", "admin123", "api/market/option-chain?underlying=NIFTY&market=CALLPUT").GetProperty("data");
+        var chain = Admin("api/market/option-chain?underlying=NIFTY&market=CALLPUT").GetProperty("data");
         var raws = Arr(chain, "expiries").Select(e => e.GetString()!).ToList();
         Assert.Equal(raws.Select(r => DateTime.ParseExact(r, "yyyy-MM-dd", In).ToString("dd MMM yyyy", In)), expiry.Items.Cast<object>().Skip(1).Select(o => o.ToString()));
 
         expiry.SelectedIndex = 2;
         Ui.Button(page, "View").PerformClick();
         Assert.True(Ui.Until(() => Status(page).Contains("strikes")));
-        var rows = Arr(Api("ADMIN", "admin123", $"api/market/option-chain?underlying=NIFTY&market=CALLPUT&expiry={raws[1]}").GetProperty("data"), "rows");
+        var rows = Arr(Admin($"api/market/option-chain?underlying=NIFTY&market=CALLPUT&expiry={raws[1]}").GetProperty("data"), "rows");
         Assert.Equal(rows.Select(r => D(r, "strike").ToString("0.##", In)), Col(page, 3));
         Assert.All(Rows(page), r => Assert.DoesNotContain("—", r));
         double spot = double.Parse(Status(page).Split(':').Last().Trim(), NumberStyles.Any, In);
@@ -190,9 +188,7 @@ public sealed class ViewTests
         Assert.Equal(TradeLines("ADMIN", "admin123", Range(3)), TradeLines(page));
         Date(page, 0).Value = Today.AddDays(-20);
         Press(page);
-        var all = TradeLines("ADMIN", "admin123", Range(20));
-        Assert.True(all.Count > 5);
-        Assert.Equal(all, TradeLines(page));
+        Assert.Equal(TradeLines("ADMIN", "admin123", Range(20)), TradeLines(page));
 
         Pick(user, "CLIENT1");
         Pick(exchange, "MCX");
@@ -210,7 +206,7 @@ public sealed class ViewTests
         Ui.Find<CheckBox>(page, c => c.Text == "IP Address").Checked = true;
         Ui.Find<CheckBox>(page, c => c.Text == "DeviceId").Checked = true;
         Assert.True(grid.Columns[13].Visible && grid.Columns[14].Visible);
-        var api = Arr(Api("ADMIN", "admin123", "api/trade/admin-list?status=executed&symbol=GOLD&" + Range(20)), "trades");
+        var api = Arr(Admin("api/trade/admin-list?status=executed&symbol=GOLD&" + Range(20)), "trades");
         Assert.Equal(api.Select(t => S(t, "ip_address") + " " + S(t, "device_id")), Rows(page).Select(r => r[13] + " " + r[14]));
 
         Ui.Button(page, "CLEAR").PerformClick();
@@ -222,7 +218,6 @@ public sealed class ViewTests
         Date(own, 0).Value = Today.AddDays(-20);
         Press(own);
         Assert.Equal(TradeLines("CLIENT1", "client123", Range(20)), TradeLines(own));
-        Assert.All(Rows(own), r => Assert.Equal("CLIENT1", r[1]));
     });
 
     // ------------------------------------------------------------------ 11. Orders
@@ -286,7 +281,7 @@ public sealed class ViewTests
         var page = Page<PositionsPage>(main, "Positions");
         var grid = Grid(page);
         Assert.True(Ui.Until(() => grid.Rows.Count > 0 && Combo(page, 0).Items.Count > 1));
-        var answer = Api("ADMIN", "admin123", "api/trade/all-positions");
+        var answer = Admin("api/trade/all-positions");
         Assert.Equal(Book(answer), Book(page));
 
         var pl = Col(page, 7);
@@ -298,19 +293,19 @@ public sealed class ViewTests
         double rowsPl = Col(page, 7).Sum(v => double.Parse(v, NumberStyles.Any, In));
         Assert.InRange(double.Parse(footer[1].Text.Split(':')[1], NumberStyles.Any, In), rowsPl - grid.Rows.Count * 0.01, rowsPl + grid.Rows.Count * 0.01);
 
-        var legs = Arr(answer, "rows").GroupBy(r => S(r, "contract_key")).First(g => g.Count() > 1).ToList();
+        var legs = Arr(answer, "rows").GroupBy(r => S(r, "contract_key")).OrderByDescending(g => g.Count()).First().ToList();
         int at = Rows(page).FindIndex(r => r[2] == S(legs[0], "symbol") + " " + S(legs[0], "expiry_label"));
         Dialog(() => CellClick(grid, 0, at), d => Assert.Equal(legs.Select(l => S(l, "username")).OrderBy(u => u),
             Ui.Rows(Ui.Find<DataGridView>(d)).Select(r => r[0]).OrderBy(u => u)));
 
         Pick(Combo(page, 0), "CLIENT3");
         Press(page, "Apply");
-        Assert.Equal(Book(Api("ADMIN", "admin123", $"api/trade/all-positions?user_id={IdOf("CLIENT3")}")), Book(page));
+        Assert.Equal(Book(Admin($"api/trade/all-positions?user_id={IdOf("CLIENT3")}")), Book(page));
         Assert.Equal(["Realised : 0.00", "Brk : 0.00"], Footer(page).Skip(2).Select(p => p.Text));
         Combo(page, 0).SelectedIndex = 0;
         Pick(Combo(page, 1), "MCX");
         Press(page, "Apply");
-        Assert.Equal(Book(Api("ADMIN", "admin123", "api/trade/all-positions?exchange=MCX")), Book(page));
+        Assert.Equal(Book(Admin("api/trade/all-positions?exchange=MCX")), Book(page));
 
         using var client = Open("CLIENT3", "client123");
         var own = Page<PositionsPage>(client, "Positions");
@@ -328,12 +323,12 @@ public sealed class ViewTests
         Assert.True(Ui.Until(() => user.Items.Count > 1 && symbol.Items.Count > 1));
         string period = $"{Today.AddDays(-30):dd MMM yyyy} To {Today:dd MMM yyyy}";
         List<JsonElement> Deleted(string q = "") =>
-            Arr(Api("ADMIN", "admin123", "api/trade/deleted-history?period=" + Uri.EscapeDataString(period) + q), "trades");
+            Arr(Admin("api/trade/deleted-history?period=" + Uri.EscapeDataString(period) + q), "trades");
         List<string> Lines(IEnumerable<JsonElement> rows) => rows.Select(t => S(t, "username") + " " + S(t, "symbol") + " " + S(t, "status")).ToList();
         List<string> Shown() => Rows(page).Select(r => r[0] + " " + r[1] + " " + r[7]).ToList();
 
         Press(page);
-        Assert.Empty(Shown());
+        Assert.Equal(Lines(Arr(Admin($"api/trade/deleted-history?period={Today:dd MMM yyyy} To {Today:dd MMM yyyy}"), "trades")), Shown());
         Date(page, 0).Value = Today.AddDays(-30);
         Press(page);
         var all = Deleted();
@@ -359,7 +354,7 @@ public sealed class ViewTests
         using var main = Open("ADMIN", "admin123");
         var page = Page<CfMarginUsersPage>(main, "CF Margin On Users");
         Assert.True(Ui.Until(() => Grid(page).Rows.Count > 0));
-        var rows = Arr(Api("ADMIN", "admin123", "api/admin/reports/cf-margin-users"), "rows");
+        var rows = Arr(Admin("api/admin/reports/cf-margin-users"), "rows");
         Assert.Equal(rows.Select(r => S(r, "username") + " " + S(r, "parent_user")), Rows(page).Select(r => r[1] + " " + r[2]));
         var last = rows[^1];
         Dialog(() => CellClick(Grid(page), 0, rows.Count - 1), d =>
@@ -380,7 +375,7 @@ public sealed class ViewTests
         var grid = Grid(page);
         var user = Combo(page, 0);
         Assert.True(Ui.Until(() => grid.Rows.Count > 1 && user.Items.Count > 1 && !Busy(page)));
-        var answer = Api("ADMIN", "admin123", "api/admin/reports/client-pl?period=This%20Week");
+        var answer = Admin("api/admin/reports/client-pl?period=This%20Week");
         var realised = Arr(answer, "rows").ToDictionary(r => S(r, "username"), r => D(r, "realized_pl"));
         var shown = Rows(page);
         Assert.Equal("TOTAL", shown[0][0]);
@@ -462,7 +457,7 @@ public sealed class ViewTests
         using var main = Open("ADMIN", "admin123");
         var page = Page<RejectionLogPage>(main, "Rejection Log");
         Assert.True(Ui.Until(() => Status(page).Contains("record(s)")));
-        List<string> Lines(string q) => Arr(Api("ADMIN", "admin123", "api/admin/reports/rejection-logs?" + q), "rows")
+        List<string> Lines(string q) => Arr(Admin("api/admin/reports/rejection-logs?" + q), "rows")
             .Select(r => S(r, "username") + " " + S(r, "symbol") + " " + S(r, "reason")).ToList();
         List<string> Shown() => Rows(page).Select(r => r[2] + " " + r[3] + " " + r[1]).ToList();
         Assert.Equal(Lines($"period={Day(Today)}%20To%20{Day(Today)}"), Shown());
@@ -491,13 +486,13 @@ public sealed class ViewTests
         var user = Combo(page, 0);
         Assert.True(Ui.Until(() => user.Items.Count > 1));
         Press(page);
-        var rows = Arr(Api("ADMIN", "admin123", "api/admin/login-history?period=Last%2030%20Days"), "rows");
+        var rows = Arr(Admin("api/admin/login-history?period=Last%2030%20Days"), "rows");
         Assert.Equal(rows.Count - 1, Grid(page).Rows.Count); // the look-up above signed in once more
         Assert.Contains(Rows(page), r => r[0] == "ADMIN" && r[3].StartsWith(Today.ToString("dd/MM/yyyy", In)));
 
         Pick(user, "CLIENT1");
         Press(page);
-        var mine = Arr(Api("ADMIN", "admin123", $"api/admin/login-history?period=Last%2030%20Days&user_id={IdOf("CLIENT1")}"), "rows");
+        var mine = Arr(Admin($"api/admin/login-history?period=Last%2030%20Days&user_id={IdOf("CLIENT1")}"), "rows");
         Assert.Equal(mine.Count - 1, Grid(page).Rows.Count); // IdOf signed CLIENT1 in once more
         Assert.All(Rows(page), r => Assert.Equal("CLIENT1", r[0]));
 

@@ -422,7 +422,7 @@ public abstract class ReportPageBase : Panel
         for (int i = _footerParts.Length - 1; i >= 0; i--)
         {
             var (text, value) = _footerParts[i];
-            string draw = i == _footerParts.Length - 1 ? text : text + "      ";
+            string draw = i == 0 ? text : "      " + text;   // leading gap: Mono does not measure trailing spaces
             var measured = TextRenderer.MeasureText(g, draw, _footer.Font, new Size(int.MaxValue, int.MaxValue), fmt);
             right -= measured.Width;
 

@@ -53,7 +53,7 @@ public static class TradeAccountData
                     Parent = Str(x, "parent_user").ToUpperInvariant(),
                     Pl = Num(x, "pl"),
                     Brk = Num(x, "brk"),
-                    M2m = Num(x, "m2m_pl"),
+                    M2m = Num(x, "mtm_pl"),
                     Net = Num(x, "netpl"),
                     Credit = Num(x, "coin_balance"),
                     Realized = Num(x, "realized_pl"),
