@@ -4,9 +4,9 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 export RENSAVIO_SERVER_URL="${RENSAVIO_SERVER_URL:-http://127.0.0.1:5080}"
-dotnet build src/RensaVio.csproj -c Release -nologo -v q
-dotnet build tests/RensaVio.Tests -c Release -nologo -v q
-dotnet build stubs/TradingServer -c Release -nologo -v q
+dotnet build src/RensaVio.csproj -c Release -nologo -v q -clp:ErrorsOnly
+dotnet build tests/RensaVio.Tests -c Release -nologo -v q -clp:ErrorsOnly
+dotnet build stubs/TradingServer -c Release -nologo -v q -clp:ErrorsOnly
 dotnet stubs/TradingServer/bin/Release/net10.0/TradingServer.dll --urls "$RENSAVIO_SERVER_URL" > /tmp/rensavio-stand-in.log 2>&1 &
 server=$!
 trap 'kill $server 2>/dev/null' EXIT

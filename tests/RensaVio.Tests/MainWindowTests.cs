@@ -10,13 +10,7 @@ namespace RensaVio.Tests;
 [Collection("UI")]
 public sealed class MainWindowTests
 {
-    private static MainForm Open(string user, string password)
-    {
-        var main = new MainForm(Ui.SignIn(user, password));
-        main.Show();
-        Ui.Pump(200);
-        return main;
-    }
+    private static MainForm Open(string user, string password) => Ui.OpenMain(user, password);
 
     private static SideMenuItem Item(MainForm main, string text) => Ui.Find<SideMenuItem>(main, i => i.Text == text);
 
@@ -25,26 +19,6 @@ public sealed class MainWindowTests
     private static void Press(MainForm main, Keys keys) =>
         typeof(MainForm).GetMethod("ProcessCmdKey", BindingFlags.Instance | BindingFlags.NonPublic)!
             .Invoke(main, [new Message(), keys]);
-
-    /// <summary>Closes the next modal window that opens and returns its texts.</summary>
-    private static List<string> CloseNextDialog(Action open)
-    {
-        var seen = new List<string>();
-        var before = Application.OpenForms.Cast<Form>().ToList();
-        using var timer = new System.Windows.Forms.Timer { Interval = 300 };
-        timer.Tick += (_, _) =>
-        {
-            var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => !before.Contains(f));
-            if (dialog == null) return;
-            timer.Stop();
-            seen.Add(dialog.Text);
-            seen.AddRange(Ui.All<Control>(dialog).Select(c => c.Text));
-            dialog.Close();
-        };
-        timer.Start();
-        open();
-        return seen;
-    }
 
     [Fact]
     public void SidebarToolbarShortcutsAndBarsDriveTheWindow() => Ui.Run(() =>
@@ -100,8 +74,8 @@ public sealed class MainWindowTests
         Ui.Click(Item(main, "Change Password"));
         Assert.Contains(Ui.All<Label>(main), l => l.Text == "Change Password");
 
-        Assert.Contains("About", CloseNextDialog(() => Ui.Click(Item(main, "About"))));
-        Assert.Contains("Connection", CloseNextDialog(() => Ui.Click(Item(main, "Connected"))));
+        Assert.Contains("About", Ui.NextDialog(() => Ui.Click(Item(main, "About"))));
+        Assert.Contains("Connection", Ui.NextDialog(() => Ui.Click(Item(main, "Connected"))));
     });
 
     [Fact]

@@ -28,12 +28,7 @@ public sealed class ReportTests
     private static string S(JsonElement e, string name) => e.GetProperty(name).ToString();
     private static double D(JsonElement e, string name) => e.GetProperty(name).GetDouble();
 
-    private static MainForm Open()
-    {
-        var main = new MainForm(Ui.SignIn("ADMIN", "admin123"));
-        main.Show();
-        return main;
-    }
+    private static MainForm Open() => Ui.OpenMain("ADMIN", "admin123");
 
     private static string Text(Control page) => string.Join("|", Ui.All<Label>(page).Select(l => l.Text));
 
@@ -65,25 +60,8 @@ public sealed class ReportTests
             .Invoke(grid, [new DataGridViewCellEventArgs(col, row)]);
 
     /// <summary>Answers the next new form: the Save dialog with <paramref name="path"/>, anything else is closed (caption kept).</summary>
-    private static List<string> Answer(string? path, Action open)
-    {
-        var seen = new List<string>();
-        var before = Application.OpenForms.Cast<Form>().ToList();
-        using var timer = new System.Windows.Forms.Timer { Interval = 300 };
-        timer.Tick += (_, _) =>
-        {
-            var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => !before.Contains(f) && f.Visible);
-            if (dialog == null) return;
-            timer.Stop();
-            seen.Add(dialog.Text);
-            if (path == null) { dialog.Close(); return; }
-            Ui.All<ComboBox>(dialog).First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
-            Ui.Button(dialog, "Save").PerformClick();
-        };
-        timer.Start();
-        open();
-        return seen;
-    }
+    private static List<string> Answer(string? path, Action open) =>
+        Ui.NextDialog(open, path == null ? null : d => Ui.SaveAs(d, path));
 
     private static string TempFile(string ext) => Path.Combine(Path.GetTempPath(), $"rensavio-report-{Guid.NewGuid():N}.{ext}");
 

@@ -43,23 +43,6 @@ public sealed class SettingsExportPreviewTests
         Assert.Equal(wanted, Ons(alert));
     });
 
-    /// <summary>Answers the next Save dialog with <paramref name="path"/>.</summary>
-    private static void AnswerSaveDialog(string path, Action open)
-    {
-        var before = Application.OpenForms.Cast<Form>().ToList();
-        using var timer = new System.Windows.Forms.Timer { Interval = 300 };
-        timer.Tick += (_, _) =>
-        {
-            var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => !before.Contains(f) && f.Visible);
-            if (dialog == null) return;
-            timer.Stop();
-            Ui.All<ComboBox>(dialog).First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
-            Ui.Button(dialog, "Save").PerformClick();
-        };
-        timer.Start();
-        open();
-    }
-
     [Fact]
     public void ExcelIconWritesTheGridAsCsvAndPdfIconReportsTheMissingPrinter() => Ui.Run(() =>
     {
@@ -77,14 +60,14 @@ public sealed class SettingsExportPreviewTests
         Ui.Button(page, "VIEW").PerformClick();
         Assert.True(Ui.Until(() => grid.Rows.Count > 0));
         var csv = Path.Combine(Path.GetTempPath(), $"rensavio-export-{Guid.NewGuid():N}.csv");
-        AnswerSaveDialog(csv, () => Ui.Click(icons[1]));
+        Ui.NextDialog(() => Ui.Click(icons[1]), d => Ui.SaveAs(d, csv));
         // Mono's shell-execute hands no existing file to xdg-open, so the open step after the save may fail here.
         Assert.Matches(@"\|(Saved: |Export failed: Access denied)", Status());
         var lines = File.ReadAllLines(csv);
         Assert.Equal("Username,User Type,Login Type,Login Time,Logout Time,LastAppAccessTime,IP Address,Device ID", lines[0]);
         Assert.Equal(grid.Rows.Count + 1, lines.Length);
 
-        AnswerSaveDialog(Path.ChangeExtension(csv, ".pdf"), () => Ui.Click(icons[0]));
+        Ui.NextDialog(() => Ui.Click(icons[0]), d => Ui.SaveAs(d, Path.ChangeExtension(csv, ".pdf")));
         Assert.Contains("|Export failed: ", Status());
     });
 

@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
+using RensaVio.Forms;
 using RensaVio.Services;
 
 namespace RensaVio.Tests;
@@ -66,6 +67,46 @@ public static class Ui
     /// <summary>Signs in through the program's ApiClient (off the UI thread, as the login form's await does).</summary>
     public static Session SignIn(string user, string password) =>
         Task.Run(() => new ApiClient(Server).LoginAsync(user, password, ServerProfile.Alpha)).Result;
+
+    /// <summary>Signs in and shows the main window.</summary>
+    public static MainForm OpenMain(string user, string password)
+    {
+        var main = new MainForm(SignIn(user, password));
+        main.Show();
+        Pump(200);
+        return main;
+    }
+
+    /// <summary>Opens a modal window with <paramref name="open"/> and hands it to <paramref name="answer"/>
+    /// (else closes it); returns its caption and control texts. Modal windows block, so a timer answers.</summary>
+    public static List<string> NextDialog(Action open, Action<Form>? answer = null)
+    {
+        var seen = new List<string>();
+        Exception? error = null;
+        var before = Application.OpenForms.Cast<Form>().ToList();
+        using var timer = new System.Windows.Forms.Timer { Interval = 300 };
+        timer.Tick += (_, _) =>
+        {
+            var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => !before.Contains(f) && f.Visible);
+            if (dialog == null) return;
+            timer.Stop();
+            seen.Add(dialog.Text);
+            seen.AddRange(All<Control>(dialog).Select(c => c.Text));
+            try { (answer ?? (d => d.Close()))(dialog); }
+            catch (Exception ex) { error = ex; dialog.Close(); }
+        };
+        timer.Start();
+        open();
+        if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+        return seen;
+    }
+
+    /// <summary>Answers a Save dialog with <paramref name="path"/>.</summary>
+    public static void SaveAs(Form dialog, string path)
+    {
+        All<ComboBox>(dialog).First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
+        Button(dialog, "Save").PerformClick();
+    }
 
     /// <summary>All controls of type T under <paramref name="root"/>, depth first.</summary>
     public static IEnumerable<T> All<T>(Control root) where T : Control

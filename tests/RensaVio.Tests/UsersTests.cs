@@ -12,13 +12,7 @@ public sealed class UsersTests
     private static T F<T>(object o, string name) =>
         (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(o)!;
 
-    private static MainForm Open(string user, string password)
-    {
-        var main = new MainForm(Ui.SignIn(user, password));
-        main.Show();
-        Ui.Pump(200);
-        return main;
-    }
+    private static MainForm Open(string user, string password) => Ui.OpenMain(user, password);
 
     private static T Side<T>(MainForm main, string item) where T : Control
     {
@@ -37,26 +31,9 @@ public sealed class UsersTests
 
     private static string Unique(string head) => head + DateTime.Now.ToString("HHmmssfff");
 
-    /// <summary>Answers the next modal window that opens (pressing <paramref name="button"/> or closing it) and returns its texts.</summary>
-    private static List<string> AnswerNextDialog(Action open, string? button = null)
-    {
-        var seen = new List<string>();
-        var before = Application.OpenForms.Cast<Form>().ToList();
-        using var timer = new System.Windows.Forms.Timer { Interval = 300 };
-        timer.Tick += (_, _) =>
-        {
-            var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => !before.Contains(f));
-            if (dialog == null) return;
-            timer.Stop();
-            seen.Add(dialog.Text);
-            seen.AddRange(Ui.All<Control>(dialog).Select(c => c.Text));
-            if (button != null) Ui.All<Button>(dialog).First(b => b.Text.Replace("&", "") == button).PerformClick();
-            else dialog.Close();
-        };
-        timer.Start();
-        open();
-        return seen;
-    }
+    /// <summary>Answers the next modal window (pressing <paramref name="button"/> or closing it) and returns its texts.</summary>
+    private static List<string> AnswerNextDialog(Action open, string? button = null) => Ui.NextDialog(open,
+        button == null ? null : d => Ui.All<Button>(d).First(b => b.Text.Replace("&", "") == button).PerformClick());
 
     private static string SaveCreate(CreateUserPage page)
     {

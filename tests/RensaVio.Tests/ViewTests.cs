@@ -14,13 +14,7 @@ public sealed class ViewTests
     private static readonly CultureInfo In = CultureInfo.InvariantCulture;
     private static readonly DateTime Today = DateTime.Today;
 
-    private static MainForm Open(string user, string password)
-    {
-        var main = new MainForm(Ui.SignIn(user, password));
-        main.Show();
-        Ui.Pump(200);
-        return main;
-    }
+    private static MainForm Open(string user, string password) => Ui.OpenMain(user, password);
 
     private static T Page<T>(MainForm main, string title) where T : Control
     {
@@ -64,26 +58,8 @@ public sealed class ViewTests
             .Invoke(grid, [new DataGridViewCellEventArgs(column, row)]);
 
     /// <summary>Runs <paramref name="open"/>; the modal it opens is handed to <paramref name="look"/> and closed.</summary>
-    private static void Dialog(Action open, Action<Form> look)
-    {
-        var before = Application.OpenForms.Cast<Form>().ToList();
-        Exception? error = null;
-        bool seen = false;
-        using var timer = new System.Windows.Forms.Timer { Interval = 300 };
-        timer.Tick += (_, _) =>
-        {
-            var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => !before.Contains(f));
-            if (dialog == null) return;
-            timer.Stop();
-            seen = true;
-            try { look(dialog); } catch (Exception ex) { error = ex; }
-            dialog.Close();
-        };
-        timer.Start();
-        open();
-        Assert.True(seen, "no dialog opened");
-        if (error != null) throw error;
-    }
+    private static void Dialog(Action open, Action<Form> look) =>
+        Assert.NotEmpty(Ui.NextDialog(open, d => { try { look(d); } finally { d.Close(); } }));
 
     private static JsonElement Api(string user, string password, string path)
     {
@@ -356,8 +332,8 @@ public sealed class ViewTests
         Assert.True(Ui.Until(() => Grid(page).Rows.Count > 0));
         var rows = Arr(Admin("api/admin/reports/cf-margin-users"), "rows");
         Assert.Equal(rows.Select(r => S(r, "username") + " " + S(r, "parent_user")), Rows(page).Select(r => r[1] + " " + r[2]));
-        var last = rows[^1];
-        Dialog(() => CellClick(Grid(page), 0, rows.Count - 1), d =>
+        var last = rows[0];
+        Dialog(() => CellClick(Grid(page), 0, 0), d =>
         {
             Assert.Equal("CF Margin  -  " + S(last, "username"), d.Text);
             var texts = Ui.All<Label>(d).Select(l => l.Text).ToList();
