@@ -12,26 +12,33 @@ public static class Reports
 
     static List<Position> Open(HttpContext c, HashSet<long> scope) => Positions.Where(p => scope.Contains(p.U.Id) && Match(p.S, c)).ToList();
 
+    /// <summary>Each user with executed trades in the period or an open position: the period's deals, trade count and
+    /// brokerage, and the open M2M now.</summary>
+    static (DateTime From, List<(User U, int Trades, double Pl, double Brk, double M2m)> Users) PerUser(HttpContext c)
+    {
+        Market.Step();
+        var scope = Scope(c);
+        var (from, to) = Range(c);
+        var trades = Executed(c, scope, from, to);
+        var open = Open(c, scope);
+        var users = trades.Select(t => t.UserId).Concat(open.Select(p => p.U.Id)).Distinct().Select(id => U(id)!).OrderBy(u => u.Username).Select(u =>
+        {
+            var mine = trades.Where(t => t.UserId == u.Id).ToList();
+            return (u, mine.Count, R(mine.Sum(t => t.Deal ?? 0)), R(mine.Sum(t => t.Brk)), R(open.Where(p => p.U == u).Sum(PosPl)));
+        }).ToList();
+        return (from, users);
+    }
+
     public static void Map(WebApplication app)
     {
         // Per client: realised P/L and brokerage of the period, the open M2M now.
         app.MapGet("/api/admin/reports/client-pl", (HttpContext c) =>
         {
-            Market.Step();
-            var scope = Scope(c);
-            var (from, to) = Range(c);
-            var trades = Executed(c, scope, from, to);
-            var open = Open(c, scope);
-            var rows = trades.Select(t => t.UserId).Concat(open.Select(p => p.U.Id)).Distinct().Select(id => U(id)!).OrderBy(u => u.Username).Select(u =>
+            var rows = PerUser(c).Users.Select(x => new
             {
-                var mine = trades.Where(t => t.UserId == u.Id).ToList();
-                double pl = R(mine.Sum(t => t.Deal ?? 0)), brk = R(mine.Sum(t => t.Brk)), m2m = R(open.Where(p => p.U == u).Sum(PosPl));
-                return new
-                {
-                    user_id = u.Id, username = u.Username, name = u.Name, parent_user = ParentName(u), parent = ParentName(u), pl, brk = -brk,
-                    realized_pl = R(pl - brk), mtm_pl = m2m, netpl = R(pl - brk + m2m), total_pl = R(pl + m2m),
-                    coin_balance = CoinBalance(u.Id), trades = mine.Count,
-                };
+                user_id = x.U.Id, username = x.U.Username, name = x.U.Name, parent_user = ParentName(x.U), parent = ParentName(x.U), pl = x.Pl, brk = -x.Brk,
+                realized_pl = R(x.Pl - x.Brk), mtm_pl = x.M2m, netpl = R(x.Pl - x.Brk + x.M2m), total_pl = R(x.Pl + x.M2m),
+                coin_balance = CoinBalance(x.U.Id), trades = x.Trades,
             }).ToList();
             return Ok(new { status = true, users = UserOptions(Me(c)), rows });
         });
@@ -106,21 +113,15 @@ public static class Reports
         // The admin's side of each client's week: 100 - the client's P/L share, of the P/L (negated) and of the brokerage.
         app.MapGet("/api/admin/reports/weekly", (HttpContext c) =>
         {
-            Market.Step();
-            var scope = Scope(c);
-            var (from, to) = Range(c);
-            var trades = Executed(c, scope, from, to);
-            var open = Open(c, scope);
-            var rows = trades.Select(t => t.UserId).Concat(open.Select(p => p.U.Id)).Distinct().Select(id => U(id)!).OrderBy(u => u.Username).Select(u =>
+            var (from, users) = PerUser(c);
+            var rows = users.Select(x =>
             {
-                var mine = trades.Where(t => t.UserId == u.Id).ToList();
-                double real = R(mine.Sum(t => t.Deal ?? 0)), brk = R(mine.Sum(t => t.Brk)), m2m = R(open.Where(p => p.U == u).Sum(PosPl));
-                double pct = u.PlShare > 0 ? 100 - u.PlShare : 100, total = R(real + m2m);
-                double adminPl = R(-total * pct / 100), adminBrk = R(brk * pct / 100);
+                double pct = x.U.PlShare > 0 ? 100 - x.U.PlShare : 100, total = R(x.Pl + x.M2m);
+                double adminPl = R(-total * pct / 100), adminBrk = R(x.Brk * pct / 100);
                 return new
                 {
-                    user_id = u.Id, username = u.Username, name = u.Name, parent = ParentName(u), admin_pct = pct, realized_pl = real, mtm_pl = m2m,
-                    total_pl = total, brk, netpl = R(total - brk), admin_profit = adminPl, admin_brokerage = adminBrk, total_admin = R(adminPl + adminBrk),
+                    user_id = x.U.Id, username = x.U.Username, name = x.U.Name, parent = ParentName(x.U), admin_pct = pct, realized_pl = x.Pl, mtm_pl = x.M2m,
+                    total_pl = total, brk = x.Brk, netpl = R(total - x.Brk), admin_profit = adminPl, admin_brokerage = adminBrk, total_admin = R(adminPl + adminBrk),
                 };
             }).ToList();
             return Ok(new { status = true, from = from.ToString("yyyy-MM-dd", Inv), rows });
