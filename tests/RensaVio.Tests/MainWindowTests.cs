@@ -1,5 +1,4 @@
 using System.Reflection;
-using System.Text.Json;
 using RensaVio.Forms;
 using RensaVio.Services;
 using RensaVio.UI;
@@ -13,8 +12,6 @@ public sealed class MainWindowTests
     private static MainForm Open(string user, string password) => Ui.OpenMain(user, password);
 
     private static SideMenuItem Item(MainForm main, string text) => Ui.Find<SideMenuItem>(main, i => i.Text == text);
-
-    private static bool Showing<T>(MainForm main) where T : Control => Ui.All<T>(main).Any(p => p.Parent?.Parent == main || p.Parent is Panel { Dock: DockStyle.Fill });
 
     private static void Press(MainForm main, Keys keys) =>
         typeof(MainForm).GetMethod("ProcessCmdKey", BindingFlags.Instance | BindingFlags.NonPublic)!

@@ -63,6 +63,16 @@ public sealed class ReportTests
     private static List<string> Answer(string? path, Action open) =>
         Ui.NextDialog(open, path == null ? null : d => Ui.SaveAs(d, path));
 
+    /// <summary>Empties the grid and turns Auto Refresh on: the page must reload the rows by itself.</summary>
+    private static void AutoRefreshReloads(Control page, DataGridView grid, int rows)
+    {
+        grid.Rows.Clear();
+        var auto = Ui.Find<RensaVio.UI.ToggleSwitch>(page);
+        Ui.Click(auto);
+        Assert.True(Ui.Until(() => grid.Rows.Count == rows));
+        Ui.Click(auto);
+    }
+
     private static string TempFile(string ext) => Path.Combine(Path.GetTempPath(), $"rensavio-report-{Guid.NewGuid():N}.{ext}");
 
     [Fact]
@@ -162,11 +172,7 @@ public sealed class ReportTests
             if (Math.Abs(D(r, "mtm_pl")) > 1) Assert.NotEqual(0d, m2m);
         }
 
-        grid.Rows.Clear();
-        var auto = Ui.Find<RensaVio.UI.ToggleSwitch>(page);
-        Ui.Click(auto);
-        Assert.True(Ui.Until(() => grid.Rows.Count == rows.Count));
-        Ui.Click(auto);
+        AutoRefreshReloads(page, grid, rows.Count);
     });
 
     [Fact]
@@ -301,11 +307,7 @@ public sealed class ReportTests
         Assert.Equal(rows.Select(r => new[] { S(r, "username"), F2(D(r, "admin_pct")), F2(D(r, "realized_pl")), F2(D(r, "brk")), F2(D(r, "admin_brokerage")) }),
             Ui.Rows(grid).Select(r => new[] { r[0], r[3], r[5], r[8], r[11] }));
 
-        grid.Rows.Clear();
-        var auto = Ui.Find<RensaVio.UI.ToggleSwitch>(page);
-        Ui.Click(auto);
-        Assert.True(Ui.Until(() => grid.Rows.Count == rows.Count));
-        Ui.Click(auto);
+        AutoRefreshReloads(page, grid, rows.Count);
     });
 
     [Fact]

@@ -1,6 +1,4 @@
-using System.Diagnostics;
 using System.Reflection;
-using System.Text.Json;
 using RensaVio.Forms;
 using RensaVio.Services;
 using RensaVio.UI;
