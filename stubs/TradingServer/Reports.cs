@@ -13,8 +13,8 @@ public static class Reports
     static List<Position> Open(HttpContext c, HashSet<long> scope) => Positions.Where(p => scope.Contains(p.U.Id) && Match(p.S, c)).ToList();
 
     /// <summary>Each user with executed trades in the period or an open position: the period's deals, trade count and
-    /// brokerage, and the open M2M now.</summary>
-    static (DateTime From, List<(User U, int Trades, double Pl, double Brk, double M2m)> Users) PerUser(HttpContext c)
+    /// brokerage, the symbols traded, and the open M2M now.</summary>
+    static (DateTime From, List<(User U, int Trades, double Pl, double Brk, double M2m, string[] Syms)> Users) PerUser(HttpContext c)
     {
         Market.Step();
         var scope = Scope(c);
@@ -24,7 +24,7 @@ public static class Reports
         var users = trades.Select(t => t.UserId).Concat(open.Select(p => p.U.Id)).Distinct().Select(id => U(id)!).OrderBy(u => u.Username).Select(u =>
         {
             var mine = trades.Where(t => t.UserId == u.Id).ToList();
-            return (u, mine.Count, R(mine.Sum(t => t.Deal ?? 0)), R(mine.Sum(t => t.Brk)), R(open.Where(p => p.U == u).Sum(PosPl)));
+            return (u, mine.Count, R(mine.Sum(t => t.Deal ?? 0)), R(mine.Sum(t => t.Brk)), R(open.Where(p => p.U == u).Sum(PosPl)), mine.Select(t => Sc(t.ScriptId).Sym).Distinct().ToArray());
         }).ToList();
         return (from, users);
     }
@@ -38,7 +38,7 @@ public static class Reports
             {
                 user_id = x.U.Id, username = x.U.Username, name = x.U.Name, parent_user = ParentName(x.U), parent = ParentName(x.U), pl = x.Pl, brk = -x.Brk,
                 realized_pl = R(x.Pl - x.Brk), mtm_pl = x.M2m, netpl = R(x.Pl - x.Brk + x.M2m), total_pl = R(x.Pl + x.M2m),
-                coin_balance = CoinBalance(x.U.Id), trades = x.Trades,
+                coin_balance = CoinBalance(x.U.Id), trades = x.Trades, symbols = x.Syms,
             }).ToList();
             return Ok(new { status = true, users = UserOptions(Me(c)), rows });
         });

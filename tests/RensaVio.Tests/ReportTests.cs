@@ -439,6 +439,19 @@ public sealed class ReportTests
         Assert.Equal(users.Select(r => new[] { S(r, "username"), S(r, "parent_user"), F2(D(r, "pl")), F2(D(r, "brk")), F2(D(r, "pl") + D(r, "brk")), S(r, "trades") }),
             rows.Select(r => new[] { r[1], r[2], r[3], r[4], r[6], r[10] }));
         Assert.Equal(new[] { "Total:", F2(deals), F2(-brk), F2(deals - brk), count.ToString(Inv) }, new[] { total[0], total[3], total[4], total[6], total[10] });
+
+        // The Symbols list offers what the period's trades hold; one of them keeps only the users who traded it.
+        var trades = Rows(Get(api, "api/trade/admin-list?limit=5000&period=" + period + "&status=executed"), "trades");
+        var page = Ui.Find<UserwisePlPage>(main);
+        var symbols = Field<ComboBox>(page, "Symbols :");
+        Assert.Equal(new[] { "All" }.Concat(trades.Select(t => S(t, "symbol")).Distinct().OrderBy(s => s)),
+            symbols.Items.Cast<string>());
+        var sym = S(trades[0], "symbol");
+        Pick(symbols, sym);
+        Press(page, "VIEW");
+        var mine = trades.Where(t => S(t, "symbol") == sym).ToList();
+        Assert.Equal(mine.Select(t => S(t, "username")).Distinct().OrderBy(u => u), Ui.Rows(Ui.Find<DataGridView>(page)).Select(r => r[1]));
+        Assert.Equal(F2(mine.Sum(t => t.GetProperty("deals").ValueKind == JsonValueKind.Number ? D(t, "deals") : 0)), Ui.Rows(Ui.All<DataGridView>(page).Last()).Single()[3]);
     });
 
     [Fact]

@@ -335,6 +335,7 @@ public sealed class UsersTests
         var rows = Ui.Rows(grid);
         Assert.Equal(new[] { "0.00", "500.00", "", "500.00" }, rows[0].Skip(1).Take(4));
         Assert.Equal(new[] { "500.00", "", "200.00", "300.00" }, rows[1].Skip(1).Take(4));
+        Assert.Equal(new[] { "ADMIN", "ADMIN" }, rows.Select(r => r[6]));
 
         F<TextBox>(page, "_amount").Text = "1000";
         submit.PerformClick();

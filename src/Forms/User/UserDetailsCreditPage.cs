@@ -231,6 +231,7 @@ public sealed class UserDetailsCreditPage : ReportPageBase
                 When = When(Str(e, "created_at")),
                 Coins = coins,
                 Comment = Str(e, "description"),
+                By = Str(e, "by"),
             });
         }
         rows.Sort((a, b) => a.Id.CompareTo(b.Id));

@@ -127,6 +127,8 @@ public sealed class UserwisePlPage : ReportPageBase
                     long rid = r.TryGetProperty("user_id", out var rIdE) && rIdE.TryGetInt64(out long rIdV) ? rIdV : 0;
                     double pl = Num(r, "pl");
                     double brk = Num(r, "brk");
+                    if (r.TryGetProperty("symbols", out var syms) && syms.ValueKind == JsonValueKind.Array)
+                        foreach (var s in syms.EnumerateArray()) symSet.Add(s.GetString() ?? "");
                     lines.Add(new Row(
                         Txt(r, "username").ToUpperInvariant(),
                         Txt(r, "parent_user").ToUpperInvariant(),
