@@ -1,4 +1,3 @@
-using System.Reflection;
 using RensaVio.Forms;
 using RensaVio.Services;
 using RensaVio.UI;
@@ -13,9 +12,18 @@ public sealed class MainWindowTests
 
     private static SideMenuItem Item(MainForm main, string text) => Ui.Find<SideMenuItem>(main, i => i.Text == text);
 
-    private static void Press(MainForm main, Keys keys) =>
-        typeof(MainForm).GetMethod("ProcessCmdKey", BindingFlags.Instance | BindingFlags.NonPublic)!
-            .Invoke(main, [new Message(), keys]);
+    /// <summary>Presses the keys on the X server's keyboard (xdotool) with the pointer on the window, while the
+    /// program's own message loop runs: Mono's DoEvents hands keys to no ProcessCmdKey.</summary>
+    private static void Press(MainForm main, string keys)
+    {
+        var at = main.PointToScreen(new Point(main.ClientSize.Width / 2, main.ClientSize.Height / 2));
+        using var xdotool = System.Diagnostics.Process.Start("xdotool", $"mousemove {at.X} {at.Y} key {keys}");
+        var loop = new ApplicationContext();
+        using var end = new System.Windows.Forms.Timer { Interval = 300 };
+        end.Tick += (_, _) => { if (xdotool!.HasExited) loop.ExitThread(); };
+        end.Start();
+        Application.Run(loop);
+    }
 
     [Fact]
     public void SidebarToolbarShortcutsAndBarsDriveTheWindow() => Ui.Run(() =>
@@ -30,15 +38,15 @@ public sealed class MainWindowTests
 
         Ui.All<Button>(main).First(b => b.Image != null && b.Text == "").PerformClick();
         Assert.Single(Ui.All<MarketWatchPage>(main));
-        Press(main, Keys.Control | Keys.O);
+        Press(main, "ctrl+o");
         Assert.Single(Ui.All<OptionChainPage>(main));
-        Press(main, Keys.F3);
+        Press(main, "F3");
         Assert.Single(Ui.All<TradesPage>(main));
-        Press(main, Keys.F4);
+        Press(main, "F4");
         Assert.Single(Ui.All<OrdersPage>(main));
-        Press(main, Keys.F6);
+        Press(main, "F6");
         Assert.Single(Ui.All<PositionsPage>(main));
-        Press(main, Keys.Control | Keys.M);
+        Press(main, "ctrl+m");
         Assert.Single(Ui.All<MarketWatchPage>(main));
         Assert.Empty(Ui.All<PositionsPage>(main));
 

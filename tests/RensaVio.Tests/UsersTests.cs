@@ -250,7 +250,12 @@ public sealed class UsersTests
             var link = Ui.Find<LinkLabel>(page, l => l.Text == "Open Credit");
             typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(link, [new LinkLabelLinkClickedEventArgs(link.Links[0])]);
             Assert.IsType<UserDetailsCreditPage>(form.Controls.Cast<Control>().First(c => c.Visible && c.Dock == DockStyle.Fill));
+            var strip = Ui.Button(form, "Intraday History").Parent!;
+            foreach (var _ in strip.Controls) Ui.Button(form, "›").PerformClick();
+            Assert.InRange(Ui.Button(form, "Intraday History").Right, 0, strip.ClientSize.Width);
             Assert.IsType<IntradayHistoryPage>(Tab(form, "Intraday History"));
+            foreach (var _ in strip.Controls) Ui.Button(form, "‹").PerformClick();
+            Assert.True(Ui.Button(form, "Positions") is { Visible: true, Left: >= 0 });
         }
 
         using (var form = Details(api, session, all.Single(u => u.Username == "MASTER1")))

@@ -94,7 +94,7 @@ public sealed partial class UserDetailsForm : Form
             e.Graphics.DrawLine(linePen, 0, _tabs.Height - 1, _tabs.Width, _tabs.Height - 1);
             if (_tabFlow.IsHandleCreated)
                 foreach (Control c in _tabFlow.Controls)
-                    if (c is Button b && b.Tag as string == _active)
+                    if (c is Button b && b.Visible && b.Tag as string == _active)
                     {
                         var bp = _tabs.PointToClient(_tabFlow.PointToScreen(b.Location));
                         using var bb = new SolidBrush(TabOn);
@@ -176,7 +176,7 @@ public sealed partial class UserDetailsForm : Form
         };
     }
 
-    /// Tab-strip arrow: turns on scrolling of the flow panel (bars hidden), then runs the move.
+    /// Tab-strip arrow: runs the move.
     private Button TabArrow(string text, Action move)
     {
         var b = new Button
@@ -186,32 +186,26 @@ public sealed partial class UserDetailsForm : Form
             Cursor = Cursors.Hand,
         };
         b.FlatAppearance.BorderSize = 0;
-        b.Click += (_, _) =>
-        {
-            _tabFlow.AutoScroll = true;
-            _tabFlow.HorizontalScroll.Visible = false;
-            _tabFlow.VerticalScroll.Visible = false;
-            move();
-        };
+        b.Click += (_, _) => move();
         return b;
     }
 
     private void BuildTabs()
     {
+        // The arrows hide or show the leading tabs; Mono loses the extent of a scrolled flow panel.
         var rightArrow = TabArrow("›", () =>
         {
-            _tabFlow.AutoScrollPosition = new Point(-_tabFlow.AutoScrollPosition.X + Dpi.S(160), 0);
+            var shown = _tabFlow.Controls.Cast<Control>().Where(c => c.Visible).ToList();
+            if (shown[shown.Count - 1].Right > _tabFlow.ClientSize.Width) shown[0].Visible = false;
         });
         var leftArrow = TabArrow("‹", () =>
         {
-            _tabFlow.AutoScrollPosition = new Point(System.Math.Max(0, -_tabFlow.AutoScrollPosition.X - Dpi.S(160)), 0);
+            var hidden = _tabFlow.Controls.Cast<Control>().LastOrDefault(c => !c.Visible);
+            if (hidden is not null) hidden.Visible = true;
         });
         leftArrow.Dock = DockStyle.Left;
         rightArrow.Dock = DockStyle.Right;
 
-        _tabFlow.AutoScroll = true;
-        _tabFlow.HorizontalScroll.Visible = false;
-        _tabFlow.VerticalScroll.Visible = false;
         foreach (var name in Tabs)
         {
             var f = Theme.Ui(9f, name == _active ? FontStyle.Bold : FontStyle.Regular);

@@ -1017,6 +1017,8 @@ public sealed class MainForm : Form
         _content.SuspendLayout();
 
         // Remove the old page; the dashboard is only hidden so it can be shown again.
+        // Mono leaves the focus on a removed page, and keys then never reach the form: keep it on the panel.
+        if (_content.ContainsFocus) _content.Focus();
         var stale = _content.Controls.Cast<Control>().ToList();
         foreach (var old in stale)
         {
