@@ -407,12 +407,15 @@ public sealed class ReportTests
         return (Ui.Rows(grids[0]), Ui.Rows(grids[1]).Single());
     }
 
-    /// <summary>The executed trades of the last 30 days: their count, deals and brokerage, and the period query.</summary>
-    private static (int Count, double Deals, double Brk, string Period) Month30(ApiClient api)
+    /// <summary>A trade's deal; a trade that opens a position has none.</summary>
+    private static double Deal(JsonElement t) => t.GetProperty("deals").ValueKind == JsonValueKind.Number ? D(t, "deals") : 0;
+
+    /// <summary>The executed trades of the last 30 days, their deals and brokerage, and the period query.</summary>
+    private static (List<JsonElement> Trades, double Deals, double Brk, string Period) Month30(ApiClient api)
     {
         var period = Uri.EscapeDataString($"{Day(Month)} To {Day(DateTime.Today)}");
         var trades = Rows(Get(api, "api/trade/admin-list?limit=5000&period=" + period + "&status=executed"), "trades");
-        return (trades.Count, trades.Sum(t => t.GetProperty("deals").ValueKind == JsonValueKind.Number ? D(t, "deals") : 0), trades.Sum(t => D(t, "brk")), period);
+        return (trades, trades.Sum(Deal), trades.Sum(t => D(t, "brk")), period);
     }
 
     [Fact]
@@ -420,12 +423,12 @@ public sealed class ReportTests
     {
         using var api = Api();
         using var main = Open();
-        var (count, deals, brk, period) = Month30(api);
+        var (trades, deals, brk, period) = Month30(api);
         var (rows, total) = Summary<ScriptwisePlPage>(main, main.PreviewScriptwisePl);
         var scripts = Rows(Get(api, "api/admin/reports/scriptwise-pl?period=" + period));
         Assert.Equal(scripts.Select(r => new[] { S(r, "description"), F2(D(r, "pl")), F2(D(r, "brk")), F2(D(r, "total")), S(r, "trades") }),
             rows.Select(r => new[] { r[0], r[1], r[2], r[4], r[7] }));
-        Assert.Equal(new[] { "Total:", F2(deals), F2(-brk), F2(deals - brk), count.ToString(Inv) + ".00" }, new[] { total[0], total[1], total[2], total[4], total[7] });
+        Assert.Equal(new[] { "Total:", F2(deals), F2(-brk), F2(deals - brk), trades.Count.ToString(Inv) + ".00" }, new[] { total[0], total[1], total[2], total[4], total[7] });
     });
 
     [Fact]
@@ -433,15 +436,14 @@ public sealed class ReportTests
     {
         using var api = Api();
         using var main = Open();
-        var (count, deals, brk, period) = Month30(api);
+        var (trades, deals, brk, period) = Month30(api);
         var (rows, total) = Summary<UserwisePlPage>(main, main.PreviewUserwisePl);
         var users = Rows(Get(api, "api/admin/reports/client-pl?period=" + period));
         Assert.Equal(users.Select(r => new[] { S(r, "username"), S(r, "parent_user"), F2(D(r, "pl")), F2(D(r, "brk")), F2(D(r, "pl") + D(r, "brk")), S(r, "trades") }),
             rows.Select(r => new[] { r[1], r[2], r[3], r[4], r[6], r[10] }));
-        Assert.Equal(new[] { "Total:", F2(deals), F2(-brk), F2(deals - brk), count.ToString(Inv) }, new[] { total[0], total[3], total[4], total[6], total[10] });
+        Assert.Equal(new[] { "Total:", F2(deals), F2(-brk), F2(deals - brk), trades.Count.ToString(Inv) }, new[] { total[0], total[3], total[4], total[6], total[10] });
 
         // The Symbols list offers what the period's trades hold; one of them keeps only the users who traded it.
-        var trades = Rows(Get(api, "api/trade/admin-list?limit=5000&period=" + period + "&status=executed"), "trades");
         var page = Ui.Find<UserwisePlPage>(main);
         var symbols = Field<ComboBox>(page, "Symbols :");
         Assert.Equal(new[] { "All" }.Concat(trades.Select(t => S(t, "symbol")).Distinct().OrderBy(s => s)),
@@ -451,7 +453,7 @@ public sealed class ReportTests
         Press(page, "VIEW");
         var mine = trades.Where(t => S(t, "symbol") == sym).ToList();
         Assert.Equal(mine.Select(t => S(t, "username")).Distinct().OrderBy(u => u), Ui.Rows(Ui.Find<DataGridView>(page)).Select(r => r[1]));
-        Assert.Equal(F2(mine.Sum(t => t.GetProperty("deals").ValueKind == JsonValueKind.Number ? D(t, "deals") : 0)), Ui.Rows(Ui.All<DataGridView>(page).Last()).Single()[3]);
+        Assert.Equal(F2(mine.Sum(Deal)), Ui.Rows(Ui.All<DataGridView>(page).Last()).Single()[3]);
     });
 
     [Fact]
@@ -492,7 +494,7 @@ public sealed class ReportTests
         {
             var b = g.Where(t => S(t, "trade_type") == "BUY").ToList();
             var s = g.Where(t => S(t, "trade_type") == "SELL").ToList();
-            double bq = b.Sum(t => D(t, "qty")), deal = g.Sum(t => t.GetProperty("deals").ValueKind == JsonValueKind.Number ? D(t, "deals") : 0);
+            double bq = b.Sum(t => D(t, "qty")), deal = g.Sum(Deal);
             return $"{g.Key}|{b.Count}|{s.Count}|{bq:0.##}|{s.Sum(t => D(t, "qty")):0.##}|{(bq > 0 ? b.Sum(t => D(t, "qty") * D(t, "price")) / bq : 0):0.00}|{deal:0.00}";
         }).OrderBy(x => x);
         Assert.Equal(want, Ui.Rows(grid).Select(r => string.Join("|", r[0], r[1], r[2], r[4], r[5], r[7], r[11])).OrderBy(x => x));
