@@ -146,7 +146,7 @@ public sealed class DeletedTradesPage : ReportPageBase
             var rows = status is null ? data.Rows : data.Rows.Where(r => r.Status.Equals(status, StringComparison.OrdinalIgnoreCase)).ToList();
             Fill(rows);
             SetRecords(rows.Count);
-            SetStatus(rows.Count >= 2000 ? "Showing the newest 2000 trades." : "");
+            SetStatus(data.Rows.Count >= 2000 ? "Showing the newest 2000 trades." : "");
         }
         catch (Exception e) when (IsNetworkError(e)) { Grid.Rows.Clear(); SetRecords(0); SetStatus(ErrorText(e), error: true); }
         finally { if (!IsDisposed) { Busy = false; ViewButton.Enabled = true; } }

@@ -211,7 +211,7 @@ public sealed class TradeReportPage : Panel
         }
         else
         {
-            paths.Add("api/trade/admin-list?status=executed&limit=5000&period=Any" + user);
+            paths.Add($"api/trade/admin-list?status=executed&limit=5000&period={Uri.EscapeDataString($"{from:yyyy-MM-dd} To {to:yyyy-MM-dd}")}" + user);
         }
 
         var rows = new List<TradeRow>();

@@ -29,6 +29,7 @@ public sealed class UserListPage : ReportPageBase
     readonly UserListRow? _masterOf;
     readonly string _masterName;
     List<UserListRow> _loaded = new();
+    bool _downlineLoaded;   // the last load was the DOWNLINE scope
 
     public Action<string>? Navigate { get; set; }
 
@@ -94,6 +95,7 @@ public sealed class UserListPage : ReportPageBase
         BuildHead();
         BuildGridLook();
         SetRecords(0);
+        Disposed += (_, _) => { _linkFont.Dispose(); _glyphFont.Dispose(); };
     }
 
     /// <summary>A flat green look for the report's own buttons. Kept off the shared
@@ -291,6 +293,7 @@ public sealed class UserListPage : ReportPageBase
                 var scope = _masterOf is not null || _scope.SelectedIndex == 1 ? "all" : "own";
                 using var doc = await Api.GetJsonAsync($"api/admin/reports/user-list?scope={scope}");
                 all = UserListData.Parse(doc.RootElement);
+                _downlineLoaded = _masterOf is null && scope == "all";
             }
             if (IsDisposed) return;
 
@@ -375,6 +378,7 @@ public sealed class UserListPage : ReportPageBase
         _type.SelectedIndex = 0;
         _state.SelectedIndex = 0;
         _search.Clear();
+        if (_downlineLoaded) { _ = ViewAsync(); return; }   // back to the own scope's rows
         var rows = Filtered(_loaded);
         Fill(rows);
         SetRecords(rows.Count);

@@ -126,7 +126,8 @@ public sealed class LoginHistoryData
     /// <summary>
     /// Login channel from the stored user-agent string. The API writes the fixed
     /// tags "Web Browser" (browser session path) and "RensaVio/…" (desktop
-    /// client); a string ending in a bare "|" is a desktop login as well. Otherwise
+    /// client); a string ending in a bare "|" is a desktop login as well. The app
+    /// tag followed by "|" and a native ID is an Android login. Otherwise
     /// Android and iOS clients are recognised by their agent markers, and a
     /// "Mozilla/…" UA is a legacy browser session that predates the "Web Browser"
     /// tag — any other string stays unknown.
@@ -134,9 +135,10 @@ public sealed class LoginHistoryData
     public static string LoginType(string ua)
     {
         if (ua.StartsWith("Web Browser", StringComparison.OrdinalIgnoreCase)) return "Web";
-        if (ua.Contains("RensaVio", StringComparison.OrdinalIgnoreCase)
-            || (ua.Contains('|') && ua[(ua.IndexOf('|') + 1)..].Trim().Length == 0)) return "Desktop";
+        var nativeId = ua.Contains('|') ? ua[(ua.IndexOf('|') + 1)..].Trim() : "";
+        if (nativeId.Length == 0 && (ua.Contains("RensaVio", StringComparison.OrdinalIgnoreCase) || ua.Contains('|'))) return "Desktop";
         if (ua.Contains("Android", StringComparison.OrdinalIgnoreCase)
+            || ua.Contains("RensaVio", StringComparison.OrdinalIgnoreCase)
             || ua.Contains("okhttp", StringComparison.OrdinalIgnoreCase)) return "Android";
         if (ua.Contains("iPhone", StringComparison.OrdinalIgnoreCase)
             || ua.Contains("iPad", StringComparison.OrdinalIgnoreCase)

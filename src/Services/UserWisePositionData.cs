@@ -223,7 +223,7 @@ public sealed class UserWisePositionData
         {
             if (obj.ValueKind != JsonValueKind.Object ||
                 !obj.TryGetProperty(n, out var v)) continue;
-            if (v.TryGetInt64(out long i) && i != 0) return i;
+            if (v.ValueKind == JsonValueKind.Number && v.TryGetInt64(out long i) && i != 0) return i;
             if (v.ValueKind == JsonValueKind.String &&
                 long.TryParse(v.GetString(), NumberStyles.Integer,
                     CultureInfo.InvariantCulture, out var p) && p != 0)

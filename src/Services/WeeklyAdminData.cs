@@ -92,7 +92,7 @@ public static class WeeklyAdminData
     private static long Long(JsonElement obj, string name)
     {
         return obj.ValueKind == JsonValueKind.Object &&
-               obj.TryGetProperty(name, out var v) && v.TryGetInt64(out var n)
+               obj.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt64(out var n)
             ? n : 0L;
     }
 }

@@ -308,6 +308,9 @@ public sealed class ReportTests
             Ui.Rows(grid).Select(r => new[] { r[0], r[3], r[5], r[8], r[11] }));
 
         AutoRefreshReloads(page, grid, rows.Count);
+
+        using var odd = JsonDocument.Parse("{\"rows\":[{\"user_id\":\"3\",\"username\":\"a\"},{\"user_id\":null,\"username\":\"b\"}]}");
+        Assert.Equal(["A", "B"], WeeklyAdminData.Parse(odd.RootElement, new Dictionary<long, double>()).Select(r => r.Username));
     });
 
     [Fact]
@@ -428,7 +431,7 @@ public sealed class ReportTests
         var scripts = Rows(Get(api, "api/admin/reports/scriptwise-pl?period=" + period));
         Assert.Equal(scripts.Select(r => new[] { S(r, "description"), F2(D(r, "pl")), F2(D(r, "brk")), F2(D(r, "total")), S(r, "trades") }),
             rows.Select(r => new[] { r[0], r[1], r[2], r[4], r[7] }));
-        Assert.Equal(new[] { "Total:", F2(deals), F2(-brk), F2(deals - brk), trades.Count.ToString(Inv) + ".00" }, new[] { total[0], total[1], total[2], total[4], total[7] });
+        Assert.Equal(new[] { "Total:", F2(deals), F2(-brk), F2(deals - brk), trades.Count.ToString(Inv) }, new[] { total[0], total[1], total[2], total[4], total[7] });
     });
 
     [Fact]

@@ -239,8 +239,9 @@ public sealed class UsersTests
             page = Tab(form, "Share Details");
             using (var doc = Task.Run(() => api.GetJsonAsync($"api/user/{client1.Id}/sharing")).Result)
             {
-                var want = new[] { "pl_sharing", "brokerage_sharing" }.SelectMany(k => doc.RootElement.GetProperty(k).EnumerateArray())
-                    .Select(x => x.GetProperty("share").GetDouble().ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) + "%").OrderBy(x => x);
+                var want = doc.RootElement.GetProperty("pl_sharing").EnumerateArray()
+                    .Select(x => x.GetProperty("share").GetDouble().ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) + "%")
+                    .Concat(doc.RootElement.GetProperty("brokerage_sharing").EnumerateArray().Select(x => x.GetProperty("share").ToString())).OrderBy(x => x);
                 Assert.True(Ui.Until(() => Ui.All<TextBox>(page).Select(t => t.Text).OrderBy(x => x).SequenceEqual(want)));
             }
             Assert.True(Ui.Until(() => Ui.Find<DataGridView>(Tab(form, "Trade Margin")).Rows.Count > 0));
@@ -273,6 +274,11 @@ public sealed class UsersTests
             var page = Tab(form, "Group Settings");
             var groups = Ui.Find<DataGridView>(page);
             Assert.True(Ui.Until(() => groups.Rows.Count > 2 && Ui.All<Label>(page).All(l => l.Text != "Loading…")));
+            var exchange = Ui.Find<ComboBox>(page);
+            exchange.SelectedItem = "MCX";
+            exchange.SelectedItem = "NSE";   // picked again while MCX still loads
+            Assert.True(Ui.Until(() => Ui.All<Label>(page).All(l => l.Text != "Loading…")
+                && Ui.Rows(groups).Select(r => r[1]).SequenceEqual(QtyGroupCatalog.For("NSE").Select(g => g.Label))));
             int two = Ui.Rows(groups).FindIndex(r => r[1] == "NSE 2 LOT");
             ClickCell(groups, 1, two);
             Ui.Button(page, "Update").PerformClick();
@@ -281,7 +287,15 @@ public sealed class UsersTests
             page = Tab(form, "Quantity Settings");
             var qty = Ui.Find<DataGridView>(page);
             Assert.True(Ui.Until(() => qty.Rows.Count > 0 && Ui.All<Label>(page).Any(l => l.Text == "NSE 2 LOT")));
+            exchange = Ui.Find<ComboBox>(page);
+            exchange.SelectedItem = "MCX";
+            exchange.SelectedItem = "NSE";
+            Status(page, "NSE 2 LOT");
+            Assert.Equal(System.Text.Json.JsonValueKind.Array, QtyLimitMap.SettingValue(System.Text.Json.JsonDocument.Parse("[1]").RootElement).ValueKind);
             Ui.Button(page, "Edit").PerformClick();
+            qty.Rows[0].Cells[2].Value = "1,00";
+            Ui.Button(page, "Update").PerformClick();
+            Status(page, $"Enter a number for {qty.Rows[0].Cells[0].Value}.");
             qty.Rows[0].Cells[2].Value = "100";
             Ui.Button(page, "Update").PerformClick();
             Status(page, "Quantity settings updated.");

@@ -111,6 +111,8 @@ public sealed class ViewTests
             Assert.True(Ui.Until(() => Status(page) == ""));
             Assert.Equal("CRUDEOIL", Assert.Single(Rows(page))[2]);
         }
+        using var odd = JsonDocument.Parse("{\"data\":[{\"id\":\"7\",\"symbol\":\"GOLD\"},{\"id\":null,\"symbol\":\"SILVER\"}]}");
+        Assert.Equal(["GOLD", "SILVER"], MarketWatchData.Parse(odd.RootElement).Rows.Select(r => r.Symbol));
     });
 
     // ------------------------------------------------------------------ 9. Option Chain
@@ -321,6 +323,9 @@ public sealed class ViewTests
         Press(page);
         Assert.Equal(Lines(Deleted($"&user_id={S(one, "user_id")}&exchange={S(one, "exchange")}&symbol={S(one, "symbol")}")), Shown());
         Assert.Contains(S(one, "deleted_by_label"), Rows(page)[0][12]);
+
+        using var odd = JsonDocument.Parse("{\"trades\":[{\"username\":\"A\",\"user_id\":null},{\"username\":\"B\",\"user_id\":\"5\"}]}");
+        Assert.Equal(["A", "B"], DeletedTradeData.Parse(odd.RootElement).Rows.Select(r => r.Username));
     });
 
     // ------------------------------------------------------------------ 14. CF Margin On Users
@@ -451,6 +456,11 @@ public sealed class ViewTests
         var one = Lines(range + $"&user_id={IdOf("CLIENT1")}&exchange=MCX&script=NATURALGAS");
         Assert.NotEmpty(one);
         Assert.Equal(one, Shown());
+
+        Ui.Button(page, "CLEAR").PerformClick();
+        Date(page, 0).Value = Today.AddDays(-14);
+        Press(page);
+        Assert.Equal(all, Shown());
     });
 
     // ------------------------------------------------------------------ 18. Login History
@@ -464,12 +474,14 @@ public sealed class ViewTests
         Press(page);
         var rows = Arr(Admin("api/admin/login-history?period=Last%2030%20Days"), "rows");
         Assert.Equal(rows.Count - 1, Grid(page).Rows.Count); // the look-up above signed in once more
-        Assert.Contains(Rows(page), r => r[0] == "ADMIN" && r[3].StartsWith(Today.ToString("dd/MM/yyyy", In)));
+        var istToday = DateTime.UtcNow.AddHours(5.5).Date;   // the page shows India Standard Time
+        Assert.Contains(Rows(page), r => r[0] == "ADMIN" && r[3].StartsWith(istToday.ToString("dd/MM/yyyy", In)));
 
+        long client1 = IdOf("CLIENT1"); // a sign-in from this machine beside the seed's
         Pick(user, "CLIENT1");
         Press(page);
-        var mine = Arr(Admin($"api/admin/login-history?period=Last%2030%20Days&user_id={IdOf("CLIENT1")}"), "rows");
-        Assert.Equal(mine.Count - 1, Grid(page).Rows.Count); // IdOf signed CLIENT1 in once more
+        var mine = Arr(Admin($"api/admin/login-history?period=Last%2030%20Days&user_id={client1}"), "rows");
+        Assert.Equal(mine.Count, Grid(page).Rows.Count);
         Assert.All(Rows(page), r => Assert.Equal("CLIENT1", r[0]));
 
         int loaded = Grid(page).Rows.Count;
@@ -477,5 +489,7 @@ public sealed class ViewTests
         Assert.All(Rows(page), r => Assert.StartsWith("203.0.113.", r[6]));
         Assert.True(Grid(page).Rows.Count < loaded);
         Assert.Contains($"of {loaded} record(s)", Status(page));
+
+        Assert.Equal(["Android", "Desktop", "Desktop"], new[] { "RensaVio/1.0|a1b2c3", "RensaVio/1.0.0.5", "RensaVio/1.0|" }.Select(LoginHistoryData.LoginType));
     });
 }

@@ -23,6 +23,7 @@ public sealed class ProfitLossPage : ReportPageBase
     private readonly Label _autoLabel = new() { Text = "Auto Refresh", AutoSize = false, TextAlign = System.Drawing.ContentAlignment.MiddleLeft, BackColor = System.Drawing.Color.Transparent };
     private readonly System.Windows.Forms.Timer _timer = new() { Interval = 5000 };
     private readonly UserOption _allUsers = new(0, "All Users");
+    private readonly System.Drawing.Font _totalFont = Theme.Ui(9f, System.Drawing.FontStyle.Bold | System.Drawing.FontStyle.Italic);
 
     public ProfitLossPage(ApiClient api, Session session) : base(api, session)
     {
@@ -49,7 +50,7 @@ public sealed class ProfitLossPage : ReportPageBase
         _timer.Tick += async (_, _) => { if (!Busy && Visible) await ViewAsync(); };
         _auto.CheckedChanged += async (_, _) => { _timer.Enabled = _auto.Checked; if (_auto.Checked) await ViewAsync(); };
         _user.SelectedIndexChanged += async (_, _) => { if (_user.Focused) await ViewAsync(); };
-        Disposed += (_, _) => _timer.Dispose();
+        Disposed += (_, _) => { _timer.Dispose(); _totalFont.Dispose(); };
     }
 
     protected override async Task StartAsync()
@@ -135,7 +136,7 @@ public sealed class ProfitLossPage : ReportPageBase
         {
             row.DefaultCellStyle.BackColor = System.Drawing.Color.FromArgb(205, 205, 205);
             row.DefaultCellStyle.SelectionBackColor = row.DefaultCellStyle.BackColor;
-            row.DefaultCellStyle.Font = new System.Drawing.Font(Theme.Ui(9f), System.Drawing.FontStyle.Bold | System.Drawing.FontStyle.Italic);
+            row.DefaultCellStyle.Font = _totalFont;
         }
         else
         {

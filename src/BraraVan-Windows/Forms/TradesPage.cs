@@ -116,7 +116,7 @@ public sealed class TradesPage : ReportPageBase
             for (var d = from; d <= to; d = d.AddDays(1))
                 calls.Add($"api/trade/admin-list?status=executed&limit=5000&date={d:yyyy-MM-dd}{query}");
         else
-            calls.Add($"api/trade/admin-list?status=executed&limit=5000&period=Any{query}");
+            calls.Add($"api/trade/admin-list?status=executed&limit=5000&period={Uri.EscapeDataString($"{from:yyyy-MM-dd} To {to:yyyy-MM-dd}")}{query}");
 
         var rows = new List<TradeRow>();
         foreach (var path in calls)

@@ -24,7 +24,7 @@ public sealed class DeletedTradeData
                     ? railsDt.ToString("dd/MM/yyyy hh:mm:ss tt", CultureInfo.InvariantCulture) : Str(t, "deleted_at");
                 d.Rows.Add(new DeletedTradeRow(Str(t, "username"), Str(t, "symbol"), Str(t, "exchange"), Str(t, "trade_type").ToUpperInvariant(),
                     Num(t, "qty"), Num(t, "price"), Num(t, "brokerage"), pl, Str(t, "status"), Str(t, "trade_created_at"), closed, Str(t, "deleted_by_label"), deleted,
-                    t.TryGetProperty("user_id", out var uid) && uid.TryGetInt64(out var raw) ? raw : 0));
+                    t.TryGetProperty("user_id", out var uid) && uid.ValueKind == JsonValueKind.Number && uid.TryGetInt64(out var raw) ? raw : 0));
             }
         return d;
     }

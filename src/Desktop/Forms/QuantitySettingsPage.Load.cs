@@ -60,6 +60,7 @@ public sealed partial class QuantitySettingsPage
         finally
         {
             _busy = false;
+            if (exchange != ((_exchange.SelectedItem as string) ?? "NSE")) await LoadAsync();   // the exchange changed meanwhile
         }
     }
 }

@@ -151,7 +151,13 @@ public sealed partial class QuantitySettingsPage : Panel
             var breakup = ParseN(row.Cells[3].Value);
             if (symbol.Length > 0)
             {
-                items.Add((symbol, max, breakup));
+                if (max is null || breakup is null)
+                {
+                    _status.ForeColor = Color.FromArgb(170, 30, 30);
+                    _status.Text = "Enter a number for " + symbol + ".";
+                    return;
+                }
+                items.Add((symbol, max.Value, breakup.Value));
             }
         }
 
@@ -202,6 +208,7 @@ public sealed partial class QuantitySettingsPage : Panel
         finally
         {
             _busy = false;
+            if (exchange != ((_exchange.SelectedItem as string) ?? "NSE")) await LoadAsync();   // the exchange changed meanwhile
         }
     }
 
@@ -246,8 +253,8 @@ public sealed partial class QuantitySettingsPage : Panel
 
     private static string N3(double v) => v.ToString("0.000", CultureInfo.InvariantCulture);
 
-    private static double ParseN(object? value) =>
-        double.TryParse(Convert.ToString(value), NumberStyles.Float, CultureInfo.InvariantCulture, out var n) ? n : 0;
+    private static double? ParseN(object? value) =>
+        double.TryParse(Convert.ToString(value), NumberStyles.Float, CultureInfo.InvariantCulture, out var n) ? n : null;
 
     // ── `/api/user/{id}` parsing ──
 

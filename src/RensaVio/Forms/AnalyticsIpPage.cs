@@ -209,7 +209,7 @@ public sealed class AnalyticsIpPage : ReportPageBase
             for (var d = from; d <= to; d = d.AddDays(1))
                 paths.Add($"api/trade/admin-list?status=executed&limit=5000&date={d:yyyy-MM-dd}{uid}");
         else
-            paths.Add("api/trade/admin-list?status=executed&limit=5000&period=Any" + uid);
+            paths.Add($"api/trade/admin-list?status=executed&limit=5000&period={Uri.EscapeDataString($"{from:yyyy-MM-dd} To {to:yyyy-MM-dd}")}" + uid);
 
         var rows = new List<TradeRow>();
         foreach (var p in paths)

@@ -40,6 +40,7 @@ public sealed class IntradayHistoryPage : ReportPageBase
         MaxDate = DateTime.Today.AddDays(1),
     };
     private List<Candle> _shown = [];
+    private string _shownTitle = "";
     private bool _loadingSymbols;
 
     public IntradayHistoryPage(ApiClient api, Session session) : base(api, session)
@@ -165,6 +166,7 @@ public sealed class IntradayHistoryPage : ReportPageBase
                     : all.Where(c => c.Time.Date == day))
                 .ToList();
             Fill(shown, wholeRange: interval == "day");
+            _shownTitle = $"{symbol}  ·  {exchange}  ·  {period}  ·  {day:dd/MM/yyyy}";
             if (shown.Count == 0)
             {
                 var first = all.Count > 0 ? all[0].Time.Date : (DateTime?)null;
@@ -225,8 +227,7 @@ public sealed class IntradayHistoryPage : ReportPageBase
     private void OpenChart(int index)
     {
         if (_shown.Count == 0) return;
-        using var chart = new CandleChartForm($"{CurrentSymbol}  ·  {CurrentExchange}  ·  {_period.SelectedItem}  ·  {_date.Value:dd/MM/yyyy}",
-            _shown, index);
+        using var chart = new CandleChartForm(_shownTitle, _shown, index);
         chart.ShowDialog(FindForm());
     }
 

@@ -28,7 +28,7 @@ public sealed class LoginForm : Form
         StartPosition = FormStartPosition.CenterScreen;
         ClientSize = new Size(380, 470);
         BackColor = Color.White;
-        Icon = Icon.FromHandle(Icons.Make(IconKind.Logo, 32).GetHicon());
+        using (var logoIcon = Icons.Make(IconKind.Logo, 32)) Icon = Icon.FromHandle(logoIcon.GetHicon());
 
         var header = new Panel { Dock = DockStyle.Top, Height = 92, BackColor = Theme.Navy };
         var logo = new PictureBox
@@ -177,9 +177,10 @@ public sealed class LoginForm : Form
         {
             _error.Text = ex.Message;
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            _error.Text = "Could not reach the server. Check your internet and try again.";
+            _error.Text = ex is HttpRequestException or TaskCanceledException
+                ? "Could not reach the server. Check your internet and try again." : ex.Message;
         }
         finally
         {

@@ -340,7 +340,8 @@ public sealed class MarketWatchPage : Panel
 
     private void ApplyRows(IReadOnlyList<WatchRow> rows, bool rebuild = false)
     {
-        foreach (var r in rows) _order.TryAdd(RowKey(r), _order.Count);
+        var added = false;
+        foreach (var r in rows) added |= _order.TryAdd(RowKey(r), _order.Count);
         _rows = rows.OrderBy(r => _order[RowKey(r)]).ToList();
         // Full rebuild only when asked to or on first load; otherwise the
         // existing rows are patched in place so selection and scroll stay.
@@ -351,6 +352,7 @@ public sealed class MarketWatchPage : Panel
         }
         else
         {
+            if (added) RefreshChoices();   // a new instrument can be filtered at once
             PatchGrid();
         }
         SetStatus(_rows.Count == 0 ? "Market Watch is empty." : "");

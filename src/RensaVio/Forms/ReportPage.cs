@@ -268,8 +268,8 @@ public abstract class ReportPageBase : Panel
             // Same trick as the Filter tab: the label is drawn sideways and stays readable.
             g.TranslateTransform(_records.Width / 2f, _records.Height / 2f);
             g.RotateTransform(90f);
-            g.DrawString(_recordsText, font,
-                new SolidBrush(Color.FromArgb(60, 66, 76)), 0, 0, fmt);
+            using var ink = new SolidBrush(Color.FromArgb(60, 66, 76));
+            g.DrawString(_recordsText, font, ink, 0, 0, fmt);
         };
         _records.Visible = false;
         _strip.Controls.Add(_records);

@@ -11,7 +11,7 @@ using RensaVio.UI;
 namespace RensaVio.Forms;
 
 /// <summary>
-/// M4 — Share Details: the commission chain (brokerage and profit/loss percentages for each level).
+/// M4 — Share Details: the commission chain (profit/loss percentages and brokerage amounts for each level).
 /// Read: GET api/user/{id}/sharing, two blocks:
 /// pl_sharing: {"person":"Admin ( DEMO90 )","share":"1%"}.
 /// brokerage_sharing: {"person":"Admin ( DEMO90 )","share":"400"}.
@@ -149,7 +149,8 @@ public sealed class ShareDetailsPage : System.Windows.Forms.Panel
             var person = Txt(node, "person");
             person = person.Replace(" ( ", " (")
                            .Replace(" )", ")");
-            slots.Add(new ShareSlot(person, Pct(Txt(node, "share"))));
+            var share = Txt(node, "share");
+            slots.Add(new ShareSlot(person, name == "brokerage_sharing" ? share : Pct(share)));   // brokerage is an amount
         }
         return slots;
     }

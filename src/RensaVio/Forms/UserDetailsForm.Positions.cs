@@ -29,6 +29,11 @@ public sealed partial class UserDetailsForm
             if (IsDisposed) return;
             FillPositions(data);
         }
-        catch (Exception ex) when (ex is ApiException or HttpRequestException or TaskCanceledException) { }
+        catch (Exception ex) when (ex is ApiException or HttpRequestException or TaskCanceledException)
+        {
+            if (IsDisposed) return;
+            _grid.Rows.Clear();
+            _footLeft.Text = ex is ApiException ? ex.Message : "Cannot reach the server.";
+        }
     }
 }

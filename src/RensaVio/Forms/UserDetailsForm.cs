@@ -39,6 +39,7 @@ public sealed partial class UserDetailsForm : Form
     private readonly Panel _tabs;
     private readonly FlowLayoutPanel _tabFlow;
     private string _active = "Positions";
+    private readonly Font _plainFont = Theme.Ui(9f), _boldFont = Theme.Ui(9f, FontStyle.Bold);   // shared by the tabs and the side cells
 
     private readonly DataGridView _grid;
     private readonly Panel _footBox;
@@ -240,7 +241,7 @@ public sealed partial class UserDetailsForm : Form
                 bool on = t == name;
                 b.BackColor = Color.FromArgb(248, 248, 248);
                 b.ForeColor = on ? TabOn : Color.FromArgb(50, 50, 50);
-                b.Font = Theme.Ui(9f, on ? FontStyle.Bold : FontStyle.Regular);
+                b.Font = on ? _boldFont : _plainFont;
                 int w = TextRenderer.MeasureText(t, b.Font).Width + Dpi.S(18);
                 b.Width = w;
                 b.Invalidate();
@@ -351,7 +352,7 @@ public sealed partial class UserDetailsForm : Form
             row.Cells[0].Value = "▶";
             // Buy / Sell in bold, coloured by side.
             row.Cells[3].Style.ForeColor = g.Side == "BUY" ? RensaVio.UI.Theme.Up : RensaVio.UI.Theme.Down;
-            row.Cells[3].Style.Font = Theme.Ui(9f, FontStyle.Bold);
+            row.Cells[3].Style.Font = _boldFont;
             var pc = System.Math.Abs(g.Pl) < 0.005 ? Color.Black : (g.Pl > 0 ? RensaVio.UI.Theme.Up : RensaVio.UI.Theme.Down);
             row.Cells[7].Style.ForeColor = row.Cells[8].Style.ForeColor = pc;
         }

@@ -15,6 +15,7 @@ public sealed class UserInfoPage : Panel
     private readonly Action<string> _onOpenTab;
     private readonly TableLayoutPanel _table = new() { ColumnCount = 3, AutoSize = true, Location = new Point(Dpi.S(24), Dpi.S(56)) };
     private readonly Label _status = new() { AutoSize = true, ForeColor = Theme.TextMuted, Location = new Point(Dpi.S(26), Dpi.S(30)) };
+    private readonly Font _captionFont = Theme.Ui(9.5f, FontStyle.Bold);
     private UserListRow _user;
 
     public UserInfoPage(ApiClient api, Session session, UserListRow user, Action<string> onOpenTab)
@@ -60,6 +61,7 @@ public sealed class UserInfoPage : Panel
         string When(DateTime? t) => t?.ToString("dd-MM-yyyy hh:mm tt", Draw.In) ?? "—";
         var u = _user;
         _table.SuspendLayout();
+        foreach (var old in _table.Controls.Cast<Control>().ToList()) old.Dispose();   // release the last fill's labels and links
         _table.Controls.Clear();
         foreach (var (caption, value, tab) in new (string, string, string)[]
                  {
@@ -72,7 +74,7 @@ public sealed class UserInfoPage : Panel
                      ("Created", When(u.Created), ""), ("Last Login", When(u.LastLogin), "Positions"),
                  })
         {
-            _table.Controls.Add(new Label { Text = caption + " :", AutoSize = true, Font = Theme.Ui(9.5f, FontStyle.Bold), Margin = new Padding(0, Dpi.S(6), Dpi.S(16), 0) });
+            _table.Controls.Add(new Label { Text = caption + " :", AutoSize = true, Font = _captionFont, Margin = new Padding(0, Dpi.S(6), Dpi.S(16), 0) });
             _table.Controls.Add(new Label { Text = value, AutoSize = true, Margin = new Padding(0, Dpi.S(6), Dpi.S(24), 0) });
             if (tab.Length == 0)
             {

@@ -40,6 +40,7 @@ public static class GridExport
         using var head = new Font("Segoe UI", 8f, FontStyle.Bold);
         using var body = new Font("Segoe UI", 8f);
         using var big = new Font("Segoe UI", 12f, FontStyle.Bold);
+        using var cellFormat = new StringFormat { Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap };
         int next = 0, page = 0;
 
         doc.PrintPage += (_, e) =>
@@ -61,8 +62,7 @@ public static class GridExport
                 if (back != null) g.FillRectangle(back, area.Left, y, area.Width, rowH);
                 for (int i = 0; i < cells.Length; i++)
                 {
-                    g.DrawString(cells[i], f, b, new RectangleF(x + 3, y + 4, widths[i] - 6, rowH),
-                        new StringFormat { Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap });
+                    g.DrawString(cells[i], f, b, new RectangleF(x + 3, y + 4, widths[i] - 6, rowH), cellFormat);
                     x += widths[i];
                 }
                 using var line = new Pen(Color.FromArgb(220, 224, 230));

@@ -69,7 +69,7 @@ public sealed class OrderData
 
 	private static long Long(System.Text.Json.JsonElement obj, string name) =>
 		obj.ValueKind == System.Text.Json.JsonValueKind.Object
-		&& obj.TryGetProperty(name, out var p) && p.TryGetInt64(out var n) ? n : 0;
+		&& obj.TryGetProperty(name, out var p) && p.ValueKind == System.Text.Json.JsonValueKind.Number && p.TryGetInt64(out var n) ? n : 0;
 
 	private static string Str(System.Text.Json.JsonElement obj, string name) =>
 		obj.ValueKind == System.Text.Json.JsonValueKind.Object && obj.TryGetProperty(name, out var p)

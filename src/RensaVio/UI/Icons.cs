@@ -33,7 +33,7 @@ public static class Icons
             case IconKind.UserInfo: DrawUser(g, Badge.Info); break;
             case IconKind.UserList: DrawUserList(g); break;
             case IconKind.Logo: DrawLogo(g); break;
-            case IconKind.MarketWatch: DrawTransfer(g); break;
+            case IconKind.MarketWatch: DrawMarketWatch(g); break;
             case IconKind.DeletedTrades: DrawDoc(g, Color.FromArgb(215, 50, 50), DocBadge.Cross); break;
             case IconKind.ProfitLoss: DrawProfitLoss(g); break;
             case IconKind.IntradayHistory: DrawDoc(g, Color.FromArgb(40, 120, 200), DocBadge.Clock); break;

@@ -210,6 +210,7 @@ public sealed class GroupSettingsPage : Panel
         finally
         {
             _busy = false;
+            if (exchange != (_exchange.SelectedItem as string ?? "NSE")) await LoadAsync();   // the exchange changed meanwhile
         }
     }
 
@@ -264,6 +265,7 @@ public sealed class GroupSettingsPage : Panel
         finally
         {
             _busy = false;
+            if (exchange != (_exchange.SelectedItem as string ?? "NSE")) await LoadAsync();   // the exchange changed meanwhile
         }
     }
 

@@ -206,6 +206,7 @@ public sealed class BrkSettingsPage : ReportPageBase
         using JsonDocument doc = await Api.GetJsonAsync(q);
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         _rows.Clear();
+        _headChecked = false;   // the new rows start unticked
         if (doc.RootElement.TryGetProperty("data", out JsonElement arr) && arr.ValueKind == JsonValueKind.Array)
             foreach (JsonElement sc in arr.EnumerateArray())
             {

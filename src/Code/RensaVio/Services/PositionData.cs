@@ -289,7 +289,7 @@ public sealed class PositionData
         foreach (var n in names)
         {
             if (obj.ValueKind != JsonValueKind.Object || !obj.TryGetProperty(n, out var v)) continue;
-            if (v.TryGetInt64(out var parsed) && parsed != 0) return parsed;
+            if (v.ValueKind == JsonValueKind.Number && v.TryGetInt64(out var parsed) && parsed != 0) return parsed;
             if (v.ValueKind == JsonValueKind.String
                 && long.TryParse(v.GetString(), System.Globalization.NumberStyles.Integer,
                     System.Globalization.CultureInfo.InvariantCulture, out parsed) && parsed != 0)

@@ -76,7 +76,7 @@ public sealed class MainForm : Form
         ClientSize = new Size(1240, 780);
         MinimumSize = new Size(980, 600);
         BackColor = Theme.Surface;
-        Icon = Icon.FromHandle(Icons.Make(IconKind.Logo, 32).GetHicon());
+        using (var logo = Icons.Make(IconKind.Logo, 32)) Icon = Icon.FromHandle(logo.GetHicon());
 
         Controls.Add(_content);
 

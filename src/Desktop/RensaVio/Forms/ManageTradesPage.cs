@@ -283,7 +283,7 @@ public sealed class ManageTradesPage : ReportPageBase
         }
         else
         {
-            requests.Add($"api/trade/admin-list?limit=5000&period=Any{extra}");
+            requests.Add($"api/trade/admin-list?limit=5000&period={Uri.EscapeDataString($"{from:yyyy-MM-dd} To {to:yyyy-MM-dd}")}{extra}");
         }
 
         var rows = new List<TradeRow>();

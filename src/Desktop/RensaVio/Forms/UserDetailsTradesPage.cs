@@ -43,6 +43,7 @@ public sealed class UserDetailsTradesPage : ReportPageBase
     private readonly ComboBox _exchange = MakeCombo(false);
     private readonly ComboBox _symbol = MakeCombo(false);
     private readonly UserOption _allUsers = new(0, "All Users");
+    private string? _partialError;   // a status partition that failed on the last load
 
     public UserDetailsTradesPage(ApiClient api, Session session, UserListRow focus) : base(api, session)
     {
@@ -114,7 +115,7 @@ public sealed class UserDetailsTradesPage : ReportPageBase
             List<string> symbols = rows.Select(r => r.BareSymbol).Where(s => s.Length > 0)
                 .Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(s => s, StringComparer.OrdinalIgnoreCase).ToList();
             SetItems(_symbol, new[] { AllSymbols }.Concat(symbols).ToList(), chosen);
-            SetStatus("");
+            SetStatus(_partialError ?? "", _partialError != null);
         }
         catch (Exception ex) when (IsNetworkError(ex))
         {
@@ -156,10 +157,11 @@ public sealed class UserDetailsTradesPage : ReportPageBase
                 for (DateTime d = from; d <= to; d = d.AddDays(1))
                     urls.Add($"api/trade/admin-list?limit=5000&date={d:yyyy-MM-dd}{st}{who}");
             else
-                urls.Add("api/trade/admin-list?limit=5000&period=Any" + st + who);
+                urls.Add($"api/trade/admin-list?limit=5000&period={Uri.EscapeDataString($"{from:yyyy-MM-dd} To {to:yyyy-MM-dd}")}" + st + who);
         }
 
         var rows = new List<TradeRow>();
+        _partialError = null;
         foreach (string url in urls)
         {
             try
@@ -169,7 +171,8 @@ public sealed class UserDetailsTradesPage : ReportPageBase
             }
             catch (Exception ex) when (kinds.Length > 1 && IsNetworkError(ex))
             {
-                // one status partition failing shouldn't blank the others
+                // one status partition failing shouldn't blank the others, but the status line says so
+                _partialError = ErrorText(ex);
             }
         }
         return rows;

@@ -130,7 +130,7 @@ public sealed class ScriptwisePlPage : ReportPageBase
         if (_foot.Columns.Count == Grid.Columns.Count) // footer columns exist only once BuildFoot has mirrored the grid
         {
             _foot.Rows.Clear();
-            _foot.Rows.Add("Total:", N(tPl), N(tBrk), N(tOth), N(tTotal), N(tMtm), N(tNet), N(tTrades));
+            _foot.Rows.Add("Total:", N(tPl), N(tBrk), N(tOth), N(tTotal), N(tMtm), N(tNet), tTrades.ToString(CultureInfo.InvariantCulture));
         }
         Grid.ClearSelection();
     }

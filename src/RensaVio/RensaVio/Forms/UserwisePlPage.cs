@@ -44,7 +44,6 @@ public sealed class UserwisePlPage : ReportPageBase
         AddField("Exchange :", _exchange);
         AddField("Symbols :", _symbol);
         Build();
-        BuildFoot();
 
         SetItems(_user, new[] { _allUsers });
         SetItems(_exchange, new[] { "All", "OTHERS" }.Concat(RejectionData.KnownExchanges).ToArray());
@@ -53,6 +52,7 @@ public sealed class UserwisePlPage : ReportPageBase
         Grid.Columns[0].DefaultCellStyle.Font = Theme.Ui(9f, FontStyle.Bold);
         for (int c = 3; c < Grid.Columns.Count; c++)
             Grid.Columns[c].DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleRight;
+        BuildFoot();   // after the numeric columns are right-aligned, so the totals line up under them
         Show(new List<Row>());
         SetRecords(0);
     }

@@ -204,18 +204,19 @@ public sealed class ScriptMasterPage : ReportPageBase
         SetStatus("", false);
     }
 
-    private void ApplyDelay(bool all)
+    private bool ApplyDelay(bool all)
     {
         var delay = _delay.Text.Trim();
         if (delay.Length == 0)
         {
             SetStatus("Enter reverse delay first.", true);
-            return;
+            return false;
         }
         var targets = all ? _rows : _rows.Any(r => r.Checked) ? _rows.Where(r => r.Checked).ToList() : _rows;
         foreach (var r in targets) r.Delay = delay;
         Show(_rows.ToList());
         SetStatus("", false);
+        return true;
     }
 
     private async System.Threading.Tasks.Task SaveAttributeAsync()
@@ -261,7 +262,7 @@ public sealed class ScriptMasterPage : ReportPageBase
     private async System.Threading.Tasks.Task SaveDelayAsync(bool all)
     {
         if (Preview) return;
-        ApplyDelay(all);
+        if (!ApplyDelay(all)) return;   // nothing to save without a delay
         if (Busy) return;
         Busy = true;
         SetStatus("Saving…", false);

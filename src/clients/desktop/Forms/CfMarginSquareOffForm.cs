@@ -13,6 +13,7 @@ public sealed class CfMarginSquareOffForm : Form
     private readonly ApiClient _api;
     private readonly bool _preview;
     private readonly long _userId;
+    private readonly Font _sideFont = Theme.Ui(9f, FontStyle.Bold);
     private readonly Label _banner = new()
     {
         Dock = DockStyle.Top,
@@ -109,7 +110,12 @@ public sealed class CfMarginSquareOffForm : Form
             if (IsDisposed) return;
             Fill(data);
         }
-        catch (Exception) when (!IsDisposed) { _grid.Rows.Clear(); }
+        catch (Exception ex) when (!IsDisposed)
+        {
+            _grid.Rows.Clear();
+            _banner.ForeColor = Color.FromArgb(170, 30, 30);
+            _banner.Text = ex is HttpRequestException or TaskCanceledException ? "Cannot reach the server." : ex.Message;
+        }
     }
 
     private static string N2(double v) => v.ToString("N2", Draw.In);
@@ -127,7 +133,7 @@ public sealed class CfMarginSquareOffForm : Form
                 N2(g.AvgRate), N2(g.Cmp), N2(g.Pl), N2(margin), N2(margin));
             var row = _grid.Rows[idx];
             row.Cells[2].Style.ForeColor = g.Side == "BUY" ? Theme.Up : Theme.Down;
-            row.Cells[2].Style.Font = Theme.Ui(9f, FontStyle.Bold);
+            row.Cells[2].Style.Font = _sideFont;
             Color plColor = Math.Abs(g.Pl) < 0.005 ? Color.Black : (g.Pl > 0 ? Theme.Up : Theme.Down);
             row.Cells[6].Style.ForeColor = plColor;
         }

@@ -133,6 +133,7 @@ public static class QtyLimitMap
     /// </summary>
     public static JsonElement SettingValue(JsonElement root)
     {
+        if (root.ValueKind != JsonValueKind.Object) return root;   // stored bare as an array or a value
         if (root.TryGetProperty("data", out var data) && data.ValueKind is JsonValueKind.Object or JsonValueKind.Array)
             return data;                                     // { "data": { exchange -> group -> sheet } }
         if (root.TryGetProperty("value", out var value) && value.ValueKind is JsonValueKind.Object or JsonValueKind.Array)
