@@ -196,7 +196,6 @@ public sealed class RejectionLogPage : ReportPageBase
         _from.Value = DateTime.Today; _to.Value = DateTime.Today;
         if (_user.Items.Count > 0) _user.SelectedIndex = 0;
         if (_exchange.Items.Count > 0) _exchange.SelectedIndex = 0;
-        if (_symbol.Items.Count > 0) _symbol.SelectedIndex = 0;
         _symbol.Text = Pick;
         // Username goes back to the focused user when there is one.
         if (_user.Items.Count > 0)
