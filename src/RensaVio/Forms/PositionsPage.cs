@@ -326,7 +326,6 @@ public sealed class PositionsPage : ReportPageBase
             return;
         }
         _shown = groups.ToList();
-        grid: ;
         Grid.SuspendLayout();
         Grid.Rows.Clear();
         foreach (var g in groups)
