@@ -260,15 +260,15 @@ public sealed class PositionsPage : ReportPageBase
         // With a User/Exchange/Symbol filter the footer is the clipped book: the visible rows' own summed P/L
         // and no realised/brokerage, which have no per-row clip.
         var filteredView = (user is not null && user.Id > 0) || exchange is not null || symbol is not null;
-        var total = liveBook.Sum(g => g.Pl);
-        double m2m;
-        if (filteredView) m2m = total;
+        var m2m = liveBook.Sum(g => g.Pl);
+        double bookTotal;
+        if (filteredView) bookTotal = m2m;
         else
         {
-            if (!_m2mPinned) { _m2mSnap = total; _m2mPinned = true; }
-            m2m = (_bookTotal ?? total) + (total - _m2mSnap);
+            if (!_m2mPinned) { _m2mSnap = m2m; _m2mPinned = true; }
+            bookTotal = (_bookTotal ?? m2m) + (m2m - _m2mSnap);
         }
-        Fill(liveBook, m2m, total,
+        Fill(liveBook, bookTotal, m2m,
             realised: filteredView ? 0 : _realised, brk: filteredView ? 0 : _brk);
     }
 
