@@ -140,7 +140,7 @@ public sealed class PositionData
             // CMP: first priced leg on the net side, else the first leg's price.
             var cmp = netGroup.Select(x => x.Ltp).FirstOrDefault(v => v > 0);
             if (cmp <= 0) cmp = first.Ltp;
-            var bet = netGroup.Select(x => x.Leg.LotSize).FirstOrDefault(v => v > 0);
+            var lotSize = netGroup.Select(x => x.Leg.LotSize).FirstOrDefault(v => v > 0);
 
             var head = new PositionGroup(first.Exchange, first.Contract, netSide,
                 qty, atp, cmp, pl, margin > 0 ? pl / margin * 100 : 0,
@@ -149,7 +149,7 @@ public sealed class PositionData
             {
                 InstrumentKey = first.Key,
                 ScriptSymbol = first.Script,
-                LotSize = bet > 0 ? bet : 1,
+                LotSize = lotSize > 0 ? lotSize : 1,
                 Frozen = legs.All(x => x.Frozen),
             };
             data.Groups.Add(head);
