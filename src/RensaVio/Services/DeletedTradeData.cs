@@ -20,8 +20,8 @@ public sealed class DeletedTradeData
                 double? pl = t.TryGetProperty("realized_pl", out var p) && p.ValueKind == JsonValueKind.Number && p.TryGetDouble(out var dv) ? dv : null;
                 var closed = Str(t, "trade_closed_at");
                 if (string.IsNullOrWhiteSpace(closed)) closed = Str(t, "trade_created_at");
-                var deleted = DateTime.TryParse(Str(t, "deleted_at_raw"), CultureInfo.InvariantCulture, DateTimeStyles.None, out var railsDt)
-                    ? railsDt.ToString("dd/MM/yyyy hh:mm:ss tt", CultureInfo.InvariantCulture) : Str(t, "deleted_at");
+                var deleted = DateTime.TryParse(Str(t, "deleted_at_raw"), CultureInfo.InvariantCulture, DateTimeStyles.None, out var deletedAt)
+                    ? deletedAt.ToString("dd/MM/yyyy hh:mm:ss tt", CultureInfo.InvariantCulture) : Str(t, "deleted_at");
                 d.Rows.Add(new DeletedTradeRow(Str(t, "username"), Str(t, "symbol"), Str(t, "exchange"), Str(t, "trade_type").ToUpperInvariant(),
                     Num(t, "qty"), Num(t, "price"), Num(t, "brokerage"), pl, Str(t, "status"), Str(t, "trade_created_at"), closed, Str(t, "deleted_by_label"), deleted,
                     t.TryGetProperty("user_id", out var uid) && uid.ValueKind == JsonValueKind.Number && uid.TryGetInt64(out var raw) ? raw : 0));
