@@ -31,9 +31,9 @@ public sealed class TradeData
                 closed = et;
             closed ??= opened;
 
-            double? display_px = null;
+            double? deal = null;
             if (t.TryGetProperty("deals", out var deals) && deals.ValueKind == JsonValueKind.Number && deals.TryGetDouble(out var d))
-                display_px = d;
+                deal = d;
 
             data.Rows.Add(new TradeRow(
                 Long(t, "id"), Long(t, "user_id"),
@@ -41,14 +41,14 @@ public sealed class TradeData
                 display, underlying,
                 Str(t, "exchange").ToUpperInvariant(),
                 Str(t, "trade_type").ToUpperInvariant(),
-                Num(t, "qty"), Num(t, "price"), Num(t, "brk"), display_px,
+                Num(t, "qty"), Num(t, "price"), Num(t, "brk"), deal,
                 opened, Wall(Str(t, "position_opened_raw")), closed,
                 Str(t, "ip_address"),
                 device == "—" ? "" : device,
                 Num(t, "reference_price"),
                 Str(t, "method"),
                 Str(t, "status_label") is { Length: > 0 } s ? s : "Executed",
-                Str(t, "order_type") is { Length: > 0 } ot2 ? ot2 : "Market"));
+                Str(t, "order_type") is { Length: > 0 } orderType ? orderType : "Market"));
         }
         return data;
     }
