@@ -42,7 +42,7 @@ public sealed class OptionChainData
     public static OptionChainData Parse(JsonElement root)
     {
         var data = root.TryGetProperty("data", out var d) && d.ValueKind == JsonValueKind.Object ? d : root;
-        var x = new OptionChainData
+        var chain = new OptionChainData
         {
             Underlying = Str(data, "underlying"),
             Spot = Num(data, "spot"),
@@ -52,29 +52,29 @@ public sealed class OptionChainData
         // The mirror lists expiries as raw ISO dates ("2026-10-29"). Clients label them as
         // "29 Oct 2026", which is how users read an expiry.
         foreach (var raw in Strings(data, "expiries"))
-            x.Expiries.Add(new ExpiryOption(raw, ExpiryLabel(raw)));
+            chain.Expiries.Add(new ExpiryOption(raw, ExpiryLabel(raw)));
 
-        x.Underlyings.AddRange(Strings(data, "underlyings"));
+        chain.Underlyings.AddRange(Strings(data, "underlyings"));
 
         // Each market can be a plain string or an object carrying the key.
         if (data.TryGetProperty("markets", out var m) && m.ValueKind == JsonValueKind.Array)
             foreach (var mkt in m.EnumerateArray())
             {
                 var key = mkt.ValueKind == JsonValueKind.String ? mkt.GetString() ?? "" : Str(mkt, "key");
-                if (key.Length > 0) x.Markets.Add(key.ToUpperInvariant());
+                if (key.Length > 0) chain.Markets.Add(key.ToUpperInvariant());
             }
 
         if (data.TryGetProperty("rows", out var rows) && rows.ValueKind == JsonValueKind.Array)
         {
             foreach (var row in rows.EnumerateArray())
-                x.Rows.Add(new ChainRow(
+                chain.Rows.Add(new ChainRow(
                     Num(row, "strike"),
                     Leg(row, "ce"),
                     Leg(row, "pe")));
-            x.Rows.Sort((a, b) => a.Strike.CompareTo(b.Strike));
+            chain.Rows.Sort((a, b) => a.Strike.CompareTo(b.Strike));
         }
 
-        return x;
+        return chain;
     }
 
     /// <summary>Strike closest to current spot — the at-the-money row.</summary>
@@ -87,25 +87,25 @@ public sealed class OptionChainData
     /// <summary>Offline sample shown when the mirror cannot be reached.</summary>
     public static OptionChainData Sample()
     {
-        var x = new OptionChainData
+        var chain = new OptionChainData
         {
             Underlying = "NIFTY",
             Spot = 24712,
             SelectedExpiry = "2026-10-29",
         };
-        x.Expiries.Add(new ExpiryOption("2026-10-29", ExpiryLabel("2026-10-29")));
-        x.Expiries.Add(new ExpiryOption("2026-11-05", ExpiryLabel("2026-11-05")));
-        x.Underlyings.AddRange(new[] { "BANKNIFTY", "FINNIFTY", "NIFTY", "SENSEX" });
-        x.Markets.AddRange(RejectionData.KnownExchanges);
+        chain.Expiries.Add(new ExpiryOption("2026-10-29", ExpiryLabel("2026-10-29")));
+        chain.Expiries.Add(new ExpiryOption("2026-11-05", ExpiryLabel("2026-11-05")));
+        chain.Underlyings.AddRange(new[] { "BANKNIFTY", "FINNIFTY", "NIFTY", "SENSEX" });
+        chain.Markets.AddRange(RejectionData.KnownExchanges);
         for (var step = -8; step <= 8; step++)
         {
             double strike = 24700 + step * 50;
             var distance = Math.Abs(strike - 24712);
-            x.Rows.Add(new ChainRow(strike,
+            chain.Rows.Add(new ChainRow(strike,
                 new OptionLeg(Math.Round(Math.Max(2.5, 24712 - strike + 90 - distance * .1), 2), Math.Round(-4.2 + step * .9, 2), 120000 - Math.Abs(step) * 9000),
                 new OptionLeg(Math.Round(Math.Max(2.5, strike - 24712 + 90 - distance * .1), 2), Math.Round(3.1 - step * .7, 2), 98000 - Math.Abs(step) * 7000)));
         }
-        return x;
+        return chain;
     }
 
     /// <summary>Formats a raw API expiry (ISO date) as "29 Oct 2026".</summary>
