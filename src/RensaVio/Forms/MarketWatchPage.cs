@@ -265,19 +265,19 @@ public sealed class MarketWatchPage : Panel
         Col("CLOSE", 7, 70, right: true);
         Col("LTT", 10, 130, right: false);
         Col("LUT", 10, 130, right: false);
-        _grid.Columns[0].Frozen = false;
+        _grid.Columns[ColArrow].Frozen = false;
 
         _grid.CellPainting += (_, e) =>
         {
             if (e.RowIndex < 0) return;
             // Buy Qty / Buy Price / Sell Price / Sell Qty: per-cell tick
             // flash, painted as a whole-cell colour.
-            if (e.ColumnIndex is 4 or 5 or 6 or 7)
+            if (e.ColumnIndex is ColBuyQty or ColBid or ColAsk or ColSellQty)
             {
                 PaintBattiCell(e);
                 return;
             }
-            if (e.ColumnIndex != 0) return;
+            if (e.ColumnIndex != ColArrow) return;
             e.PaintBackground(e.CellBounds, true);
             var mem = _grid.Rows[e.RowIndex].Tag as TickMem;
             var down = (mem != null && mem.Strip != 0 ? mem.Strip : 1) < 0;
@@ -419,16 +419,16 @@ public sealed class MarketWatchPage : Panel
         if (mem.Strip == 0) mem.Strip = r.Change < 0 ? -1 : 1;
         row.Tag = mem;
         // Symbol cell: red when the net change is negative, green otherwise.
-        var symStyle = row.Cells[2].Style;
+        var symStyle = row.Cells[ColSymbol].Style;
         symStyle.BackColor = r.Change < 0 ? Down : Up;
         symStyle.SelectionBackColor = symStyle.BackColor;
         symStyle.ForeColor = Color.White;
         // Bid/Ask and quantity cells: a recent tick's direction shows as a
         // flash colour, otherwise neutral — see BattiHot.
-        ApplyBattiStyle(row.Cells[5], mem.BidDir, mem.BidUntil);
-        ApplyBattiStyle(row.Cells[6], mem.AskDir, mem.AskUntil);
-        ApplyBattiStyle(row.Cells[4], mem.BuyQtyDir, mem.BuyQtyUntil);
-        ApplyBattiStyle(row.Cells[7], mem.SellQtyDir, mem.SellQtyUntil);
+        ApplyBattiStyle(row.Cells[ColBid], mem.BidDir, mem.BidUntil);
+        ApplyBattiStyle(row.Cells[ColAsk], mem.AskDir, mem.AskUntil);
+        ApplyBattiStyle(row.Cells[ColBuyQty], mem.BuyQtyDir, mem.BuyQtyUntil);
+        ApplyBattiStyle(row.Cells[ColSellQty], mem.SellQtyDir, mem.SellQtyUntil);
     }
 
     /// <summary>Tick direction between two values, ignoring differences
@@ -514,10 +514,10 @@ public sealed class MarketWatchPage : Panel
         {
             switch (e.ColumnIndex)
             {
-                case 4: dir = mem.BuyQtyDir; until = mem.BuyQtyUntil; break;
-                case 5: dir = mem.BidDir; until = mem.BidUntil; break;
-                case 6: dir = mem.AskDir; until = mem.AskUntil; break;
-                case 7: dir = mem.SellQtyDir; until = mem.SellQtyUntil; break;
+                case ColBuyQty: dir = mem.BuyQtyDir; until = mem.BuyQtyUntil; break;
+                case ColBid: dir = mem.BidDir; until = mem.BidUntil; break;
+                case ColAsk: dir = mem.AskDir; until = mem.AskUntil; break;
+                case ColSellQty: dir = mem.SellQtyDir; until = mem.SellQtyUntil; break;
             }
         }
         var bg = BattiHot(dir, until) ? (dir > 0 ? UpFlash : DownFlash) : Color.Black;
@@ -554,16 +554,16 @@ public sealed class MarketWatchPage : Panel
         {
             if (!_ticks.TryGetValue(RowKey(visible[i]), out var m)) continue;
             var cells = _grid.Rows[i].Cells;
-            ApplyBattiStyle(cells[5], m.BidDir, m.BidUntil);
-            ApplyBattiStyle(cells[6], m.AskDir, m.AskUntil);
-            ApplyBattiStyle(cells[4], m.BuyQtyDir, m.BuyQtyUntil);
-            ApplyBattiStyle(cells[7], m.SellQtyDir, m.SellQtyUntil);
+            ApplyBattiStyle(cells[ColBid], m.BidDir, m.BidUntil);
+            ApplyBattiStyle(cells[ColAsk], m.AskDir, m.AskUntil);
+            ApplyBattiStyle(cells[ColBuyQty], m.BuyQtyDir, m.BuyQtyUntil);
+            ApplyBattiStyle(cells[ColSellQty], m.SellQtyDir, m.SellQtyUntil);
         }
-        _grid.InvalidateColumn(0);
-        _grid.InvalidateColumn(4);
-        _grid.InvalidateColumn(5);
-        _grid.InvalidateColumn(6);
-        _grid.InvalidateColumn(7);
+        _grid.InvalidateColumn(ColArrow);
+        _grid.InvalidateColumn(ColBuyQty);
+        _grid.InvalidateColumn(ColBid);
+        _grid.InvalidateColumn(ColAsk);
+        _grid.InvalidateColumn(ColSellQty);
     }
 
     private void Render()
@@ -604,7 +604,7 @@ public sealed class MarketWatchPage : Panel
         {
             var r = visible[i];
             var row = _grid.Rows[i];
-            if (!string.Equals(Convert.ToString(row.Cells[2].Value), r.Symbol, StringComparison.OrdinalIgnoreCase)
+            if (!string.Equals(Convert.ToString(row.Cells[ColSymbol].Value), r.Symbol, StringComparison.OrdinalIgnoreCase)
                 || !string.Equals(Convert.ToString(row.Cells[1].Value), r.Exchange, StringComparison.OrdinalIgnoreCase))
             {
                 // Row identity at this index changed; rebuild rather than
@@ -614,11 +614,11 @@ public sealed class MarketWatchPage : Panel
             }
             FillRow(row, r);
         }
-        _grid.InvalidateColumn(0);
-        _grid.InvalidateColumn(4);
-        _grid.InvalidateColumn(5);
-        _grid.InvalidateColumn(6);
-        _grid.InvalidateColumn(7);
+        _grid.InvalidateColumn(ColArrow);
+        _grid.InvalidateColumn(ColBuyQty);
+        _grid.InvalidateColumn(ColBid);
+        _grid.InvalidateColumn(ColAsk);
+        _grid.InvalidateColumn(ColSellQty);
     }
 
     private void SetList(ComboBox box, IReadOnlyList<string> items, string? keep = null)
