@@ -274,7 +274,7 @@ public sealed class MarketWatchPage : Panel
             // flash, painted as a whole-cell colour.
             if (e.ColumnIndex is ColBuyQty or ColBid or ColAsk or ColSellQty)
             {
-                PaintBattiCell(e);
+                PaintFlashCell(e);
                 return;
             }
             if (e.ColumnIndex != ColArrow) return;
@@ -424,11 +424,11 @@ public sealed class MarketWatchPage : Panel
         symStyle.SelectionBackColor = symStyle.BackColor;
         symStyle.ForeColor = Color.White;
         // Bid/Ask and quantity cells: a recent tick's direction shows as a
-        // flash colour, otherwise neutral — see BattiHot.
-        ApplyBattiStyle(row.Cells[ColBid], mem.BidDir, mem.BidUntil);
-        ApplyBattiStyle(row.Cells[ColAsk], mem.AskDir, mem.AskUntil);
-        ApplyBattiStyle(row.Cells[ColBuyQty], mem.BuyQtyDir, mem.BuyQtyUntil);
-        ApplyBattiStyle(row.Cells[ColSellQty], mem.SellQtyDir, mem.SellQtyUntil);
+        // flash colour, otherwise neutral — see IsFlashing.
+        ApplyFlashStyle(row.Cells[ColBid], mem.BidDir, mem.BidUntil);
+        ApplyFlashStyle(row.Cells[ColAsk], mem.AskDir, mem.AskUntil);
+        ApplyFlashStyle(row.Cells[ColBuyQty], mem.BuyQtyDir, mem.BuyQtyUntil);
+        ApplyFlashStyle(row.Cells[ColSellQty], mem.SellQtyDir, mem.SellQtyUntil);
     }
 
     /// <summary>Tick direction between two values, ignoring differences
@@ -479,14 +479,14 @@ public sealed class MarketWatchPage : Panel
     }
 
     /// <summary>Still inside its flash window?</summary>
-    private static bool BattiHot(int dir, DateTime until) => dir != 0 && until != default && DateTime.UtcNow < until;
+    private static bool IsFlashing(int dir, DateTime until) => dir != 0 && until != default && DateTime.UtcNow < until;
 
     /// <summary>Style for a Bid/Ask or quantity cell given its last-tick
     /// direction: green/red while the tick is recent, neutral white-on-black
     /// otherwise.</summary>
-    private static void ApplyBattiStyle(DataGridViewCell cell, int dir, DateTime until)
+    private static void ApplyFlashStyle(DataGridViewCell cell, int dir, DateTime until)
     {
-        if (!BattiHot(dir, until))
+        if (!IsFlashing(dir, until))
         {
             cell.Style.BackColor = Color.Black;
             cell.Style.ForeColor = Color.White;
@@ -505,7 +505,7 @@ public sealed class MarketWatchPage : Panel
     /// <summary>Owner-draws a Buy Qty/Buy Price/Sell Price/Sell Qty cell: a
     /// flat fill over the whole cell in its flash or neutral colour, then the
     /// value right-aligned in white.</summary>
-    private void PaintBattiCell(DataGridViewCellPaintingEventArgs e)
+    private void PaintFlashCell(DataGridViewCellPaintingEventArgs e)
     {
         var mem = _grid.Rows[e.RowIndex].Tag as TickMem;
         int dir = 0;
@@ -520,7 +520,7 @@ public sealed class MarketWatchPage : Panel
                 case ColSellQty: dir = mem.SellQtyDir; until = mem.SellQtyUntil; break;
             }
         }
-        var bg = BattiHot(dir, until) ? (dir > 0 ? UpFlash : DownFlash) : Color.Black;
+        var bg = IsFlashing(dir, until) ? (dir > 0 ? UpFlash : DownFlash) : Color.Black;
         var g = e.Graphics;
         using (var back = new SolidBrush(bg))
             g.FillRectangle(back, e.CellBounds);
@@ -554,10 +554,10 @@ public sealed class MarketWatchPage : Panel
         {
             if (!_ticks.TryGetValue(RowKey(visible[i]), out var m)) continue;
             var cells = _grid.Rows[i].Cells;
-            ApplyBattiStyle(cells[ColBid], m.BidDir, m.BidUntil);
-            ApplyBattiStyle(cells[ColAsk], m.AskDir, m.AskUntil);
-            ApplyBattiStyle(cells[ColBuyQty], m.BuyQtyDir, m.BuyQtyUntil);
-            ApplyBattiStyle(cells[ColSellQty], m.SellQtyDir, m.SellQtyUntil);
+            ApplyFlashStyle(cells[ColBid], m.BidDir, m.BidUntil);
+            ApplyFlashStyle(cells[ColAsk], m.AskDir, m.AskUntil);
+            ApplyFlashStyle(cells[ColBuyQty], m.BuyQtyDir, m.BuyQtyUntil);
+            ApplyFlashStyle(cells[ColSellQty], m.SellQtyDir, m.SellQtyUntil);
         }
         _grid.InvalidateColumn(ColArrow);
         _grid.InvalidateColumn(ColBuyQty);
