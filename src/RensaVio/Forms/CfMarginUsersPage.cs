@@ -148,11 +148,11 @@ public sealed class CfMarginUsersPage : ReportPageBase
         int s = S(16);
         var bmp = new Bitmap(s, s);
         using (var g = Graphics.FromImage(bmp))
-        using (var pen = new SolidBrush(Color.FromArgb(38, 50, 90)))
+        using (var page = new SolidBrush(Color.FromArgb(38, 50, 90)))
         using (var line = new SolidBrush(Color.FromArgb(235, 238, 246)))
         {
             g.SmoothingMode = SmoothingMode.AntiAlias;
-            g.FillRectangle(pen, s * 0.12f, s * 0.06f, s * 0.76f, s * 0.88f);
+            g.FillRectangle(page, s * 0.12f, s * 0.06f, s * 0.76f, s * 0.88f);
             for (int i = 0; i < 4; i++)
                 g.FillRectangle(line, s * 0.22f, s * (0.16f + i * 0.20f), s * 0.56f, s * 0.10f);
         }
