@@ -34,7 +34,7 @@ public sealed class CandleChartForm : Form
         G.SmoothingMode = SmoothingMode.AntiAlias;
 
         var area = new Rectangle(Dpi.S(70), Dpi.S(40), ClientSize.Width - Dpi.S(90), ClientSize.Height - Dpi.S(90));
-        TextRenderer.DrawText(G, _caption, Theme.Ui(10f, FontStyle.Bold), new Point(Dpi.S(14), Dpi.S(10)), Color.FromArgb(30, 34, 40));
+        TextRenderer.DrawText(G, _caption, Theme.Ui(10f, FontStyle.Bold), new Point(Dpi.S(14), Dpi.S(10)), Theme.TextDark);
         if (_candles.Count == 0 || area.Width < 50 || area.Height < 50) return;
 
         double hi = _candles.Max(c => c.High), lo = _candles.Min(c => c.Low);

@@ -44,7 +44,7 @@ public sealed class CfMarginUsersPage : ReportPageBase
         });
 
         Grid.Columns[1].DefaultCellStyle.Font = new Font(Theme.Ui(9f), FontStyle.Underline);
-        Grid.Columns[1].DefaultCellStyle.ForeColor = Color.FromArgb(30, 34, 40);
+        Grid.Columns[1].DefaultCellStyle.ForeColor = Theme.TextDark;
 
         Grid.CellClick += (_, e) =>
         {

@@ -143,7 +143,7 @@ public sealed class OptionChainPage : Panel
 
         var cell = _grid.DefaultCellStyle;
         cell.BackColor = Color.White;
-        cell.ForeColor = Color.FromArgb(30, 34, 40);
+        cell.ForeColor = Theme.TextDark;
         cell.SelectionBackColor = Color.FromArgb(214, 232, 252);
         cell.SelectionForeColor = Color.FromArgb(20, 24, 30);
         cell.Alignment = DataGridViewContentAlignment.MiddleCenter;

@@ -317,7 +317,7 @@ public sealed class PositionsPage : ReportPageBase
                 row.Cells[5].Value = Num2(g.AvgRate);
                 row.Cells[6].Value = ClosePx(g);
                 row.Cells[7].Value = Num2(g.Pl);
-                var plColor = Math.Abs(g.Pl) < 0.005 ? Color.FromArgb(30, 34, 40) : g.Pl > 0 ? Theme.Up : Theme.Down;
+                var plColor = Math.Abs(g.Pl) < 0.005 ? Theme.TextDark : g.Pl > 0 ? Theme.Up : Theme.Down;
                 row.Cells[7].Style.ForeColor = plColor;
             }
             _shown = groups.ToList();
@@ -334,7 +334,7 @@ public sealed class PositionsPage : ReportPageBase
             var r = Grid.Rows[idx];
             r.Cells[3].Style.ForeColor = g.Side == "BUY" ? Theme.Up : Theme.Down;
             r.Cells[3].Style.Font = Theme.Ui(9f, FontStyle.Bold);
-            var plColor = Math.Abs(g.Pl) < 0.005 ? Color.FromArgb(30, 34, 40) : g.Pl > 0 ? Theme.Up : Theme.Down;
+            var plColor = Math.Abs(g.Pl) < 0.005 ? Theme.TextDark : g.Pl > 0 ? Theme.Up : Theme.Down;
             r.Cells[7].Style.ForeColor = plColor;
         }
         Grid.ClearSelection();

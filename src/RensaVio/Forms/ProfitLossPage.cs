@@ -145,7 +145,7 @@ public sealed class ProfitLossPage : ReportPageBase
         for (int c = 1; c <= 3; c++)
         {
             double v = c == 1 ? r.Realised : c == 2 ? r.M2m : r.Total;
-            row.Cells[c].Style.ForeColor = Math.Abs(v) < 0.005 ? System.Drawing.Color.FromArgb(30, 34, 40)
+            row.Cells[c].Style.ForeColor = Math.Abs(v) < 0.005 ? Theme.TextDark
                 : v > 0 ? Theme.Up : Theme.Down;
         }
     }
