@@ -54,7 +54,7 @@ public sealed class IntradayHistoryPage : ReportPageBase
         ClearButton.Text = "CLEAR";
 
         SetItems(_exchange, new[] { ExchangeHint }.Concat(RejectionData.KnownExchanges).ToList());
-        SetItems(_period, CandleData.Periods.Select(p => p.Item1).ToList());
+        SetItems(_period, CandleData.Periods.Select(p => p.Label).ToList());
         SetItems(_symbol, new[] { SymbolHint });
         _symbol.Enabled = false;
 

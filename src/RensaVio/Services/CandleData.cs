@@ -14,7 +14,7 @@ public sealed record Candle(DateTime Time, double Open, double High, double Low,
 public static class CandleData
 {
     /// <summary>(label, interval sent to the server, minutes per candle; a day is 1440).</summary>
-    public static readonly (string, string, int)[] Periods =
+    public static readonly (string Label, string Interval, int Minutes)[] Periods =
     [
         ("1 Minute", "minute", 1), ("5 Minute", "5minute", 5), ("15 Minute", "15minute", 15),
         ("30 Minute", "30minute", 30), ("60 Minute", "60minute", 60), ("Day", "day", 1440),
