@@ -75,8 +75,6 @@ public sealed class IntradayHistoryPage : ReportPageBase
             if (e.ColumnIndex == 0 && e.RowIndex >= 0 && e.RowIndex < _shown.Count) OpenChart(e.RowIndex);
         };
         Grid.CellMouseMove += (_, e) => Grid.Cursor = e.ColumnIndex == 0 && e.RowIndex >= 0 ? Cursors.Hand : Cursors.Default;
-
-        _date.ValueChanged += (_, _) => { };
     }
 
     private string CurrentExchange => _exchange.SelectedIndex <= 0 ? "" : (string)_exchange.SelectedItem!;
