@@ -177,11 +177,11 @@ public sealed class RejectionLogPage : ReportPageBase
         Grid.Rows.Clear();
         foreach (var r in rows)
         {
-            var item = Grid.Rows.Add(r.Date?.ToString("dd/MM/yyyy hh:mm tt") ?? "—", r.Message, r.Username,
+            var index = Grid.Rows.Add(r.Date?.ToString("dd/MM/yyyy hh:mm tt") ?? "—", r.Message, r.Username,
                 r.Symbol, r.Type, r.Quantity.ToString("0.##", Draw.In), Draw.Money(r.Price, 2),
                 r.ReferencePrice is > 0 ? Draw.Money(r.ReferencePrice.Value, 2) : "—",
                 Dash(r.IpAddress), Dash(r.DeviceId), Dash(r.TradeBy));
-            var row = Grid.Rows[item];
+            var row = Grid.Rows[index];
             row.Cells[1].ToolTipText = r.Message;
             row.Cells[4].Style.ForeColor = r.Type.Equals("BUY", StringComparison.OrdinalIgnoreCase) ? Theme.Up : Theme.Down;
             row.Cells[4].Style.Font = Theme.Ui(9.0f, FontStyle.Bold);
