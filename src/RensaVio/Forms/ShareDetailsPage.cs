@@ -11,7 +11,7 @@ using RensaVio.UI;
 namespace RensaVio.Forms;
 
 /// <summary>
-/// M4 — Share Details: the commission chain (profit/loss percentages and brokerage amounts for each level).
+/// Share Details: the commission chain (profit/loss percentages and brokerage amounts for each level).
 /// Read: GET api/user/{id}/sharing, two blocks:
 /// pl_sharing: {"person":"Admin ( DEMO90 )","share":"1%"}.
 /// brokerage_sharing: {"person":"Admin ( DEMO90 )","share":"400"}.

@@ -9,7 +9,7 @@ using RensaVio.UI;
 namespace RensaVio.Forms;
 
 /// <summary>
-/// REP3 — StatusWise Users: filter by status type (Bet / Close Only / Margin Square Off /
+/// StatusWise Users: filter by status type (Bet / Close Only / Margin Square Off /
 /// Account) plus Username / Exchange / On-Off, and return the users that hold the state (On)
 /// or do not hold it (Off). Columns: ☐, User, User Type, Parent User, Status.
 ///
