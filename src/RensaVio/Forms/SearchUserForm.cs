@@ -56,10 +56,10 @@ public sealed class SearchUserForm : Form
         _top.Controls.AddRange(new Control[] { label, _box, _bolt });
         void PlaceTop()
         {
-            int H = _top.Height;
-            label.SetBounds(Dpi.S(8), 0, Dpi.S(62), H);
-            _bolt.SetBounds(_top.Width - Dpi.S(36), (H - Dpi.S(22)) / 2, Dpi.S(26), Dpi.S(22));
-            _box.SetBounds(Dpi.S(70), (H - Dpi.S(22)) / 2, Math.Max(Dpi.S(40), _bolt.Left - Dpi.S(78)), Dpi.S(22));
+            int h = _top.Height;
+            label.SetBounds(Dpi.S(8), 0, Dpi.S(62), h);
+            _bolt.SetBounds(_top.Width - Dpi.S(36), (h - Dpi.S(22)) / 2, Dpi.S(26), Dpi.S(22));
+            _box.SetBounds(Dpi.S(70), (h - Dpi.S(22)) / 2, Math.Max(Dpi.S(40), _bolt.Left - Dpi.S(78)), Dpi.S(22));
         }
         _top.Resize += (_, _) => PlaceTop();
         PlaceTop();
@@ -82,7 +82,7 @@ public sealed class SearchUserForm : Form
         _open.Show(owner);
     }
 
-    /// <summary>A known tree for the Express build.</summary>
+    /// <summary>A known tree for the offline previews.</summary>
     public void FillPreview()
     {
         _ready = true;
