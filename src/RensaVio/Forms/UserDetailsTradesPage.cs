@@ -91,8 +91,7 @@ public sealed class UserDetailsTradesPage : ReportPageBase
         try
         {
             DateTime from = _from.Value.Date, to = _to.Value.Date;
-            UserOption? selected = _user.SelectedItem as UserOption;
-            long? userId = selected?.Id;
+            long? userId = (_user.SelectedItem as UserOption)?.Id;
             string? exchange = _exchange.SelectedIndex > 0 ? (string)_exchange.SelectedItem! : null;
             string? symbol = _symbol.SelectedIndex > 0 ? (string)_symbol.SelectedItem! : null;
             string pick = _status.SelectedItem as string ?? "All";
@@ -142,10 +141,10 @@ public sealed class UserDetailsTradesPage : ReportPageBase
             return TradeData.Sample().Rows.Where(r => userId is null or 0 || r.UserId == userId).ToList();
         }
 
-        string who = "";
-        if (userId is long u && u > 0) who += "&user_id=" + u;
-        if (!string.IsNullOrEmpty(exchange)) who += "&exchange=" + Uri.EscapeDataString(exchange);
-        if (!string.IsNullOrEmpty(symbol)) who += "&symbol=" + Uri.EscapeDataString(symbol);
+        string filters = "";
+        if (userId is long u && u > 0) filters += "&user_id=" + u;
+        if (!string.IsNullOrEmpty(exchange)) filters += "&exchange=" + Uri.EscapeDataString(exchange);
+        if (!string.IsNullOrEmpty(symbol)) filters += "&symbol=" + Uri.EscapeDataString(symbol);
 
         string[] kinds = ApiStatuses(status);
         var urls = new List<string>();
@@ -155,9 +154,9 @@ public sealed class UserDetailsTradesPage : ReportPageBase
             string st = k.Length == 0 ? "" : "&status=" + k;
             if (dayCount <= MaxDayRequests)
                 for (DateTime d = from; d <= to; d = d.AddDays(1))
-                    urls.Add($"api/trade/admin-list?limit=5000&date={d:yyyy-MM-dd}{st}{who}");
+                    urls.Add($"api/trade/admin-list?limit=5000&date={d:yyyy-MM-dd}{st}{filters}");
             else
-                urls.Add($"api/trade/admin-list?limit=5000&period={Uri.EscapeDataString($"{from:yyyy-MM-dd} To {to:yyyy-MM-dd}")}" + st + who);
+                urls.Add($"api/trade/admin-list?limit=5000&period={Uri.EscapeDataString($"{from:yyyy-MM-dd} To {to:yyyy-MM-dd}")}" + st + filters);
         }
 
         var rows = new List<TradeRow>();
