@@ -344,8 +344,8 @@ public sealed class CreateUserPage : Panel
         for (var i = 0; i < Exchanges.Length; i++)
         {
             var group = GroupFor(Exchanges[i]);
-            var row = _grid.Rows.Add(false, Exchanges[i], true, false, group);
-            var combo = (DataGridViewComboBoxCell)_grid.Rows[row].Cells[4];
+            var index = _grid.Rows.Add(false, Exchanges[i], true, false, group);
+            var combo = (DataGridViewComboBoxCell)_grid.Rows[index].Cells[4];
             combo.Items.Add(group);
             combo.Value = group;
             combo.FlatStyle = FlatStyle.Flat;
@@ -432,9 +432,8 @@ public sealed class CreateUserPage : Panel
         }
 
         // Masters only.
-        var showMaster = master;
         _headSharing.Visible = _plLabel.Visible = _brkLabel.Visible
-            = _plShare.Visible = _brkShare.Visible = _plNote.Visible = _brkNote.Visible = showMaster;
+            = _plShare.Visible = _brkShare.Visible = _plNote.Visible = _brkNote.Visible = master;
         _headExchange.Visible = true;
         _grid.Visible = !master;
         _autoSquare.Visible = _autoSquareLabel.Visible = !master;
@@ -475,9 +474,9 @@ public sealed class CreateUserPage : Panel
         y += S(40);
 
         // Save and Cancel sit side by side, each half the content width.
-        int half2 = S(248);
-        _save.SetBounds(S(14), y, half2, S(28));
-        _cancel.SetBounds(S(14) + half2 + S(6), y, half2, S(28));
+        int buttonWidth = S(248);
+        _save.SetBounds(S(14), y, buttonWidth, S(28));
+        _cancel.SetBounds(S(14) + buttonWidth + S(6), y, buttonWidth, S(28));
         y += S(34);
         _status.SetBounds(S(14), y, S(500), S(60));
         y += S(66);
@@ -649,7 +648,7 @@ public sealed class CreateUserPage : Panel
         var exchanges = master ? _exSwitches.Where(x => x.sw.Checked).Select(x => x.label.Text).ToList() : SelectedExchanges();
 
         // The per-exchange grid config the detail drill-in reads back.
-        var exCfg = new Dictionary<string, object?> { ["high_low_exchanges"] = highLow };
+        var detailSettings = new Dictionary<string, object?> { ["high_low_exchanges"] = highLow };
         if (!master)
         {
             var map = new Dictionary<string, object?>();
@@ -663,9 +662,9 @@ public sealed class CreateUserPage : Panel
                     group = row.Cells[4].Value as string ?? "",
                 };
             }
-            exCfg["desktop_exchange_settings"] = map;
+            detailSettings["desktop_exchange_settings"] = map;
         }
-        else exCfg["desktop_add_master"] = _addMaster.Checked;
+        else detailSettings["desktop_add_master"] = _addMaster.Checked;
 
         var body = new Dictionary<string, object?>
         {
@@ -677,7 +676,7 @@ public sealed class CreateUserPage : Panel
             ["coin_balance"] = long.Parse(_credit.Text.Trim().Length == 0 ? "0" : _credit.Text.Trim(), System.Globalization.CultureInfo.InvariantCulture),
             ["exchange_allow"] = CsvOrNull(exchanges),
             ["high_low_exchanges"] = highLow,
-            ["detail_settings"] = exCfg,
+            ["detail_settings"] = detailSettings,
             ["change_password_on_first_login"] = _changePw.Checked,
             ["margin_square_off"] = !master && _autoSquare.Checked,
             ["profit_loss_sharing"] = master ? Parse(_plShare.Text) : 0,
