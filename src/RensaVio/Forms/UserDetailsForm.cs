@@ -242,8 +242,7 @@ public sealed partial class UserDetailsForm : Form
                 b.BackColor = Color.FromArgb(248, 248, 248);
                 b.ForeColor = on ? TabOn : Color.FromArgb(50, 50, 50);
                 b.Font = on ? _boldFont : _plainFont;
-                int w = TextRenderer.MeasureText(t, b.Font).Width + Dpi.S(18);
-                b.Width = w;
+                b.Width = TextRenderer.MeasureText(t, b.Font).Width + Dpi.S(18);
                 b.Invalidate();
             }
         _tabs.Invalidate();
@@ -345,16 +344,16 @@ public sealed partial class UserDetailsForm : Form
         double profit = data.BookTotal ?? data.Groups.Sum(g => g.Pl);
         foreach (var g in data.Groups)
         {
-            double marg = g.Legs.Sum(l => l.Margin);
+            double margin = g.Legs.Sum(l => l.Margin);
             int idx = _grid.Rows.Add("View", g.Exchange, g.Symbol, g.Side, g.Quantity.ToString("0.##", Draw.In),
-                N2(g.AvgRate), N2(g.Cmp), N2(g.Pl), N2(g.PlPercent) + "%", N2(marg));
+                N2(g.AvgRate), N2(g.Cmp), N2(g.Pl), N2(g.PlPercent) + "%", N2(margin));
             var row = _grid.Rows[idx];
             row.Cells[0].Value = "▶";
             // Buy / Sell in bold, coloured by side.
-            row.Cells[3].Style.ForeColor = g.Side == "BUY" ? RensaVio.UI.Theme.Up : RensaVio.UI.Theme.Down;
+            row.Cells[3].Style.ForeColor = g.Side == "BUY" ? Theme.Up : Theme.Down;
             row.Cells[3].Style.Font = _boldFont;
-            var pc = System.Math.Abs(g.Pl) < 0.005 ? Color.Black : (g.Pl > 0 ? RensaVio.UI.Theme.Up : RensaVio.UI.Theme.Down);
-            row.Cells[7].Style.ForeColor = row.Cells[8].Style.ForeColor = pc;
+            var plColor = Math.Abs(g.Pl) < 0.005 ? Color.Black : (g.Pl > 0 ? Theme.Up : Theme.Down);
+            row.Cells[7].Style.ForeColor = row.Cells[8].Style.ForeColor = plColor;
         }
         _grid.ClearSelection();
         _grid.ResumeLayout();
@@ -366,9 +365,9 @@ public sealed partial class UserDetailsForm : Form
     {
         _footLeft.Text = $"PL : {N2(pl)} | BK : {N2(bk)} | BAL : {N2(bal)} | CRD : {N2(crd)} | EQT : {N2(eqt)}";
         _footRight.Text = "Total P/L : " + N2(pl);
-        _footRight.ForeColor = System.Math.Abs(pl) < 0.005 ? RensaVio.UI.Theme.Up : (pl > 0 ? RensaVio.UI.Theme.Up : RensaVio.UI.Theme.Down);
+        _footRight.ForeColor = Math.Abs(pl) < 0.005 ? Theme.Up : (pl > 0 ? Theme.Up : Theme.Down);
         // Resize the PL|BK|BAL|CRD|EQT box to hug its label.
         int w = TextRenderer.MeasureText(_footLeft.Text, _footLeft.Font).Width + Dpi.S(20);
-        _footBox.Width = System.Math.Max(Dpi.S(280), w);
+        _footBox.Width = Math.Max(Dpi.S(280), w);
     }
 }
