@@ -32,8 +32,8 @@ public static class UserCreateData
                 if (label.Length == 0) label = Str(u, "name");
                 double cap = u.TryGetProperty("child_pl_cap", out var cp) && cp.ValueKind == JsonValueKind.Number
                     ? cp.GetDouble() : 100;
-                if (u.TryGetProperty("id", out var id) && id.TryGetInt64(out var mid))
-                    list.Add(new MasterOption(mid, label.ToUpperInvariant(), cap));
+                if (u.TryGetProperty("id", out var id) && id.TryGetInt64(out var masterId))
+                    list.Add(new MasterOption(masterId, label.ToUpperInvariant(), cap));
             }
         list.Sort((a, b) => string.Compare(a.Label, b.Label, StringComparison.OrdinalIgnoreCase));
         return list;
@@ -43,12 +43,12 @@ public static class UserCreateData
     {
         if (!root.TryGetProperty("user", out var u) || u.ValueKind != JsonValueKind.Object)
             return new ViewerLimits(100, 0, 0);
-        double plcap = Num(u, "profit_loss_sharing");
+        double plSharing = Num(u, "profit_loss_sharing");
         double brk = Num(u, "brk_sharing");
-        double crd = Num(u, "coin_balance");
-        double mine = u.TryGetProperty("child_pl_cap", out var cp) && cp.ValueKind == JsonValueKind.Number
-            ? cp.GetDouble() : Math.Max(0, 100 - plcap);
-        return new ViewerLimits(Math.Clamp(mine, 0, 100), brk, crd);
+        double credit = Num(u, "coin_balance");
+        double childCap = u.TryGetProperty("child_pl_cap", out var cp) && cp.ValueKind == JsonValueKind.Number
+            ? cp.GetDouble() : Math.Max(0, 100 - plSharing);
+        return new ViewerLimits(Math.Clamp(childCap, 0, 100), brk, credit);
     }
 
     static string Str(JsonElement obj, string name) =>
