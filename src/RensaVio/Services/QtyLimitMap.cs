@@ -17,7 +17,7 @@ public static class QtyLimitMap
     public static bool IsLotBook(string exchange) => !UnitBooks.Contains(exchange ?? string.Empty);
 
     /// <summary>Max and breakup quantities for one ticket, shown in lots on lot-traded books.</summary>
-    public static QtyLimit Ticket(string exchange, double lotSize, QtyGroupDef group, QtyLimit? ov)
+    public static QtyLimit Ticket(string exchange, double lotSize, QtyGroupDef group, QtyLimit? savedLimit)
     {
         double lot = Math.Max(1, lotSize);
         bool lotBook = IsLotBook(exchange);
@@ -44,8 +44,8 @@ public static class QtyLimitMap
 
         int lots = group.Lots > 0 ? group.Lots : 0;
         int cap = group.MaxCap > 0 ? group.MaxCap : 0;
-        double savedMax = ov?.Max ?? 0;
-        double savedBreakup = ov?.Breakup ?? 0;
+        double savedMax = savedLimit?.Max ?? 0;
+        double savedBreakup = savedLimit?.Breakup ?? 0;
 
         if (lots > 0)
         {
@@ -142,20 +142,20 @@ public static class QtyLimitMap
     }
 
     /// <summary>The trader's already-assigned group id for one book, or "" if none is recorded.</summary>
-    public static string AssignedGroup(System.Text.Json.Nodes.JsonObject ds, string exchange)
+    public static string AssignedGroup(System.Text.Json.Nodes.JsonObject detail, string exchange)
     {
-        if (ds?["group_quantity_group"] is not System.Text.Json.Nodes.JsonObject m) return "";
+        if (detail?["group_quantity_group"] is not System.Text.Json.Nodes.JsonObject m) return "";
         var node = m[exchange] ?? m[exchange.ToUpperInvariant()] ?? m[exchange.ToLowerInvariant()];
         return node is System.Text.Json.Nodes.JsonValue v && v.TryGetValue<string>(out var s) ? s : (node?.ToString() ?? "");
     }
 
     /// <summary>Limits already on the trader's own row, if the server pre-filled them.</summary>
-    public static Dictionary<string, QtyLimit> FromDetail(System.Text.Json.Nodes.JsonObject ds, string exchange)
+    public static Dictionary<string, QtyLimit> FromDetail(System.Text.Json.Nodes.JsonObject detail, string exchange)
     {
         var map = new Dictionary<string, QtyLimit>(StringComparer.OrdinalIgnoreCase);
         foreach (string key in new[] { "script_quantity_settings", "group_quantity_settings" })
         {
-            if (ds?[key] is not System.Text.Json.Nodes.JsonObject jo) continue;
+            if (detail?[key] is not System.Text.Json.Nodes.JsonObject jo) continue;
             using var doc = JsonDocument.Parse(jo.ToJsonString());
             foreach (var kv in Parse(doc.RootElement, exchange)) map[kv.Key] = kv.Value;
         }
