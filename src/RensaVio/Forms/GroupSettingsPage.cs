@@ -459,9 +459,9 @@ public sealed class GroupSettingsPage : Panel
         return new JsonObject();
     }
 
-    private static string GroupId(JsonObject ds, string exchange)
+    private static string GroupId(JsonObject detail, string exchange)
     {
-        if (ds["group_quantity_group"] is JsonObject map)
+        if (detail["group_quantity_group"] is JsonObject map)
         {
             var node = map[exchange] ?? map[exchange.ToUpperInvariant()] ?? map[exchange.ToLowerInvariant()];
             if (node is JsonValue v && v.TryGetValue<string>(out var s))
