@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using RensaVio.Services;
 using RensaVio.UI;
-using ApiException = RensaVio.Services.ApiException;
 
 namespace RensaVio.Forms;
 
@@ -179,9 +178,8 @@ public sealed partial class QuantitySettingsPage : Panel
             // so the other exchanges are sent back unchanged.
             using var doc = await _api.GetJsonAsync("api/user/" + _user.Id.ToString(CultureInfo.InvariantCulture));
             var detail = DetailOf(UserOf(doc.RootElement));
-            var excOnly = ToMapObject(items);
             var script = detail["script_quantity_settings"] as JsonObject ?? new JsonObject();
-            script[exchange] = excOnly;
+            script[exchange] = ToMapObject(items);
             detail["script_quantity_settings"] = script;
             var group = detail["group_quantity_settings"] as JsonObject ?? new JsonObject();
             group[exchange] = ToMapObject(items); // a node can't sit under two parents
