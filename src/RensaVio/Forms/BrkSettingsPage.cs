@@ -201,9 +201,9 @@ public sealed class BrkSettingsPage : ReportPageBase
         }
 
         // The exchange's scripts, taken from the market catalogue.
-        string q = "api/market/live?watchlist=0&slim=1&settings_tab=1&include_sgx=1&limit=8000"
-                 + "&category=" + Uri.EscapeDataString(exchange);
-        using JsonDocument doc = await Api.GetJsonAsync(q);
+        string url = "api/market/live?watchlist=0&slim=1&settings_tab=1&include_sgx=1&limit=8000"
+                   + "&category=" + Uri.EscapeDataString(exchange);
+        using JsonDocument doc = await Api.GetJsonAsync(url);
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         _rows.Clear();
         _headChecked = false;   // the new rows start unticked
@@ -257,8 +257,7 @@ public sealed class BrkSettingsPage : ReportPageBase
     /// edited, keyed by the script id, the symbol and symbol-exchange.</summary>
     private void Write(BrkRow row, string amount)
     {
-        var map = _symbolWise ? _lotValues : _values;
-        Stamp(map, row, amount);
+        Stamp(_symbolWise ? _lotValues : _values, row, amount);
     }
 
     private static void Stamp(Dictionary<string, string> map, BrkRow row, string amount)
