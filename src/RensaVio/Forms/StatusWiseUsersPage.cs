@@ -87,8 +87,7 @@ public sealed class StatusWiseUsersPage : ReportPageBase
         // Reloading the user list keeps the current username choice.
         try
         {
-            var rows = Preview ? UserListData.Sample() : await FetchAsync();
-            _all = rows;
+            _all = Preview ? UserListData.Sample() : await FetchAsync();
             if (IsDisposed)
             {
                 return;
