@@ -62,12 +62,12 @@ public sealed partial class UserDetailsForm : Form
         _trades = new UserDetailsTradesPage(api, session, user) { Visible = false, Dock = DockStyle.Fill };
         _deleted = new DeletedTradesPage(api, session, user) { Visible = false, Dock = DockStyle.Fill };
         _scripts = new ScriptMasterPage(api, session, userDetails: true) { Visible = false, Dock = DockStyle.Fill };
-        _groups = new GroupSettingsPage(api, session.Token == "preview", user) { Visible = false, Dock = DockStyle.Fill };
-        _qty = new QuantitySettingsPage(api, session.Token == "preview", user) { Visible = false, Dock = DockStyle.Fill };
+        _groups = new GroupSettingsPage(api, _preview, user) { Visible = false, Dock = DockStyle.Fill };
+        _qty = new QuantitySettingsPage(api, _preview, user) { Visible = false, Dock = DockStyle.Fill };
         _brk = new BrkSettingsPage(api, session, user) { Visible = false, Dock = DockStyle.Fill };
         _margin = new TradeMarginPage(api, session, user) { Visible = false, Dock = DockStyle.Fill };
         _credit = new UserDetailsCreditPage(api, session, user) { Visible = false, Dock = DockStyle.Fill };
-        _share = new ShareDetailsPage(api, session.Token == "preview", user) { Visible = false, Dock = DockStyle.Fill };
+        _share = new ShareDetailsPage(api, _preview, user) { Visible = false, Dock = DockStyle.Fill };
         _summary = new AccountSummaryPage(api, session, user) { Visible = false, Dock = DockStyle.Fill };
         _settle = new SettlementPage(api, session, user) { Visible = false, Dock = DockStyle.Fill };
         _rejects = new RejectionLogPage(api, session, user) { Visible = false, Dock = DockStyle.Fill };
