@@ -30,11 +30,11 @@ public sealed class CandleChartForm : Form
     protected override void OnPaint(PaintEventArgs e)
     {
         base.OnPaint(e);
-        var G = e.Graphics;
-        G.SmoothingMode = SmoothingMode.AntiAlias;
+        var g = e.Graphics;
+        g.SmoothingMode = SmoothingMode.AntiAlias;
 
         var area = new Rectangle(Dpi.S(70), Dpi.S(40), ClientSize.Width - Dpi.S(90), ClientSize.Height - Dpi.S(90));
-        TextRenderer.DrawText(G, _caption, Theme.Ui(10f, FontStyle.Bold), new Point(Dpi.S(14), Dpi.S(10)), Theme.TextDark);
+        TextRenderer.DrawText(g, _caption, Theme.Ui(10f, FontStyle.Bold), new Point(Dpi.S(14), Dpi.S(10)), Theme.TextDark);
         if (_candles.Count == 0 || area.Width < 50 || area.Height < 50) return;
 
         double hi = _candles.Max(c => c.High), lo = _candles.Min(c => c.Low);
@@ -48,8 +48,8 @@ public sealed class CandleChartForm : Form
             {
                 double v = lo + (hi - lo) * i / 5;
                 float y = Y(v);
-                G.DrawLine(grid, area.Left, y, area.Right, y);
-                TextRenderer.DrawText(G, v.ToString("0.00", Draw.In), Theme.Ui(8f), new Rectangle(0, (int)y - Dpi.S(8), area.Left - Dpi.S(6), Dpi.S(16)), Color.FromArgb(90, 96, 106),
+                g.DrawLine(grid, area.Left, y, area.Right, y);
+                TextRenderer.DrawText(g, v.ToString("0.00", Draw.In), Theme.Ui(8f), new Rectangle(0, (int)y - Dpi.S(8), area.Left - Dpi.S(6), Dpi.S(16)), Color.FromArgb(90, 96, 106),
                     TextFormatFlags.Right | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
             }
 
@@ -62,13 +62,13 @@ public sealed class CandleChartForm : Form
             Color tone = c.Close >= c.Open ? Color.FromArgb(22, 163, 74) : Color.FromArgb(220, 38, 38);
             using var pen = new Pen(tone, Math.Max(1f, Dpi.K));
             using var brush = new SolidBrush(tone);
-            G.DrawLine(pen, x, Y(c.High), x, Y(c.Low));                       // wick
+            g.DrawLine(pen, x, Y(c.High), x, Y(c.Low));                       // wick
             float top = Y(Math.Max(c.Open, c.Close)), bot = Y(Math.Min(c.Open, c.Close));
-            G.FillRectangle(brush, x - body / 2, top, body, Math.Max(1f, bot - top)); // candle body
+            g.FillRectangle(brush, x - body / 2, top, body, Math.Max(1f, bot - top)); // candle body
             if (i == _focus)
             {
                 using var focus = new Pen(Color.FromArgb(255, 128, 0), Math.Max(1f, Dpi.K * 1.5f)) { DashStyle = DashStyle.Dash };
-                G.DrawLine(focus, x, area.Top, x, area.Bottom);               // mark the alerted candle
+                g.DrawLine(focus, x, area.Top, x, area.Bottom);               // mark the alerted candle
             }
         }
 
@@ -80,13 +80,13 @@ public sealed class CandleChartForm : Form
             float x = area.Left + bw * (idx + 0.5f);
             var t = _candles[idx].Time;
             string lab = _candles[0].Time.Date == _candles[^1].Time.Date ? t.ToString("HH:mm") : t.ToString("dd/MM HH:mm");
-            TextRenderer.DrawText(G, lab, Theme.Ui(8f), new Rectangle((int)x - Dpi.S(34), area.Bottom + Dpi.S(6), Dpi.S(68), Dpi.S(16)), Color.FromArgb(90, 96, 106),
+            TextRenderer.DrawText(g, lab, Theme.Ui(8f), new Rectangle((int)x - Dpi.S(34), area.Bottom + Dpi.S(6), Dpi.S(68), Dpi.S(16)), Color.FromArgb(90, 96, 106),
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix);
         }
 
         // focused candle details
         var f = _candles[Math.Clamp(_focus, 0, _candles.Count - 1)];
-        TextRenderer.DrawText(G, $"{f.Time:dd/MM/yyyy HH:mm}   O {f.Open:0.00}   H {f.High:0.00}   L {f.Low:0.00}   C {f.Close:0.00}   Vol {f.Volume:0}",
+        TextRenderer.DrawText(g, $"{f.Time:dd/MM/yyyy HH:mm}   O {f.Open:0.00}   H {f.High:0.00}   L {f.Low:0.00}   C {f.Close:0.00}   Vol {f.Volume:0}",
             Theme.Ui(8.5f), new Point(area.Left, ClientSize.Height - Dpi.S(26)), Color.FromArgb(60, 66, 76));
     }
 }

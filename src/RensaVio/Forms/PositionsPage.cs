@@ -30,7 +30,7 @@ public sealed class PositionsPage : ReportPageBase
     private double _m2mSnap;                     // pinned mark-to-market; holds until a reload
     private double _realised, _brk;              // book-wide, captured from the same /all-positions payload as _bookTotal
     private readonly System.Windows.Forms.Timer _live = new() { Interval = 400 };
-    private readonly System.Windows.Forms.Timer _struct = new() { Interval = 8000 };
+    private readonly System.Windows.Forms.Timer _reload = new() { Interval = 8000 };
 
     private readonly UserOption _allUsers = new(0, "All Users");
 
@@ -77,7 +77,7 @@ public sealed class PositionsPage : ReportPageBase
         _live.Tick += (_, _) => { if (Visible && !Preview) PaintLive(); };
         // Grid rows reload silently on a slower timer, so the book stays current. Silent, so
         // the Loading/Refresh state stays untouched.
-        _struct.Tick += async (_, _) =>
+        _reload.Tick += async (_, _) =>
         {
             if (Visible && !Busy && !_liveBusy && !Preview) await ViewAsync(silent: true);
         };
@@ -86,13 +86,13 @@ public sealed class PositionsPage : ReportPageBase
         {
             var on = Visible && !Preview;
             _live.Enabled = on && _quotes is null;
-            _struct.Enabled = on;
+            _reload.Enabled = on;
             if (on) PaintLive();
         };
         // Resume the timers once the handle exists. No-op when already on.
         HandleCreated += (_, _) =>
         {
-            if (Visible && !Preview) { _live.Enabled = _quotes is null; _struct.Enabled = true; }
+            if (Visible && !Preview) { _live.Enabled = _quotes is null; _reload.Enabled = true; }
         };
     }
 
@@ -102,7 +102,7 @@ public sealed class PositionsPage : ReportPageBase
         {
             if (_quotes is not null) _quotes.Updated -= OnQuotes;
             _live.Dispose();
-            _struct.Dispose();
+            _reload.Dispose();
             _viewIcon?.Dispose();
         }
         base.Dispose(disposing);
