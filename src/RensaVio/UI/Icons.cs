@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
-using Drawing2D = System.Drawing.Drawing2D;
 
 namespace RensaVio.UI;
 
@@ -15,8 +14,8 @@ public static class Icons
     {
         var bmp = new Bitmap(size, size);
         using var g = Graphics.FromImage(bmp);
-        g.SmoothingMode = Drawing2D.SmoothingMode.AntiAlias;
-        g.PixelOffsetMode = Drawing2D.PixelOffsetMode.HighQuality;
+        g.SmoothingMode = SmoothingMode.AntiAlias;
+        g.PixelOffsetMode = PixelOffsetMode.HighQuality;
         g.Clear(Color.Transparent);
         float k = size / 28f;
         g.ScaleTransform(k, k);
@@ -84,7 +83,7 @@ public static class Icons
         using var path = Round(new RectangleF(3, 3, 20, 14), 4);
         g.FillPath(blue, path);
         g.FillPolygon(blue, new[] { new PointF(7, 15), new PointF(8, 23), new PointF(15, 15) });
-        using var lines = new Pen(Color.White, 1.5f) { StartCap = System.Drawing.Drawing2D.LineCap.Round, EndCap = System.Drawing.Drawing2D.LineCap.Round };
+        using var lines = new Pen(Color.White, 1.5f) { StartCap = LineCap.Round, EndCap = LineCap.Round };
         g.DrawLine(lines, 7, 8.5f, 19, 8.5f); g.DrawLine(lines, 7, 12.2f, 15, 12.2f);
     }
 
@@ -101,14 +100,14 @@ public static class Icons
     private static void DrawMarketWatch(Graphics g)
     {
         using var path = Round(new RectangleF(2, 3, 24, 18), 3);
-        using var face = new Drawing2D.LinearGradientBrush(new RectangleF(2, 3, 24, 18),
+        using var face = new LinearGradientBrush(new RectangleF(2, 3, 24, 18),
             Color.FromArgb(60, 150, 230), Color.FromArgb(25, 95, 180), 90f);
         g.FillPath(face, path);
         using var grey = new SolidBrush(Color.FromArgb(110, 125, 150));
         g.FillRectangle(grey, 11, 21, 6, 3);
         g.FillRectangle(grey, 7, 24, 14, 2);
         using var wave = new Pen(Color.White, 2.2f)
-        { LineJoin = Drawing2D.LineJoin.Round, StartCap = System.Drawing.Drawing2D.LineCap.Round, EndCap = System.Drawing.Drawing2D.LineCap.Round };
+        { LineJoin = LineJoin.Round, StartCap = LineCap.Round, EndCap = LineCap.Round };
         g.DrawLines(wave, new[] { new PointF(6, 16), new PointF(11, 11), new PointF(15, 14), new PointF(22, 7) });
     }
 
@@ -140,7 +139,7 @@ public static class Icons
             g.DrawLine(grid, 12, y, 26, y);
         g.DrawLine(grid, 19, 3, 19, 25);
         g.FillRectangle(green, 2, 6, 16, 16);
-        using var x = new Pen(Color.White, 2.4f) { StartCap = System.Drawing.Drawing2D.LineCap.Round, EndCap = System.Drawing.Drawing2D.LineCap.Round };
+        using var x = new Pen(Color.White, 2.4f) { StartCap = LineCap.Round, EndCap = LineCap.Round };
         g.DrawLine(x, 6, 10, 14, 18);
         g.DrawLine(x, 14, 10, 6, 18);
     }
@@ -151,10 +150,10 @@ public static class Icons
         g.DrawLine(axis, 3, 3, 3, 25);
         g.DrawLine(axis, 3, 25, 26, 25);
 
-        using var up = new Pen(Color.FromArgb(40, 170, 80), 2.6f) { LineJoin = Drawing2D.LineJoin.Round };
+        using var up = new Pen(Color.FromArgb(40, 170, 80), 2.6f) { LineJoin = LineJoin.Round };
         g.DrawLines(up, new[] { new PointF(5, 20), new PointF(11, 13), new PointF(16, 17), new PointF(24, 6) });
 
-        using var down = new Pen(Color.FromArgb(215, 50, 50), 2.2f) { LineJoin = Drawing2D.LineJoin.Round };
+        using var down = new Pen(Color.FromArgb(215, 50, 50), 2.2f) { LineJoin = LineJoin.Round };
         g.DrawLines(down, new[] { new PointF(5, 11), new PointF(10, 19), new PointF(15, 22), new PointF(24, 23) });
     }
 
@@ -174,7 +173,7 @@ public static class Icons
         g.FillEllipse(b, 13, 13, 14, 14);
         using var ring = new Pen(Color.White, 1.4f);
         g.DrawEllipse(ring, 13, 13, 14, 14);
-        using var w = new Pen(Color.White, 2f) { StartCap = System.Drawing.Drawing2D.LineCap.Round, EndCap = System.Drawing.Drawing2D.LineCap.Round };
+        using var w = new Pen(Color.White, 2f) { StartCap = LineCap.Round, EndCap = LineCap.Round };
         switch (kind)
         {
             case DocBadge.Cross:
@@ -294,7 +293,7 @@ public static class Icons
         using var fill = new SolidBrush(Color.FromArgb(235, 135, 30));
         g.FillEllipse(fill, 6, 7, 6, 6);
         g.FillPie(fill, 4.5f, 14f, 9f, 9f, 180, 180);
-        using var lines = new Pen(Color.FromArgb(40, 120, 200), 2f) { StartCap = System.Drawing.Drawing2D.LineCap.Round, EndCap = System.Drawing.Drawing2D.LineCap.Round };
+        using var lines = new Pen(Color.FromArgb(40, 120, 200), 2f) { StartCap = LineCap.Round, EndCap = LineCap.Round };
         g.DrawLine(lines, 16, 9, 23, 9);
         g.DrawLine(lines, 16, 14, 23, 14);
         g.DrawLine(lines, 16, 19, 23, 19);
@@ -340,7 +339,7 @@ public static class Icons
     /// <summary>Orange circular arrows.</summary>
     private static void DrawManageTrades(Graphics g)
     {
-        using var pen = new Pen(Orange, 2.4f) { StartCap = System.Drawing.Drawing2D.LineCap.Round, EndCap = System.Drawing.Drawing2D.LineCap.Round };
+        using var pen = new Pen(Orange, 2.4f) { StartCap = LineCap.Round, EndCap = LineCap.Round };
         g.DrawArc(pen, 4, 4, 16, 16, 200, 220);
         g.DrawArc(pen, 8, 8, 16, 16, 20, 220);
         g.DrawLine(pen, 18, 6, 22, 4);
@@ -400,7 +399,7 @@ public static class Icons
         using var blue = new SolidBrush(Blue);
         g.FillEllipse(blue, 5, 4, 6, 6);
         g.FillEllipse(blue, 16, 17, 6, 6);
-        using var slash = new Pen(Blue, 2.6f) { StartCap = System.Drawing.Drawing2D.LineCap.Round, EndCap = System.Drawing.Drawing2D.LineCap.Round };
+        using var slash = new Pen(Blue, 2.6f) { StartCap = LineCap.Round, EndCap = LineCap.Round };
         g.DrawLine(slash, 20, 6, 7, 22);
     }
 
@@ -432,7 +431,7 @@ public static class Icons
     {
         using var pen = new Pen(Blue, 2f);
         g.DrawEllipse(pen, 6, 6, 16, 16);
-        using var mid = new Pen(Blue, 2.4f) { StartCap = System.Drawing.Drawing2D.LineCap.Round, EndCap = System.Drawing.Drawing2D.LineCap.Round };
+        using var mid = new Pen(Blue, 2.4f) { StartCap = LineCap.Round, EndCap = LineCap.Round };
         using var centre = new SolidBrush(Color.White);
         g.FillEllipse(centre, 11, 11, 6, 6);
         g.DrawLine(mid, 14, 2, 14, 6);
@@ -444,8 +443,8 @@ public static class Icons
     /// <summary>Trend line up and down; the user variant adds a person.</summary>
     private static void DrawPlCard(Graphics g, bool withPerson)
     {
-        using var up = new Pen(Green, 2.4f) { StartCap = System.Drawing.Drawing2D.LineCap.Round, EndCap = System.Drawing.Drawing2D.LineCap.Round };
-        using var down = new Pen(Red, 2.4f) { StartCap = System.Drawing.Drawing2D.LineCap.Round, EndCap = System.Drawing.Drawing2D.LineCap.Round };
+        using var up = new Pen(Green, 2.4f) { StartCap = LineCap.Round, EndCap = LineCap.Round };
+        using var down = new Pen(Red, 2.4f) { StartCap = LineCap.Round, EndCap = LineCap.Round };
         if (withPerson)
         {
             using var person = new SolidBrush(Blue);
