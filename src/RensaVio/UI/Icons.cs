@@ -24,8 +24,8 @@ public static class Icons
         {
             case IconKind.Transfer: DrawTransfer(g); break;
             case IconKind.Connect: DrawConnect(g); break;
-            case IconKind.BookGreen: DrawBook(g, Color.FromArgb(46, 160, 90), Color.FromArgb(170, 225, 190)); break;
-            case IconKind.BookOrange: DrawBook(g, Color.FromArgb(235, 135, 30), Color.FromArgb(250, 215, 160)); break;
+            case IconKind.BookGreen: DrawBook(g, Green, Color.FromArgb(170, 225, 190)); break;
+            case IconKind.BookOrange: DrawBook(g, Orange, Color.FromArgb(250, 215, 160)); break;
             case IconKind.Chart: DrawChart(g); break;
             case IconKind.UserStar: DrawUser(g, Badge.Star); break;
             case IconKind.UserSearch: DrawUser(g, Badge.Search); break;
@@ -35,9 +35,9 @@ public static class Icons
             case IconKind.MarketWatch: DrawMarketWatch(g); break;
             case IconKind.DeletedTrades: DrawDoc(g, Color.FromArgb(215, 50, 50), DocBadge.Cross); break;
             case IconKind.ProfitLoss: DrawProfitLoss(g); break;
-            case IconKind.IntradayHistory: DrawDoc(g, Color.FromArgb(40, 120, 200), DocBadge.Clock); break;
+            case IconKind.IntradayHistory: DrawDoc(g, Blue, DocBadge.Clock); break;
             case IconKind.RejectionLog: DrawDoc(g, Color.FromArgb(215, 50, 50), DocBadge.Ban); break;
-            case IconKind.LoginHistory: DrawDoc(g, Color.FromArgb(235, 135, 30), DocBadge.Person); break;
+            case IconKind.LoginHistory: DrawDoc(g, Orange, DocBadge.Person); break;
             case IconKind.Pdf: DrawPdf(g); break;
             case IconKind.Excel: DrawExcel(g); break;
             case IconKind.UserWisePosition: DrawUserWise(g); break;
@@ -210,8 +210,8 @@ public static class Icons
 
     private static void DrawConnect(Graphics g)
     {
-        using var blue = new SolidBrush(Color.FromArgb(40, 120, 200));
-        using var pen = new Pen(Color.FromArgb(40, 120, 200), 3f);
+        using var blue = new SolidBrush(Blue);
+        using var pen = new Pen(Blue, 3f);
         g.FillEllipse(blue, 3, 3, 9, 9);
         g.FillEllipse(blue, 16, 16, 9, 9);
         g.DrawLine(pen, 10, 10, 18, 18);
@@ -235,9 +235,9 @@ public static class Icons
 
     private static void DrawChart(Graphics g)
     {
-        using var blue = new SolidBrush(Color.FromArgb(40, 120, 200));
-        using var orange = new SolidBrush(Color.FromArgb(235, 135, 30));
-        using var green = new SolidBrush(Color.FromArgb(46, 160, 90));
+        using var blue = new SolidBrush(Blue);
+        using var orange = new SolidBrush(Orange);
+        using var green = new SolidBrush(Green);
         g.FillRectangle(blue, 3, 14, 5, 11);
         g.FillRectangle(orange, 11, 6, 5, 19);
         g.FillRectangle(green, 19, 10, 5, 15);
@@ -252,7 +252,7 @@ public static class Icons
     /// <summary>Person disc with a small badge — star / search glass / info.</summary>
     private static void DrawUser(Graphics g, Badge badge)
     {
-        using var blue = new SolidBrush(Color.FromArgb(40, 120, 200));
+        using var blue = new SolidBrush(Blue);
         g.FillEllipse(blue, 6, 3, 10, 10);
         g.FillPie(blue, 1, 14, 20, 20, 180, 180);
         switch (badge)
@@ -269,7 +269,7 @@ public static class Icons
                 }
                 break;
             case Badge.Info:
-                using (var orange = new SolidBrush(Color.FromArgb(235, 135, 30)))
+                using (var orange = new SolidBrush(Orange))
                 {
                     g.FillEllipse(orange, 15, 14, 12, 12);
                     using var dot = new SolidBrush(Color.White);
@@ -284,16 +284,16 @@ public static class Icons
     private static void DrawUserList(Graphics g)
     {
         using var page = new SolidBrush(Color.FromArgb(232, 241, 252));
-        using var blue = new Pen(Color.FromArgb(40, 120, 200), 1.8f);
+        using var blue = new Pen(Blue, 1.8f);
         using (var path = Round(new RectangleF(2, 3, 24, 22), 3))
         {
             g.FillPath(page, path);
             g.DrawPath(blue, path);
         }
-        using var fill = new SolidBrush(Color.FromArgb(235, 135, 30));
+        using var fill = new SolidBrush(Orange);
         g.FillEllipse(fill, 6, 7, 6, 6);
         g.FillPie(fill, 4.5f, 14f, 9f, 9f, 180, 180);
-        using var lines = new Pen(Color.FromArgb(40, 120, 200), 2f) { StartCap = LineCap.Round, EndCap = LineCap.Round };
+        using var lines = new Pen(Blue, 2f) { StartCap = LineCap.Round, EndCap = LineCap.Round };
         g.DrawLine(lines, 16, 9, 23, 9);
         g.DrawLine(lines, 16, 14, 23, 14);
         g.DrawLine(lines, 16, 19, 23, 19);
