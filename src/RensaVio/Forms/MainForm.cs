@@ -45,7 +45,7 @@ public sealed class MainForm : Form
     private List<PositionGroup> _bookGroups = [];
     private double _bookPl, _bookM2mSnap;
     private bool _bookM2mPinned;
-    private double _bookRealised, _bookBk, _bookBal;
+    private double _bookRealised, _bookBrokerage, _bookBalance;
     private bool _houseBook;
     private bool _bookBusy;
 
@@ -83,8 +83,8 @@ public sealed class MainForm : Form
         BuildSidebar();
         Controls.Add(_sidebar);
 
-        _statusBar = (Panel)BuildStatusBar();
-        _toolbar = (Panel)BuildToolbar();
+        _statusBar = BuildStatusBar();
+        _toolbar = BuildToolbar();
         Controls.Add(_statusBar);
         Controls.Add(_toolbar);
         Controls.Add(BuildHeader());
@@ -213,7 +213,7 @@ public sealed class MainForm : Form
         return header;
     }
 
-    private Control BuildToolbar()
+    private Panel BuildToolbar()
     {
         // Flat white bar with a bottom rule — borderless toolbar buttons sit on it.
         var bar = new Panel
@@ -237,7 +237,7 @@ public sealed class MainForm : Form
             BackColor = Color.Transparent
         };
 
-        var page = Session.IsDesktopStaff(_session.Role)
+        var buttons = Session.IsDesktopStaff(_session.Role)
             ? new[]
             {
                 (IconKind.Transfer, "Market Watch"),
@@ -257,7 +257,7 @@ public sealed class MainForm : Form
                 (IconKind.BookOrange, "Orders"),
                 (IconKind.Chart, "Positions")
             };
-        foreach (var (icon, title) in page)
+        foreach (var (icon, title) in buttons)
         {
             var b = new Button
             {
@@ -323,7 +323,7 @@ public sealed class MainForm : Form
 
         _fileChildren.AddRange(new SideMenuItem[] { connected, about, changePassword, logout });
 
-        var viewSize = S(20);
+        var iconSize = S(20);
         var viewNames = new (string Title, IconKind? Icon, string Shortcut, Keys Key)[]
         {
             ("Market Watch", IconKind.Transfer, "Ctrl+M", Keys.Control | Keys.M),
@@ -338,17 +338,17 @@ public sealed class MainForm : Form
             ("Rejection Log", IconKind.RejectionLog, "", Keys.None),
             ("Login History", IconKind.LoginHistory, "", Keys.None)
         };
-        foreach (var (title, icon, key, kb) in viewNames)
+        foreach (var (title, icon, shortcut, keys) in viewNames)
         {
             var child = new SideMenuItem(title, true)
             {
                 Visible = false,
-                Shortcut = key,
-                Icon = icon is { } iconKind ? Icons.Make(iconKind, viewSize) : new Bitmap(viewSize, viewSize)
+                Shortcut = shortcut,
+                Icon = icon is { } iconKind ? Icons.Make(iconKind, iconSize) : new Bitmap(iconSize, iconSize)
             };
             child.Click += (_, _) => OpenViewPage(child);
             _viewChildren.Add(child);
-            if (kb != Keys.None) _shortcuts[kb] = child;
+            if (keys != Keys.None) _shortcuts[keys] = child;
         }
 
         // Users carries every account screen.  Search User is a window on top of the
@@ -357,7 +357,7 @@ public sealed class MainForm : Form
                  { ("Create User", IconKind.UserStar), ("User List", IconKind.UserList),
                    ("Search User", IconKind.UserSearch), ("StatusWise Users", IconKind.UserInfo) })
         {
-            var u = new SideMenuItem(name, true) { Visible = false, Icon = Icons.Make(icon, viewSize) };
+            var u = new SideMenuItem(name, true) { Visible = false, Icon = Icons.Make(icon, iconSize) };
             u.Click += (_, _) => OpenUsersPage(u);
             _usersChildren.Add(u);
         }
@@ -380,7 +380,7 @@ public sealed class MainForm : Form
                    ("User Logs New", IconKind.UserLogs, false),
                    ("Script Buffer Limit", IconKind.ScriptBuffer, false) })
         {
-            var r = new SideMenuItem(name, true) { Visible = false, Icon = Icons.Make(icon, viewSize), Flyout = flyout };
+            var r = new SideMenuItem(name, true) { Visible = false, Icon = Icons.Make(icon, iconSize), Flyout = flyout };
             if (flyout)
             {
                 r.Click += (_, _) => ShowAnalyticsFlyout(r);
@@ -393,12 +393,12 @@ public sealed class MainForm : Form
         var alert = new SideMenuItem("Notification Alert", true)
         {
             Visible = false,
-            Icon = Icons.Make(IconKind.Bell, viewSize)
+            Icon = Icons.Make(IconKind.Bell, iconSize)
         };
         alert.Click += (_, _) => OpenSettingsItem(alert);
         _settingsChildren.Add(alert);
 
-        var blank = new Bitmap(viewSize, viewSize);
+        var blank = new Bitmap(iconSize, iconSize);
         _statusBarItem = new SideMenuItem("Status Bar", true)
         {
             Visible = false,
@@ -411,9 +411,9 @@ public sealed class MainForm : Form
             Icon = blank,
             Checked = true
         };
-        var messages = new SideMenuItem("Messages", true) { Visible = false, Icon = Icons.Make(IconKind.Message, viewSize) };
+        var messages = new SideMenuItem("Messages", true) { Visible = false, Icon = Icons.Make(IconKind.Message, iconSize) };
         var tradingTime = new SideMenuItem("Exchange Time Schedule", true) { Visible = false, Icon = blank };
-        var mfa = new SideMenuItem("Configure 2FA", true) { Visible = false, Icon = Icons.Make(IconKind.Shield, viewSize) };
+        var mfa = new SideMenuItem("Configure 2FA", true) { Visible = false, Icon = Icons.Make(IconKind.Shield, iconSize) };
         foreach (var child in new[] { _statusBarItem, _toolBarItem, messages, tradingTime, mfa })
         {
             child.Click += (_, _) => OpenToolsItem(child);
@@ -905,23 +905,23 @@ public sealed class MainForm : Form
             try
             {
                 using var posJson = await _api.GetJsonAsync("api/trade/all-positions");
-                var d = PositionData.Parse(posJson.RootElement);
-                if (!d.Warming)
+                var positions = PositionData.Parse(posJson.RootElement);
+                if (!positions.Warming)
                 {
-                    _bookGroups = d.Groups;
-                    if (d.BookTotal is { } bt) _bookPl = bt;
+                    _bookGroups = positions.Groups;
+                    if (positions.BookTotal is { } bt) _bookPl = bt;
                     _bookM2mPinned = false;
-                    _bookRealised = d.Realised;
-                    _bookBk = d.Brokerage;
+                    _bookRealised = positions.Realised;
+                    _bookBrokerage = positions.Brokerage;
                     _quotes?.TrackPositions(_bookGroups);
                 }
                 using var statsJson = await _api.GetJsonAsync("api/dashboard-stats");
-                var s = DashboardData.Parse(statsJson.RootElement);
+                var stats = DashboardData.Parse(statsJson.RootElement);
 
                 // The bar shows the user's own wallet balance; the aggregate is only
                 // a fallback for an account that has none of its own.
-                _bookBal = s.MyCoinBalance ?? 0;
-                if (Math.Abs(_bookBal) < 1e-7) _bookBal = s.TotalCoinBalance;
+                _bookBalance = stats.MyCoinBalance ?? 0;
+                if (Math.Abs(_bookBalance) < 1e-7) _bookBalance = stats.TotalCoinBalance;
                 PaintBookBar();
             }
             catch (Exception) { }
@@ -946,15 +946,15 @@ public sealed class MainForm : Form
         // The reference is pinned on the first paint after each refresh, so P&L moves
         // from the server's figure by the change in the mark since then.
         if (!_bookM2mPinned) { _bookM2mSnap = m2m; _bookM2mPinned = true; }
-        var (pl, parity) = (_bookPl + (m2m - _bookM2mSnap), m2m);
+        var pl = _bookPl + (m2m - _bookM2mSnap);
 
-        _totals.Text = FormattableString.Invariant($"PL : {pl:0.00}      M2M : {parity:0.00}      REAL : {_bookRealised:0.00}      BK : {_bookBk:0.00}      BAL : {_bookBal:0.00}");
+        _totals.Text = FormattableString.Invariant($"PL : {pl:0.00}      M2M : {m2m:0.00}      REAL : {_bookRealised:0.00}      BK : {_bookBrokerage:0.00}      BAL : {_bookBalance:0.00}");
         _totals.ForeColor = Math.Abs(pl) < 0.005
-            ? Color.FromArgb(30, 34, 40)
+            ? Theme.TextDark
             : (pl > 0 ? Theme.Up : Theme.Down);
     }
 
-    private Control BuildStatusBar()
+    private Panel BuildStatusBar()
     {
         var bar = new Panel
         {
