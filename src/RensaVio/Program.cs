@@ -223,7 +223,7 @@ internal static class Program
         MainForm historyForm = new(demoSession);
         historyForm.PreviewLoginHistory();
         Save(historyForm, Path.Combine(folder, "login-history.png"),
-            () => historyForm.ExportLoginHistoryTest(folder));
+            () => historyForm.ExportReportSelfTest(folder));
 
         // Real path: a local listener that streams the saved JSON files,
         // so the report windows load through their actual request path.
@@ -261,12 +261,12 @@ internal static class Program
             MainForm real = new(realSession);
             real.PreviewLoginHistory();
             Save(real, Path.Combine(folder, "login-history-real.png"),
-                () => real.ExportLoginHistoryTest(Path.Combine(folder, "real")));
+                () => real.ExportReportSelfTest(Path.Combine(folder, "real")));
 
             MainForm realRej = new(realSession);
             realRej.PreviewRejectionLog();
             Save(realRej, Path.Combine(folder, "rejection-real.png"),
-                () => realRej.ExportLoginHistoryTest(Path.Combine(folder, "real-rej")));
+                () => realRej.ExportReportSelfTest(Path.Combine(folder, "real-rej")));
 
             // real CF-Margin report
             MainForm realCf = new(realSession);
@@ -278,17 +278,17 @@ internal static class Program
         MainForm rejectionForm = new(demoSession);
         rejectionForm.PreviewRejectionLog();
         Save(rejectionForm, Path.Combine(folder, "rejection-log.png"),
-            () => rejectionForm.ExportLoginHistoryTest(Path.Combine(folder, "rej")));
+            () => rejectionForm.ExportReportSelfTest(Path.Combine(folder, "rej")));
 
         MainForm intradayForm = new(demoSession);
         intradayForm.PreviewIntraday();
         Save(intradayForm, Path.Combine(folder, "intraday.png"),
-            () => intradayForm.ExportLoginHistoryTest(Path.Combine(folder, "intra")));
+            () => intradayForm.ExportReportSelfTest(Path.Combine(folder, "intra")));
 
         MainForm plForm = new(demoSession);
         plForm.PreviewProfitLoss();
         Save(plForm, Path.Combine(folder, "profit-loss.png"),
-            () => plForm.ExportLoginHistoryTest(Path.Combine(folder, "pl")));
+            () => plForm.ExportReportSelfTest(Path.Combine(folder, "pl")));
 
         MainForm ordersForm = new(demoSession);
         ordersForm.PreviewOrders();

@@ -138,7 +138,7 @@ public sealed class MainForm : Form
     public void PreviewLoginHistorySearch(string text) =>
         _content.Controls.OfType<LoginHistoryPage>().FirstOrDefault()?.PreviewSearch(text);
 
-    public void ExportLoginHistoryTest(string folder) =>
+    public void ExportReportSelfTest(string folder) =>
         _content.Controls.OfType<ReportPageBase>().FirstOrDefault()?.ExportSelfTest(folder);
 
     public void PreviewMarketWatch() =>
