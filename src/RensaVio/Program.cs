@@ -21,7 +21,7 @@ internal static class Program
             int historyIdx = Array.IndexOf(args, "--history-json");
             if (historyIdx >= 0 && historyIdx + 1 < args.Length)
             {
-                RensaVio.Services.LoginHistoryData.PreviewFile = args[historyIdx + 1];
+                LoginHistoryData.PreviewFile = args[historyIdx + 1];
             }
             int cfIdx = Array.IndexOf(args, "--cf-json");
             if (cfIdx >= 0 && cfIdx + 1 < args.Length)
@@ -31,7 +31,7 @@ internal static class Program
             int rejIdx = Array.IndexOf(args, "--rejection-json");
             if (rejIdx >= 0 && rejIdx + 1 < args.Length)
             {
-                RensaVio.Services.RejectionData.PreviewFile = args[rejIdx + 1];
+                RejectionData.PreviewFile = args[rejIdx + 1];
             }
             try
             {
@@ -227,7 +227,7 @@ internal static class Program
 
         // Real path: a local listener that streams the saved JSON files,
         // so the report windows load through their actual request path.
-        string? historyFile = RensaVio.Services.LoginHistoryData.PreviewFile;
+        string? historyFile = LoginHistoryData.PreviewFile;
         if (historyFile != null)
         {
             using var listener = new System.Net.HttpListener();
@@ -241,8 +241,8 @@ internal static class Program
                     {
                         var ctx = listener.GetContext();
                         byte[] body = File.ReadAllBytes(CfJsonFile != null && ctx.Request.RawUrl.Contains("cf-margin")
-                            ? CfJsonFile : RensaVio.Services.RejectionData.PreviewFile != null && ctx.Request.RawUrl.Contains("rejection")
-                            ? RensaVio.Services.RejectionData.PreviewFile : historyFile);
+                            ? CfJsonFile : RejectionData.PreviewFile != null && ctx.Request.RawUrl.Contains("rejection")
+                            ? RejectionData.PreviewFile : historyFile);
                         ctx.Response.ContentType = "application/json";
                         ctx.Response.OutputStream.Write(body, 0, body.Length);
                         ctx.Response.Close();
