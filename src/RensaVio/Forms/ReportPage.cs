@@ -81,7 +81,7 @@ public abstract class ReportPageBase : Panel
     protected virtual string FilterHeading => "Filter";
 
     /// <summary>The first export button: PDF unless a report overrides it.</summary>
-    protected virtual global::RensaVio.UI.IconKind PrimaryExportIcon => global::RensaVio.UI.IconKind.Pdf;
+    protected virtual IconKind PrimaryExportIcon => IconKind.Pdf;
     protected virtual string PrimaryExportTip => "Export to PDF";
     protected virtual void ExportPrimary() => ExportPdf();
 
@@ -151,7 +151,7 @@ public abstract class ReportPageBase : Panel
 
         var cells = Grid.DefaultCellStyle;
         cells.BackColor = Color.White;
-        cells.ForeColor = Color.FromArgb(30, 34, 40);
+        cells.ForeColor = Theme.TextDark;
         cells.SelectionBackColor = Color.FromArgb(255, 236, 236);
         cells.SelectionForeColor = Theme.TextDark;
         cells.Padding = new Padding(S(6), 0, S(6), 0);
@@ -159,11 +159,11 @@ public abstract class ReportPageBase : Panel
         Grid.AlternatingRowsDefaultCellStyle.SelectionBackColor = cells.SelectionBackColor;
         Grid.AlternatingRowsDefaultCellStyle.SelectionForeColor = cells.SelectionForeColor;
 
-        foreach (var (header_, fill, minDip) in ColumnDefs)
+        foreach (var (headerText, fill, minDip) in ColumnDefs)
         {
             Grid.Columns.Add(new DataGridViewTextBoxColumn
             {
-                HeaderText = header_,
+                HeaderText = headerText,
                 FillWeight = fill,
                 MinimumWidth = S(minDip),
                 SortMode = DataGridViewColumnSortMode.NotSortable,
@@ -388,7 +388,7 @@ public abstract class ReportPageBase : Panel
         _footerParts = Array.Empty<(string, double)>();
         _footer.Padding = new Padding(0, 0, S(rightPadDip), 0);
         _footer.Text = text;
-        _footer.ForeColor = Math.Abs(signed) < 0.005 ? Color.FromArgb(30, 34, 40)
+        _footer.ForeColor = Math.Abs(signed) < 0.005 ? Theme.TextDark
             : signed > 0 ? Theme.Up : Theme.Down;
         _footer.Visible = true;
         _footer.Invalidate();
@@ -426,7 +426,7 @@ public abstract class ReportPageBase : Panel
             var measured = TextRenderer.MeasureText(g, draw, _footer.Font, new Size(int.MaxValue, int.MaxValue), fmt);
             right -= measured.Width;
 
-            var color = Math.Abs(value) < 0.005 ? Color.FromArgb(30, 34, 40)
+            var color = Math.Abs(value) < 0.005 ? Theme.TextDark
                 : value > 0 ? Theme.Up : Theme.Down;
             TextRenderer.DrawText(g, draw, _footer.Font, new Point(right, top), color, fmt);
         }
