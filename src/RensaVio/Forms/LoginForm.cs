@@ -97,7 +97,7 @@ public sealed class LoginForm : Form
         Dpi.Apply(this);
 
         AcceptButton = _login;
-        Shown += (_, _) => (string.IsNullOrEmpty(_userId.Text) ? (Control)_userId : _password).Focus();
+        Shown += (_, _) => (string.IsNullOrEmpty(_userId.Text) ? _userId : _password).Focus();
     }
 
     private void PositionVersion() => _version.Location = new Point(ClientSize.Width - _version.PreferredWidth - Dpi.S(14),
@@ -143,21 +143,17 @@ public sealed class LoginForm : Form
         SetBusy(true);
         try
         {
-            string otp;
-            Session session;
             if (_otp.Visible && _pendingApi != null && _pendingServer != null && _challenge.Length > 0)
             {
-                otp = _otp.Text.Trim();
+                var otp = _otp.Text.Trim();
                 if (otp.Length < 6) { _error.Text = "Enter the 6-digit Authenticator code."; return; }
-                session = await _pendingApi.CompleteTwoFactorAsync(_challenge, otp, _pendingServer);
-                Session = session;
+                Session = await _pendingApi.CompleteTwoFactorAsync(_challenge, otp, _pendingServer);
                 FinishOk(id, server);
                 return;
             }
             _pendingApi?.Dispose();
             _pendingApi = new ApiClient(server.BaseUrl);
-            session = await _pendingApi.LoginAsync(id, pwd, server);
-            Session = session;
+            Session = await _pendingApi.LoginAsync(id, pwd, server);
             FinishOk(id, server);
         }
         catch (TwoFactorRequiredException tf)
