@@ -61,11 +61,11 @@ public sealed class DashboardData
         var today = DateTime.Today;
         var counts = new[] { 2, 5, 1, 4, 7, 3, 6 };
         for (var i = 0; i < 7; i++) d.Registrations.Add(new DayCount(today.AddDays(i - 6), counts[i]));
-        var mk = new[] { ("NIFTY25OCT24500CE", "NSE", 182.40, 211.80), ("NIFTY25OCT24500PE", "NSE", 96.10, 81.35), ("BANKNIFTY25OCTFUT", "NSE", 52140.0, 52388.0),
+        var market = new[] { ("NIFTY25OCT24500CE", "NSE", 182.40, 211.80), ("NIFTY25OCT24500PE", "NSE", 96.10, 81.35), ("BANKNIFTY25OCTFUT", "NSE", 52140.0, 52388.0),
             ("GOLD25DECFUT", "MCX", 128410.0, 128920.0), ("SILVER25DECFUT", "MCX", 156200.0, 155310.0), ("CRUDEOIL25OCTFUT", "MCX", 5890.0, 5944.0),
             ("NATURALGAS25OCTFUT", "MCX", 268.40, 262.10), ("GIFTNIFTYFUT", "NSE", 24610.0, 24655.0), ("COPPER25OCTFUT", "MCX", 871.20, 874.90),
             ("ZINC25OCTFUT", "MCX", 268.35, 267.10), ("RELIANCE", "NSE", 1412.50, 1428.30), ("HDFCBANK", "NSE", 1002.40, 996.70) };
-        foreach (var (sym, ex, bid, cur) in mk) d.Market.Add(new MarketRow(sym, ex, bid, cur, Math.Round(cur * 0.9995, 2), Math.Round(cur * 1.0005, 2)));
+        foreach (var (sym, ex, basePrice, cur) in market) d.Market.Add(new MarketRow(sym, ex, basePrice, cur, Math.Round(cur * 0.9995, 2), Math.Round(cur * 1.0005, 2)));
         d.Users.Add(new RecentUser("Rahul Sharma", "customer", "active", 250000, "Indore", today.AddHours(-3)));
         d.Users.Add(new RecentUser("Priya Traders", "manager", "active", 1200000, "Mumbai", today.AddDays(-1)));
         d.Users.Add(new RecentUser("Amit Verma", "customer", "active", 80000, "Delhi", today.AddDays(-2)));
