@@ -70,8 +70,8 @@ public sealed class BarChart : CardPanel
             max = min + 1;
         }
 
-        float caption = S(18);
-        var barArea = new RectangleF(plot.X, plot.Y + caption, plot.Width, plot.Height - caption * 2f);
+        float captionHeight = S(18);
+        var barArea = new RectangleF(plot.X, plot.Y + captionHeight, plot.Width, plot.Height - captionHeight * 2f);
         float Y(double v) => barArea.Bottom - (float)((v - min) / (max - min)) * barArea.Height;
 
         using (var grid = new Pen(Color.FromArgb(236, 239, 243)))
@@ -106,10 +106,10 @@ public sealed class BarChart : CardPanel
                     ControlPaint.Light(color, 0.35f), color, LinearGradientMode.Vertical);
                 g.FillPath(fill, path);
             }
-            string caption2 = Formatter(it.Value);
-            var csz = TextRenderer.MeasureText(g, caption2, _smallBold, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.NoPadding);
-            float capY = it.Value >= 0 ? top - csz.Height - S(3) : top + h + S(3);
-            TextRenderer.DrawText(g, caption2, _smallBold, new Point((int)(cx - csz.Width / 2), (int)capY),
+            string caption = Formatter(it.Value);
+            var captionSize = TextRenderer.MeasureText(g, caption, _smallBold, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.NoPadding);
+            float capY = it.Value >= 0 ? top - captionSize.Height - S(3) : top + h + S(3);
+            TextRenderer.DrawText(g, caption, _smallBold, new Point((int)(cx - captionSize.Width / 2), (int)capY),
                 Theme.TextDark, TextFormatFlags.NoPadding);
             TextRenderer.DrawText(g, it.Label, _small, new Rectangle((int)(cx - slot / 2), (int)(plot.Bottom + S(8)), (int)slot, S(18)),
                 Theme.TextMuted, TextFormatFlags.HorizontalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding);
