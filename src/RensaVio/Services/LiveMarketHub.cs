@@ -140,8 +140,7 @@ public sealed class LiveMarketHub : IDisposable
                 for (int i = 0; i < syms.Count; i += 40)
                 {
                     var chunk = syms.Skip(i).Take(40).ToList();
-                    var exCopy = ex;
-                    tasks.Add(FetchSymbolChunkAsync(exCopy, chunk));
+                    tasks.Add(FetchSymbolChunkAsync(ex, chunk));
                 }
             }
             foreach (var part in await Task.WhenAll(tasks))
@@ -264,10 +263,10 @@ public sealed class LiveMarketHub : IDisposable
     {
         if (px <= 0) return oldPl;
         lot = lot > 0 ? lot : 1;
-        double signs = string.Equals(side, "SELL", StringComparison.OrdinalIgnoreCase) ? -1 : 1;
+        double sign = string.Equals(side, "SELL", StringComparison.OrdinalIgnoreCase) ? -1 : 1;
         if (oldPx > 0 && Math.Abs(oldPx - avg) > 1e-7 && Math.Abs(oldPl) > 1e-7)
             return oldPl * (px - avg) / (oldPx - avg);
-        return (px - avg) * qty * lot * signs;
+        return (px - avg) * qty * lot * sign;
     }
 
     public void Dispose()
