@@ -52,7 +52,7 @@ public sealed class RejectionData
                     Num(r, "qty"),
                     Num(r, "price"),
                     r.TryGetProperty("user_id", out var uid) && uid.ValueKind == JsonValueKind.Number && uid.TryGetInt64(out var i) ? i : 0,
-                    r.TryGetProperty("reference_price", out var rp) && rp.ValueKind == JsonValueKind.Number && rp.TryGetDouble(out var ref0) ? ref0 : null,
+                    r.TryGetProperty("reference_price", out var rp) && rp.ValueKind == JsonValueKind.Number && rp.TryGetDouble(out var refPrice) ? refPrice : null,
                     Str(r, "ip_address"),
                     Str(r, "device_id"),
                     Str(r, "trade_by")));
@@ -66,8 +66,8 @@ public sealed class RejectionData
     {
         if (PreviewFile != null)
         {
-            using var js = JsonDocument.Parse(File.ReadAllText(PreviewFile));
-            return Parse(js.RootElement);
+            using var doc = JsonDocument.Parse(File.ReadAllText(PreviewFile));
+            return Parse(doc.RootElement);
         }
 
         var data = new RejectionData();
