@@ -32,7 +32,7 @@ public sealed class AboutForm : Form
             HeaderStyle = ColumnHeaderStyle.Nonclickable,
             Location = new Point(18, 68),
             Size = new Size(424, 110),
-            BackColor = System.Drawing.Color.White,
+            BackColor = Color.White,
         };
         list.Columns.Add("Component", Dpi.S(190));
         list.Columns.Add("Version", Dpi.S(110));
