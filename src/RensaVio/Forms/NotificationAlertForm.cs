@@ -87,8 +87,8 @@ public sealed class NotificationAlertForm : Form
         try
         {
             using var doc = await _api.GetJsonAsync("api/settings/notification_settings");
-            var v = doc.RootElement;
-            var settings = v.TryGetProperty("value", out var value) ? value : v.TryGetProperty("data", out var data) ? data : default;
+            var root = doc.RootElement;
+            var settings = root.TryGetProperty("value", out var value) ? value : root.TryGetProperty("data", out var data) ? data : default;
             if (settings.ValueKind != JsonValueKind.Object) return;   // keep the all-Off defaults
             Apply(_marketOn, _marketOff, Flag(settings, "market_order", false));
             Apply(_pendingOn, _pendingOff, Flag(settings, "pending_order", false));
