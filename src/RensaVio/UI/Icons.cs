@@ -6,7 +6,7 @@ using System.Windows.Forms;
 namespace RensaVio.UI;
 
 /// <summary>
-/// Hand-drawn icons for the welcome tiles, drawn on a 28-unit grid and scaled to the requested size.
+/// Hand-drawn icons for the toolbar, the menu and the export buttons, drawn on a 28-unit grid and scaled to the requested size.
 /// </summary>
 public static class Icons
 {
