@@ -517,7 +517,7 @@ public sealed class MainForm : Form
 
     private void OnTopClick(SideMenuItem item)
     {
-        if (_groups.TryGetValue(item, out var children))
+        if (_groups.TryGetValue(item, out _))
         {
             if (item == _tools) SyncToolChecks();
             SetGroup(item, !item.Expanded);
@@ -940,7 +940,7 @@ public sealed class MainForm : Form
         var m2m = _bookGroups
             .Select(g => g.WithLiveQuote(_quotes?.Find(g.Exchange,
                 g.ScriptSymbol.Length > 0 ? g.ScriptSymbol : g.BareSymbol, g.InstrumentKey)))
-            .ToList().Sum(g => g.Pl);
+            .Sum(g => g.Pl);
         if (_houseBook) m2m = -m2m;
 
         // The reference is pinned on the first paint after each refresh, so P&L moves
