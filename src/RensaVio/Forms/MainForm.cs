@@ -855,12 +855,12 @@ public sealed class MainForm : Form
             }
 
             g.SmoothingMode = SmoothingMode.AntiAlias;
-            var dpi = Math.Max(1, Dpi.K);
+            var scale = Math.Max(1, Dpi.K);
             using var pen = new Pen(_hover ? Color.White : Color.FromArgb(186, 202, 224),
-                Math.Max(1.8f, 2f * dpi)) { StartCap = LineCap.Round, EndCap = LineCap.Round };
+                Math.Max(1.8f, 2f * scale)) { StartCap = LineCap.Round, EndCap = LineCap.Round };
             var cx = Width / 2;
             var cy = Height / 2;
-            var r = (int)(6f * dpi);
+            var r = (int)(6f * scale);
             var pts = PointLeft
                 ? new[] { new Point(cx + r / 2, cy - r), new Point(cx - r / 2, cy), new Point(cx + r / 2, cy + r) }
                 : new[] { new Point(cx - r / 2, cy - r), new Point(cx + r / 2, cy), new Point(cx - r / 2, cy + r) };
@@ -871,12 +871,12 @@ public sealed class MainForm : Form
     /// Colours for the drop-down: white margin, blue-grey highlight.
     private sealed class AnalyticsMenuColors : ProfessionalColorTable
     {
-        private static readonly Color Hi = Color.FromArgb(186, 214, 244);
+        private static readonly Color Highlight = Color.FromArgb(186, 214, 244);
 
-        public override Color MenuItemSelected => Hi;
-        public override Color MenuItemSelectedGradientBegin => Hi;
-        public override Color MenuItemSelectedGradientEnd => Hi;
-        public override Color MenuItemBorder => Hi;
+        public override Color MenuItemSelected => Highlight;
+        public override Color MenuItemSelectedGradientBegin => Highlight;
+        public override Color MenuItemSelectedGradientEnd => Highlight;
+        public override Color MenuItemBorder => Highlight;
         public override Color ToolStripDropDownBackground => Color.White;
         public override Color ImageMarginGradientBegin => Color.White;
         public override Color ImageMarginGradientMiddle => Color.White;
@@ -902,30 +902,27 @@ public sealed class MainForm : Form
         _bookBusy = true;
         try
         {
-            try
+            using var posJson = await _api.GetJsonAsync("api/trade/all-positions");
+            var positions = PositionData.Parse(posJson.RootElement);
+            if (!positions.Warming)
             {
-                using var posJson = await _api.GetJsonAsync("api/trade/all-positions");
-                var positions = PositionData.Parse(posJson.RootElement);
-                if (!positions.Warming)
-                {
-                    _bookGroups = positions.Groups;
-                    if (positions.BookTotal is { } bt) _bookPl = bt;
-                    _bookM2mPinned = false;
-                    _bookRealised = positions.Realised;
-                    _bookBrokerage = positions.Brokerage;
-                    _quotes?.TrackPositions(_bookGroups);
-                }
-                using var statsJson = await _api.GetJsonAsync("api/dashboard-stats");
-                var stats = DashboardData.Parse(statsJson.RootElement);
-
-                // The bar shows the user's own wallet balance; the aggregate is only
-                // a fallback for an account that has none of its own.
-                _bookBalance = stats.MyCoinBalance ?? 0;
-                if (Math.Abs(_bookBalance) < 1e-7) _bookBalance = stats.TotalCoinBalance;
-                PaintBookBar();
+                _bookGroups = positions.Groups;
+                if (positions.BookTotal is { } bt) _bookPl = bt;
+                _bookM2mPinned = false;
+                _bookRealised = positions.Realised;
+                _bookBrokerage = positions.Brokerage;
+                _quotes?.TrackPositions(_bookGroups);
             }
-            catch (Exception) { }
+            using var statsJson = await _api.GetJsonAsync("api/dashboard-stats");
+            var stats = DashboardData.Parse(statsJson.RootElement);
+
+            // The bar shows the user's own wallet balance; the aggregate is only
+            // a fallback for an account that has none of its own.
+            _bookBalance = stats.MyCoinBalance ?? 0;
+            if (Math.Abs(_bookBalance) < 1e-7) _bookBalance = stats.TotalCoinBalance;
+            PaintBookBar();
         }
+        catch (Exception) { }
         finally { _bookBusy = false; }
     }
 
@@ -1019,8 +1016,7 @@ public sealed class MainForm : Form
         // Remove the old page; the dashboard is only hidden so it can be shown again.
         // Mono leaves the focus on a removed page, and keys then never reach the form: keep it on the panel.
         if (_content.ContainsFocus) _content.Focus();
-        var stale = _content.Controls.Cast<Control>().ToList();
-        foreach (var old in stale)
+        foreach (var old in _content.Controls.Cast<Control>().ToList())
         {
             _content.Controls.Remove(old);
             if (old == _dashboard) old.Visible = false;
@@ -1063,17 +1059,17 @@ public sealed class MainForm : Form
             "Analytics IP base" => new AnalyticsIpPage(_api, _session),
             "User Logs New" => new UserLogsPage(_api, _session),
             "Script Buffer Limit" => new ScriptBufferPage(_api, _session),
+            "Trade Report" => new TradeReportPage(_api, _session),
+            "Option Chain" => new OptionChainPage(_api, _session),
+            "Market Watch" => new MarketWatchPage(_api, _session, _quotes),
+            "Create User" => new CreateUserPage(_api, _session),
+            "StatusWise Users" => new StatusWiseUsersPage(_api, _session),
+            "User List" => new UserListPage(_api, _session)
+            {
+                Navigate = name => { if (_usersChildren.FirstOrDefault(c => c.Text == name) is { } child) OpenUsersPage(child); }
+            },
             _ => null
         };
-        page ??= title == "Trade Report" ? new TradeReportPage(_api, _session) : null;
-        page ??= title == "Option Chain" ? new OptionChainPage(_api, _session) : null;
-        page ??= title == "Market Watch" ? new MarketWatchPage(_api, _session, _quotes) : null;
-        page ??= title == "Create User" ? new CreateUserPage(_api, _session) : null;
-        page ??= title == "StatusWise Users" ? new StatusWiseUsersPage(_api, _session) : null;
-        page ??= title == "User List" ? new UserListPage(_api, _session)
-        {
-            Navigate = name => { if (_usersChildren.FirstOrDefault(c => c.Text == name) is { } child) OpenUsersPage(child); }
-        } : null;
 
         if (page is not null)
         {
