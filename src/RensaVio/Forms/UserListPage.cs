@@ -64,22 +64,22 @@ public sealed class UserListPage : ReportPageBase
         _title = new Label { AutoSize = false, TextAlign = ContentAlignment.MiddleLeft, BackColor = Color.White };
 
         if (masterOf is null)
-            AddField(Lang.X("Filter Type :"), _scope);
-        AddField(Lang.X("User Type :"), _type);
-        AddField(Lang.X("User Status :"), _state);
-        AddField(Lang.X("Search :"), _search);
+            AddField(Lang.Text("Filter Type :"), _scope);
+        AddField(Lang.Text("User Type :"), _type);
+        AddField(Lang.Text("User Status :"), _state);
+        AddField(Lang.Text("Search :"), _search);
         StatusGap = 84;
 
         ExtraLayout = (y, fx, fw) => _expiring.SetBounds(fx, y, fw, S(30));
         FilterPanel.Controls.Add(_expiring);
         Build();
-        ViewButton.Text = Lang.X("Search");
+        ViewButton.Text = Lang.Text("Search");
         StyleGreen(_expiring);
-        _expiring.Click += (_, _) => SetStatus(Lang.X("No expiry dates are set for users yet."));
+        _expiring.Click += (_, _) => SetStatus(Lang.Text("No expiry dates are set for users yet."));
 
-        SetItems(_scope, new[] { Lang.X("OWN"), Lang.X("DOWNLINE") });
-        SetItems(_type, new[] { Lang.X("ALL"), Lang.X("Client"), Lang.X("Master") });
-        SetItems(_state, new[] { Lang.X("Active"), Lang.X("Inactive"), Lang.X("Banned"), Lang.X("ALL") });
+        SetItems(_scope, new[] { Lang.Text("OWN"), Lang.Text("DOWNLINE") });
+        SetItems(_type, new[] { Lang.Text("ALL"), Lang.Text("Client"), Lang.Text("Master") });
+        SetItems(_state, new[] { Lang.Text("Active"), Lang.Text("Inactive"), Lang.Text("Banned"), Lang.Text("ALL") });
         if (_masterOf is not null)
         {
             _type.SelectedIndex = 1; // master list is all clients

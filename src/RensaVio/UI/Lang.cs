@@ -3,5 +3,5 @@ namespace RensaVio.UI;
 /// <summary>Display text for labels; the desktop ships in English only.</summary>
 public static class Lang
 {
-    public static string X(string text) => text;
+    public static string Text(string text) => text;
 }
