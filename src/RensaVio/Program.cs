@@ -1,5 +1,6 @@
 using RensaVio.Forms;
 using RensaVio.Services;
+using RensaVio.UI;
 
 namespace RensaVio;
 
@@ -26,7 +27,7 @@ internal static class Program
             int cfIdx = Array.IndexOf(args, "--cf-json");
             if (cfIdx >= 0 && cfIdx + 1 < args.Length)
             {
-                CfJsonFile = args[cfIdx + 1];
+                _cfJsonFile = args[cfIdx + 1];
             }
             int rejIdx = Array.IndexOf(args, "--rejection-json");
             if (rejIdx >= 0 && rejIdx + 1 < args.Length)
@@ -67,7 +68,7 @@ internal static class Program
         }
     }
 
-    private static string? CfJsonFile;
+    private static string? _cfJsonFile;
 
     /// <summary>Renders the forms offline to PNGs.</summary>
     private static void RenderPreviews(string folder)
@@ -240,8 +241,8 @@ internal static class Program
                     try
                     {
                         var ctx = listener.GetContext();
-                        byte[] body = File.ReadAllBytes(CfJsonFile != null && ctx.Request.RawUrl.Contains("cf-margin")
-                            ? CfJsonFile : RejectionData.PreviewFile != null && ctx.Request.RawUrl.Contains("rejection")
+                        byte[] body = File.ReadAllBytes(_cfJsonFile != null && ctx.Request.RawUrl.Contains("cf-margin")
+                            ? _cfJsonFile : RejectionData.PreviewFile != null && ctx.Request.RawUrl.Contains("rejection")
                             ? RejectionData.PreviewFile : historyFile);
                         ctx.Response.ContentType = "application/json";
                         ctx.Response.OutputStream.Write(body, 0, body.Length);
@@ -349,7 +350,7 @@ internal static class Program
             }
         }
         File.AppendAllText(Path.ChangeExtension(path, ".txt"),
-            $"{form.GetType().Name} dpi={RensaVio.UI.Dpi.S(96)} cur={form.CurrentAutoScaleDimensions} " +
+            $"{form.GetType().Name} dpi={Dpi.S(96)} cur={form.CurrentAutoScaleDimensions} " +
             $"mode={form.AutoScaleMode} size={form.Size} client={form.ClientSize} font={form.Font.Size}pt\r\n");
         using var bmp = new Bitmap(form.Width, form.Height);
         form.DrawToBitmap(bmp, new Rectangle(0, 0, form.Width, form.Height)); // full bounds: window chrome + content

@@ -37,7 +37,7 @@ public sealed class AboutForm : Form
         list.Columns.Add("Component", Dpi.S(190));
         list.Columns.Add("Version", Dpi.S(110));
         list.Columns.Add("Copyright", Dpi.S(120));
-        list.Items.Add(new ListViewItem(new[] { "RensaVio", "1.0.0.5", "© " + DateTime.Now.Year.ToString() }));
+        list.Items.Add(new ListViewItem(new[] { "RensaVio", "1.0.0.5", "© " + DateTime.Now.Year }));
         list.Items.Add(new ListViewItem(new[] { ".NET", Environment.Version.ToString(), "Microsoft" }));
         list.Items.Add(new ListViewItem(new[] { "Windows Forms", Environment.Version.ToString(), "Microsoft" }));
         var ok = new Button

@@ -134,8 +134,8 @@ public sealed class LoginForm : Form
             return;
         }
         var id = _userId.Text.Trim();
-        var pwd = _password.Text;
-        if (id.Length == 0 || pwd.Length == 0)
+        var password = _password.Text;
+        if (id.Length == 0 || password.Length == 0)
         {
             _error.Text = "Enter User ID and Password.";
             return;
@@ -153,21 +153,21 @@ public sealed class LoginForm : Form
             }
             _pendingApi?.Dispose();
             _pendingApi = new ApiClient(server.BaseUrl);
-            Session = await _pendingApi.LoginAsync(id, pwd, server);
+            Session = await _pendingApi.LoginAsync(id, password, server);
             FinishOk(id, server);
         }
-        catch (TwoFactorRequiredException tf)
+        catch (TwoFactorRequiredException twoFactor)
         {
-            _challenge = tf.Challenge;
+            _challenge = twoFactor.Challenge;
             _pendingServer = server;
             _otp.Visible = true;
             _otpHint.Visible = true;
-            _otpHint.Text = tf.Setup && tf.Secret.Length > 0
-                ? "Google Authenticator me key add karo:\n" + tf.Secret
+            _otpHint.Text = twoFactor.Setup && twoFactor.Secret.Length > 0
+                ? "Google Authenticator me key add karo:\n" + twoFactor.Secret
                 : "Authenticator app ka 6-digit code dalo.";
             _login.Text = "Verify code";
             _otp.Focus();
-            _error.Text = tf.Message;
+            _error.Text = twoFactor.Message;
         }
         catch (ApiException ex)
         {

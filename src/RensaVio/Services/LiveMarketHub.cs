@@ -162,12 +162,12 @@ public sealed class LiveMarketHub : IDisposable
 
     private async Task<List<WatchRow>> FetchSymbolChunkAsync(string exchange, List<string> symbols)
     {
-        var q = "api/market/live?symbols=" + Uri.EscapeDataString(string.Join(",", symbols))
+        var path = "api/market/live?symbols=" + Uri.EscapeDataString(string.Join(",", symbols))
                 + "&slim=1&limit=" + Math.Min(80, Math.Max(40, symbols.Count * 4));
         if (exchange.Length > 0 && exchange != "ALL")
-            q += "&category=" + Uri.EscapeDataString(exchange);
+            path += "&category=" + Uri.EscapeDataString(exchange);
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(6));
-        using var doc = await _api.GetJsonAsync(q, cts.Token);
+        using var doc = await _api.GetJsonAsync(path, cts.Token);
         return MarketWatchData.Parse(doc.RootElement).Rows;
     }
 
