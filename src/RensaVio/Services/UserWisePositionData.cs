@@ -45,9 +45,9 @@ public sealed class UserWisePositionData
                 string sym = FirstStr(r, "symbol", "script").ToUpperInvariant();
                 string exp = FirstStr(r, "expiry_label", "expiry");
                 double pl = FirstNum(r, "pl", "mtm", "m2m", "profit", "total_pl");
-                double real = FirstNum(r, "realized_pl", "realised_pnl", "realized");
+                double realized = FirstNum(r, "realized_pl", "realised_pnl", "realized");
                 string ck = FirstStr(r, "contract_key", "instrument_key");
-                string net = exp.Length > 0 && !sym.Contains(exp,
+                string displaySymbol = exp.Length > 0 && !sym.Contains(exp,
                     StringComparison.OrdinalIgnoreCase) ? sym + " " + exp : sym;
                 raw.Add(new UserWiseRow
                 {
@@ -56,18 +56,18 @@ public sealed class UserWisePositionData
                     Username = UserLabel(r),
                     Parent = FirstStr(r, "parent_user", "parent").ToUpperInvariant(),
                     Exchange = FirstStr(r, "exchange", "exch").ToUpperInvariant(),
-                    Symbol = net,
+                    Symbol = displaySymbol,
                     Side = FirstStr(r, "position", "side", "trade_type").ToUpperInvariant(),
                     Qty = FirstNum(r, "qty", "quantity", "net_qty"),
                     Avg = FirstNum(r, "avg_rate", "avg_price", "atp", "price"),
                     Cmp = CloseSide(FirstStr(r, "position", "side", "trade_type"), r),
                     Pl = pl,
                     PlPercent = FirstNum(r, "pct_pl"),
-                    Realized = real,
-                    TotalPl = Math.Abs(FirstNum(r, "total_pl")) > 1e-7 ? FirstNum(r, "total_pl") : pl + real,
+                    Realized = realized,
+                    TotalPl = Math.Abs(FirstNum(r, "total_pl")) > 1e-7 ? FirstNum(r, "total_pl") : pl + realized,
                     Margin = FirstNum(r, "margin_used", "margin"),
                     UserId = UserIdOf(r),
-                    ContractKey = ck.Length > 0 ? ck : net,
+                    ContractKey = ck.Length > 0 ? ck : displaySymbol,
                     LotSize = FirstNum(r, "lot_size", "lotsize") > 0
                         ? FirstNum(r, "lot_size", "lotsize") : 1,
                     Frozen = r.TryGetProperty("oryx_settled", out var fr) &&
