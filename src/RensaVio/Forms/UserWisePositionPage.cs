@@ -58,7 +58,7 @@ public sealed class UserWisePositionPage : ReportPageBase
     /// <summary>Full-precision rows from the last fetch (the source for the Advance Filter).</summary>
     private List<UserWiseRow> _loaded = [];
     private readonly LiveMarketHub? _quotes;
-    private readonly System.Windows.Forms.Timer _struct = new() { Interval = 8000 };
+    private readonly System.Windows.Forms.Timer _reload = new() { Interval = 8000 };
 
     public UserWisePositionPage(ApiClient api, Session session, LiveMarketHub? quotes = null)
         : base(api, session)
@@ -113,16 +113,16 @@ public sealed class UserWisePositionPage : ReportPageBase
 
         // live quotes re-price the rows; the timer reloads the report while the page is visible.
         if (_quotes != null) _quotes.Updated += OnQuotes;
-        _struct.Tick += async (_, _) => { if (Visible && !Busy && !Preview) await ViewAsync(); };
+        _reload.Tick += async (_, _) => { if (Visible && !Busy && !Preview) await ViewAsync(); };
         VisibleChanged += (_, _) =>
         {
-            _struct.Enabled = Visible && !Preview;
+            _reload.Enabled = Visible && !Preview;
             if (Visible) OnQuotes();
         };
         Disposed += (_, _) =>
         {
             if (_quotes != null) _quotes.Updated -= OnQuotes;
-            _struct.Dispose();
+            _reload.Dispose();
         };
     }
 
