@@ -275,7 +275,7 @@ public sealed class AccountSummaryPage : ReportPageBase
 
     private static void PaintClose(DataGridViewCell cell, double value) =>
         cell.Style.ForeColor = value < -0.0005 ? Theme.Down
-            : System.Drawing.Color.FromArgb(30, 34, 40);
+            : Theme.TextDark;
 
     /// <summary>Preview-only ledger: one trade's pair of postings, in the print's order.</summary>
     private static List<LedgerRow> Sample()

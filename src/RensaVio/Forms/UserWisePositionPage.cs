@@ -336,11 +336,11 @@ public sealed class UserWisePositionPage : ReportPageBase
                 row.Cells[10].Value = Money(r.Pl);
                 row.Cells[11].Value = Money(r.PlPercent) + "%";
                 row.Cells[13].Value = Money(r.TotalPl);
-                Color c = Math.Abs(r.Pl) < 0.005 ? Color.FromArgb(30, 34, 40)
+                Color c = Math.Abs(r.Pl) < 0.005 ? Theme.TextDark
                         : r.Pl > 0 ? Theme.Up : Theme.Down;
                 row.Cells[10].Style.ForeColor = c;
                 row.Cells[11].Style.ForeColor = c;
-                row.Cells[13].Style.ForeColor = Math.Abs(r.TotalPl) < 0.005 ? Color.FromArgb(30, 34, 40)
+                row.Cells[13].Style.ForeColor = Math.Abs(r.TotalPl) < 0.005 ? Theme.TextDark
                         : r.TotalPl > 0 ? Theme.Up : Theme.Down;
             }
             if (sameOrder) { SetRecords(priced.Count); return; }
@@ -362,11 +362,11 @@ public sealed class UserWisePositionPage : ReportPageBase
                 row.Cells[6].Style.ForeColor = r.Side == "BUY" ? Theme.Up : Theme.Down;
                 row.Cells[6].Style.Font = Theme.Ui(9f, FontStyle.Bold);
             }
-            Color c = Math.Abs(r.Pl) < 0.005 ? Color.FromArgb(30, 34, 40)
+            Color c = Math.Abs(r.Pl) < 0.005 ? Theme.TextDark
                     : r.Pl > 0 ? Theme.Up : Theme.Down;
             row.Cells[10].Style.ForeColor = c;
             row.Cells[11].Style.ForeColor = c;
-            row.Cells[13].Style.ForeColor = Math.Abs(r.TotalPl) < 0.005 ? Color.FromArgb(30, 34, 40)
+            row.Cells[13].Style.ForeColor = Math.Abs(r.TotalPl) < 0.005 ? Theme.TextDark
                     : r.TotalPl > 0 ? Theme.Up : Theme.Down;
         }
         Grid.ClearSelection();
