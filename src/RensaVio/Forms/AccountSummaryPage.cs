@@ -216,16 +216,16 @@ public sealed class AccountSummaryPage : ReportPageBase
         if (_opening.Checked && Math.Abs(_openBal) > 0.0005)
         {
             var owner = _user.SelectedItem is UserOption ow && ow.Id > 0 ? ow.Label : "";
-            var ox = Grid.Rows.Add(n.ToString(Draw.In), _from.Value.ToString("dd MMM yyyy HH:mm:ss", Draw.In),
+            var openingIndex = Grid.Rows.Add(n.ToString(Draw.In), _from.Value.ToString("dd MMM yyyy HH:mm:ss", Draw.In),
                 owner, "", "Opening", "", "", Money(_openBal));
-            PaintClose(Grid.Rows[ox].Cells[7], _openBal);
+            PaintClose(Grid.Rows[openingIndex].Cells[7], _openBal);
             n++;
         }
         foreach (var r in rows)
         {
-            _types.TryGetValue(r.Username, out var ut);
+            _types.TryGetValue(r.Username, out var userType);
             var idx = Grid.Rows.Add(n.ToString(Draw.In), r.When?.ToString("dd MMM yyyy HH:mm:ss", Draw.In) ?? "",
-                r.Username, ut ?? r.UserType, r.Type.Length > 0 ? r.Type : r.Category,
+                r.Username, userType ?? r.UserType, r.Type.Length > 0 ? r.Type : r.Category,
                 Money(r.Debit), Money(r.Credit), Money(r.Closing));
             if (r.Debit > 0.0005)
             {
