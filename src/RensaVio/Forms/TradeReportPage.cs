@@ -288,7 +288,7 @@ public sealed class TradeReportPage : Panel
     {
         var side = new Panel { Dock = DockStyle.Left, Width = S(168), BackColor = PanelGrey };
 
-        var date = new PictureBox
+        var export = new PictureBox
         {
             Image = Icons.Make(IconKind.Excel, S(20)),
             Size = new Size(S(22), S(22)),
@@ -297,13 +297,13 @@ public sealed class TradeReportPage : Panel
             Cursor = Cursors.Hand,
             BackColor = Color.Transparent,
         };
-        date.Click += (_, _) => Export();
-        new ToolTip().SetToolTip(date, "Export to Excel");
+        export.Click += (_, _) => Export();
+        new ToolTip().SetToolTip(export, "Export to Excel");
 
         _allEx.Font = Theme.Ui(9f);
         _allEx.Location = new Point(S(8), S(38));
 
-        side.Controls.Add(date);
+        side.Controls.Add(export);
         side.Controls.Add(_allEx);
 
         side.Paint += (_, e) =>
