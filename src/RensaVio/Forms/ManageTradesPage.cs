@@ -352,8 +352,8 @@ public sealed class ManageTradesPage : ReportPageBase
             var record = Grid.Rows[index];
             record.Cells[2].Style.ForeColor = t.Type == "BUY" ? Up : Down;
             record.Cells[2].Style.Font = Ui(9f, FontStyle.Bold);
-            if (t.Deal is { } prize && Math.Abs(prize) > 0.000001)
-                record.Cells[6].Style.ForeColor = prize > 0 ? Up : Down;
+            if (t.Deal is { } deal && Math.Abs(deal) > 0.000001)
+                record.Cells[6].Style.ForeColor = deal > 0 ? Up : Down;
         }
         Grid.ClearSelection();
         Grid.ResumeLayout();
