@@ -76,9 +76,9 @@ public sealed class UserwisePlPage : ReportPageBase
         try
         {
             if (Preview) { Show(new List<Row>()); SetRecords(0); SetStatus(""); return; }
-            string from = Uri.EscapeDataString(_from.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)
+            string period = Uri.EscapeDataString(_from.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)
                 + " To " + _to.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
-            string url = "api/admin/reports/client-pl?period=" + from;
+            string url = "api/admin/reports/client-pl?period=" + period;
             // Per-client margin used for the Margin Used column.
             string openUrl = "api/admin/reports/open-positions?";
             var u = _user.SelectedItem as UserOption;
@@ -103,11 +103,11 @@ public sealed class UserwisePlPage : ReportPageBase
             {
                 try
                 {
-                    using var odoc = await Api.GetJsonAsync(openUrl.TrimEnd('&', '?'));
-                    var or = odoc.RootElement;
-                    if (or.TryGetProperty("warming", out var w) && w.ValueKind == JsonValueKind.True)
+                    using var openDoc = await Api.GetJsonAsync(openUrl.TrimEnd('&', '?'));
+                    var openRoot = openDoc.RootElement;
+                    if (openRoot.TryGetProperty("warming", out var w) && w.ValueKind == JsonValueKind.True)
                     { await Task.Delay(1200); continue; }
-                    if (or.TryGetProperty("rows", out var orows) && orows.ValueKind == JsonValueKind.Array)
+                    if (openRoot.TryGetProperty("rows", out var orows) && orows.ValueKind == JsonValueKind.Array)
                     {
                         foreach (var o in orows.EnumerateArray())
                             if (o.TryGetProperty("user_id", out var oid) && oid.TryGetInt64(out var ouid))
@@ -124,7 +124,7 @@ public sealed class UserwisePlPage : ReportPageBase
             if (root.TryGetProperty("rows", out var rows) && rows.ValueKind == JsonValueKind.Array)
                 foreach (var r in rows.EnumerateArray())
                 {
-                    long rid = r.TryGetProperty("user_id", out var rIdE) && rIdE.TryGetInt64(out long rIdV) ? rIdV : 0;
+                    long userId = r.TryGetProperty("user_id", out var idProp) && idProp.TryGetInt64(out long id) ? id : 0;
                     double pl = Num(r, "pl");
                     double brk = Num(r, "brk");
                     if (r.TryGetProperty("symbols", out var syms) && syms.ValueKind == JsonValueKind.Array)
@@ -134,7 +134,7 @@ public sealed class UserwisePlPage : ReportPageBase
                         Txt(r, "parent_user").ToUpperInvariant(),
                         pl, brk, 0d, pl + brk,
                         Num(r, "mtm_pl"), Num(r, "netpl"),
-                        marginBy.GetValueOrDefault(rid), (int)Num(r, "trades")));
+                        marginBy.GetValueOrDefault(userId), (int)Num(r, "trades")));
                 }
             // Rebuild the Symbols filter, preserving the current selection.
             string? symPrev = _symbol.SelectedItem as string ?? "All";
