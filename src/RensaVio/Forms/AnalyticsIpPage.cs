@@ -214,8 +214,8 @@ public sealed class AnalyticsIpPage : ReportPageBase
         var rows = new List<TradeRow>();
         foreach (var p in paths)
         {
-            using var root = await Api.GetJsonAsync(p);
-            rows.AddRange(TradeData.Parse(root.RootElement).Rows);
+            using var doc = await Api.GetJsonAsync(p);
+            rows.AddRange(TradeData.Parse(doc.RootElement).Rows);
         }
         return rows
             .Where(r => r.Executed == null || (r.Executed.Value.Date >= from && r.Executed.Value.Date <= to))
