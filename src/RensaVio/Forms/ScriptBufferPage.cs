@@ -170,9 +170,9 @@ public sealed class ScriptBufferPage : ReportPageBase
     private async Task<List<BufferRow>> LoadScriptsAsync(string exchange)
     {
         var path = $"api/market/live?watchlist=0&slim=0&include_sgx=1&limit=8000&category={Uri.EscapeDataString(exchange)}";
-        using var d = await Api.GetJsonAsync(path);
+        using var doc = await Api.GetJsonAsync(path);
         var list = new List<BufferRow>();
-        if (!d.RootElement.TryGetProperty("data", out var arr) || arr.ValueKind != JsonValueKind.Array) return list;
+        if (!doc.RootElement.TryGetProperty("data", out var arr) || arr.ValueKind != JsonValueKind.Array) return list;
         foreach (var el in arr.EnumerateArray())
         {
             var id = el.TryGetProperty("id", out var i) && i.TryGetInt64(out var n)
@@ -195,8 +195,8 @@ public sealed class ScriptBufferPage : ReportPageBase
 
     private async Task LoadSettingsAsync()
     {
-        using var d = await Api.GetJsonAsync("api/settings/script_buffer");
-        var root = d.RootElement;
+        using var doc = await Api.GetJsonAsync("api/settings/script_buffer");
+        var root = doc.RootElement;
         var data = root.TryGetProperty("data", out var x) ? x
                  : root.TryGetProperty("value", out var y) ? y : default;
         if (data.ValueKind != JsonValueKind.Object) return;
@@ -272,8 +272,8 @@ public sealed class ScriptBufferPage : ReportPageBase
     /// <summary>String or numeric values, empty dropped.</summary>
     private static Dictionary<string, string> Map(JsonElement obj, string name)
     {
-        var outd = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        if (!obj.TryGetProperty(name, out var m) || m.ValueKind != JsonValueKind.Object) return outd;
+        var map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        if (!obj.TryGetProperty(name, out var m) || m.ValueKind != JsonValueKind.Object) return map;
         foreach (var p in m.EnumerateObject())
         {
             var v = p.Value.ValueKind switch
@@ -282,9 +282,9 @@ public sealed class ScriptBufferPage : ReportPageBase
                 JsonValueKind.Number => p.Value.ToString(),
                 _ => "",
             };
-            if (v.Length > 0) outd[p.Name] = v;
+            if (v.Length > 0) map[p.Name] = v;
         }
-        return outd;
+        return map;
     }
 
     private static string Txt(JsonElement obj, string name) =>
