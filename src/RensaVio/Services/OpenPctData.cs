@@ -96,23 +96,23 @@ public sealed class OpenPctData
             }
         }
 
-        double tb = 0, ts = 0, tn = 0, tpl = 0;
-        foreach (var b in agg.Values) { tb += b.BuyQty; ts += b.SellQty; tn += Math.Abs(b.BuyQty - b.SellQty); tpl += b.Pl; }
+        double totalBuy = 0, totalSell = 0, totalNet = 0, totalPl = 0;
+        foreach (var b in agg.Values) { totalBuy += b.BuyQty; totalSell += b.SellQty; totalNet += Math.Abs(b.BuyQty - b.SellQty); totalPl += b.Pl; }
         foreach (var b in agg.Values.OrderBy(b => b.Exchange).ThenBy(b => b.Symbol))
         {
             var net = b.BuyQty - b.SellQty;
             d.Rows.Add(new OpenPctRow
             {
                 Exchange = b.Exchange, Symbol = b.Symbol, Own = b.Own,
-                BuyQty = b.BuyQty, BuyPct = tb > 0 ? b.BuyQty / tb * 100 : 0,
+                BuyQty = b.BuyQty, BuyPct = totalBuy > 0 ? b.BuyQty / totalBuy * 100 : 0,
                 BuyAvg = b.BuyQty > 0 ? b.BuyValue / b.BuyQty : 0,
-                SellQty = b.SellQty, SellPct = ts > 0 ? b.SellQty / ts * 100 : 0,
+                SellQty = b.SellQty, SellPct = totalSell > 0 ? b.SellQty / totalSell * 100 : 0,
                 SellAvg = b.SellQty > 0 ? b.SellValue / b.SellQty : 0,
-                NetQty = net, NetPct = tn > 0 ? Math.Abs(net) / tn * 100 : 0,
+                NetQty = net, NetPct = totalNet > 0 ? Math.Abs(net) / totalNet * 100 : 0,
                 Pl = b.Pl, PlPct = b.Margin > 0 ? b.Pl / b.Margin * 100 : 0
             });
         }
-        d.TotalPl = tpl;
+        d.TotalPl = totalPl;
         return d;
     }
 
