@@ -61,9 +61,8 @@ public sealed class BillGeneratePage : ReportPageBase
             UserOption selected;
             if (_focus is { Id: > 0 })
             {
-                var focus = users.FirstOrDefault(u => u.Id == _focus.Id) ??
-                            new UserOption(_focus.Id, _focus.Username.Length > 0 ? _focus.Username : _focus.Name);
-                selected = focus;
+                selected = users.FirstOrDefault(u => u.Id == _focus.Id) ??
+                           new UserOption(_focus.Id, _focus.Username.Length > 0 ? _focus.Username : _focus.Name);
             }
             else
             {
