@@ -64,15 +64,15 @@ public sealed class WeeklyAdminPage : ReportPageBase
         try
         {
             if (Preview) { Show(new List<WeeklyAdminRow>()); SetStatus(""); return; }
-            var ep = "api/admin/reports/weekly?period=This%20Week";
-            if (selected is not null && selected.Id > 0) ep += "&user_id=" + selected.Id.ToString(System.Globalization.CultureInfo.InvariantCulture);
-            using var doc = await Api.GetJsonAsync(ep);
+            var path = "api/admin/reports/weekly?period=This%20Week";
+            if (selected is not null && selected.Id > 0) path += "&user_id=" + selected.Id.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            using var doc = await Api.GetJsonAsync(path);
             // P/L sharing % per user, passed on to the report parser.
             var share = new Dictionary<long, double>();
             try
             {
-                using var ru = await Api.GetJsonAsync("api/admin/reports/user-list?scope=all");
-                foreach (var r in UserListData.Parse(ru.RootElement)) share[r.Id] = r.PlShare;
+                using var userList = await Api.GetJsonAsync("api/admin/reports/user-list?scope=all");
+                foreach (var r in UserListData.Parse(userList.RootElement)) share[r.Id] = r.PlShare;
             }
             catch (Exception ex) when (IsNetworkError(ex)) { }
             Show(WeeklyAdminData.Parse(doc.RootElement, share));
