@@ -103,8 +103,8 @@ public sealed class ScriptwisePlPage : ReportPageBase
 
     protected override void ClearFilters()
     {
-        int o = ((int)DateTime.Today.DayOfWeek + 6) % 7;
-        _from.Value = DateTime.Today.AddDays(-o);
+        int offset = ((int)DateTime.Today.DayOfWeek + 6) % 7;
+        _from.Value = DateTime.Today.AddDays(-offset);
         _to.Value = DateTime.Today;
         if (_user.Items.Count > 0) _user.SelectedIndex = 0;
         if (_exchange.Items.Count > 0) _exchange.SelectedIndex = 0;
