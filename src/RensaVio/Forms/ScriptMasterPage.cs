@@ -46,7 +46,7 @@ public sealed class ScriptMasterPage : ReportPageBase
     protected override int FilterWidthDip => 214;
     protected override int LabelWidthDip => 84;
 
-    protected override System.ValueTuple<string, float, int>[] ColumnDefs =>
+    protected override (string, float, int)[] ColumnDefs =>
         new[]
         {
             ("", 3f, 36), ("Exchange", 9f, 84), ("Script", 12f, 110), ("Expiry Date", 10f, 100),
