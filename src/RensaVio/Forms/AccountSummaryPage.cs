@@ -295,7 +295,7 @@ public sealed class AccountSummaryPage : ReportPageBase
 
     private static CheckBox Check(string text) => new()
     {
-        Text = text, Checked = true, AutoSize = false, BackColor = System.Drawing.Color.Transparent,
+        Text = text, Checked = true, AutoSize = false, BackColor = Color.Transparent,
         Font = Theme.Ui(9f),
     };
 }

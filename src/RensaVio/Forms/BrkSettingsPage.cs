@@ -25,7 +25,7 @@ public sealed class BrkSettingsPage : ReportPageBase
 
     private readonly UserListRow _focus;
     private readonly ComboBox _exchange = MakeCombo(false);
-    private readonly TextBox _amount = new() { BorderStyle = BorderStyle.FixedSingle, BackColor = System.Drawing.Color.White };
+    private readonly TextBox _amount = new() { BorderStyle = BorderStyle.FixedSingle, BackColor = Color.White };
     private readonly Button _apply = new() { Text = "Apply" };
     private readonly Button _update = new() { Text = "Update" };
     private readonly Button _turnTab = new() { Text = "TURNOVER WISE SETTING" };
@@ -68,8 +68,8 @@ public sealed class BrkSettingsPage : ReportPageBase
         Build();
         ViewButton.Visible = false;
         ClearButton.Visible = false;
-        Style(_apply, System.Drawing.Color.FromArgb(34, 160, 64));
-        Style(_update, System.Drawing.Color.FromArgb(173, 204, 50), System.Drawing.Color.FromArgb(40, 50, 20));
+        Style(_apply, Color.FromArgb(34, 160, 64));
+        Style(_update, Color.FromArgb(173, 204, 50), Color.FromArgb(40, 50, 20));
         _apply.Click += async (_, _) => await ApplyAsync();
         _update.Click += async (_, _) => await SaveAsync();
 
@@ -95,7 +95,7 @@ public sealed class BrkSettingsPage : ReportPageBase
             Grid.InvalidateColumn(0);
         };
 
-        var tabBar = new Panel { Dock = DockStyle.Top, Height = S(28), BackColor = System.Drawing.Color.FromArgb(236, 238, 242) };
+        var tabBar = new Panel { Dock = DockStyle.Top, Height = S(28), BackColor = Color.FromArgb(236, 238, 242) };
         StyleTab(_turnTab, true);
         StyleTab(_symTab, false);
         _turnTab.Click += (_, _) => SetMode(false);
@@ -109,7 +109,7 @@ public sealed class BrkSettingsPage : ReportPageBase
         };
 
         Controls.Remove(Grid);
-        var gridWrap = new Panel { Dock = DockStyle.Fill, BackColor = System.Drawing.Color.White };
+        var gridWrap = new Panel { Dock = DockStyle.Fill, BackColor = Color.White };
         Grid.Dock = DockStyle.Fill;
         gridWrap.Controls.Add(Grid);
         gridWrap.Controls.Add(tabBar);
@@ -289,7 +289,7 @@ public sealed class BrkSettingsPage : ReportPageBase
             int idx = Grid.Rows.Add("", row.Exchange, row.Script, row.Lot.ToString("0.000", System.Globalization.CultureInfo.InvariantCulture),
                 brokerage, parentBrokerage, lotBrokerage, parentLot);
             Grid.Rows[idx].Tag = row;
-            if (n++ % 2 == 1) Grid.Rows[idx].DefaultCellStyle.BackColor = System.Drawing.Color.FromArgb(245, 246, 248);
+            if (n++ % 2 == 1) Grid.Rows[idx].DefaultCellStyle.BackColor = Color.FromArgb(245, 246, 248);
         }
         Grid.ClearSelection();
         Grid.ResumeLayout();
@@ -379,13 +379,13 @@ public sealed class BrkSettingsPage : ReportPageBase
                    out double p) ? p : 0;
     }
 
-    private static void Style(Button b, System.Drawing.Color back, System.Drawing.Color? fore = null)
+    private static void Style(Button b, Color back, Color? fore = null)
     {
         b.FlatStyle = FlatStyle.Flat;
         b.FlatAppearance.BorderSize = 0;
         b.BackColor = back;
-        b.ForeColor = fore ?? System.Drawing.Color.White;
-        b.Font = Theme.Ui(8.5f, System.Drawing.FontStyle.Bold);
+        b.ForeColor = fore ?? Color.White;
+        b.Font = Theme.Ui(8.5f, FontStyle.Bold);
         b.Cursor = Cursors.Hand;
         b.UseVisualStyleBackColor = false;
     }
@@ -394,10 +394,10 @@ public sealed class BrkSettingsPage : ReportPageBase
     {
         b.FlatStyle = FlatStyle.Flat;
         b.FlatAppearance.BorderSize = 0;
-        b.Font = Theme.Ui(8f, System.Drawing.FontStyle.Bold);
+        b.Font = Theme.Ui(8f, FontStyle.Bold);
         b.Cursor = Cursors.Hand;
-        b.BackColor = on ? System.Drawing.Color.FromArgb(46, 160, 70) : System.Drawing.Color.FromArgb(214, 220, 228);
-        b.ForeColor = on ? System.Drawing.Color.White : System.Drawing.Color.FromArgb(40, 44, 50);
+        b.BackColor = on ? Color.FromArgb(46, 160, 70) : Color.FromArgb(214, 220, 228);
+        b.ForeColor = on ? Color.White : Color.FromArgb(40, 44, 50);
     }
 
 }

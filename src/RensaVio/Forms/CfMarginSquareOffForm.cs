@@ -9,7 +9,7 @@ namespace RensaVio.Forms;
 /// While the feed is still warming, loading is retried a few times.</summary>
 public sealed class CfMarginSquareOffForm : Form
 {
-    private readonly System.Windows.Forms.DataGridView _grid = new();
+    private readonly DataGridView _grid = new();
     private readonly ApiClient _api;
     private readonly bool _preview;
     private readonly long _userId;
@@ -46,7 +46,7 @@ public sealed class CfMarginSquareOffForm : Form
 
     private void BuildGrid()
     {
-        typeof(System.Windows.Forms.DataGridView).GetProperty("DoubleBuffered",
+        typeof(DataGridView).GetProperty("DoubleBuffered",
             System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)?.SetValue(_grid, true);
         _grid.Dock = DockStyle.Fill;
         _grid.ReadOnly = true;
@@ -56,9 +56,9 @@ public sealed class CfMarginSquareOffForm : Form
         _grid.BackgroundColor = Color.White;
         _grid.EnableHeadersVisualStyles = false;
         _grid.ColumnHeadersHeight = Dpi.S(26);
-        _grid.ColumnHeadersHeightSizeMode = System.Windows.Forms.DataGridViewColumnHeadersHeightSizeMode.DisableResizing;
-        _grid.AutoSizeColumnsMode = System.Windows.Forms.DataGridViewAutoSizeColumnsMode.Fill;
-        _grid.SelectionMode = System.Windows.Forms.DataGridViewSelectionMode.FullRowSelect;
+        _grid.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing;
+        _grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
+        _grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
         _grid.RowTemplate.Height = Dpi.S(24);
         var headerStyle = _grid.ColumnHeadersDefaultCellStyle;
         headerStyle.BackColor = Color.FromArgb(232, 238, 246);   // light-blue header strip
@@ -74,9 +74,9 @@ public sealed class CfMarginSquareOffForm : Form
             ("Profit / Loss", 12f, 96, true), ("Margin", 10f, 80, true), ("CF Margin", 10f, 84, true),
         })
         {
-            var col = new System.Windows.Forms.DataGridViewTextBoxColumn { HeaderText = name, FillWeight = weight, MinimumWidth = Dpi.S(min) };
-            col.SortMode = System.Windows.Forms.DataGridViewColumnSortMode.NotSortable;
-            if (right) { col.DefaultCellStyle.Alignment = System.Windows.Forms.DataGridViewContentAlignment.MiddleRight; col.HeaderCell.Style.Alignment = System.Windows.Forms.DataGridViewContentAlignment.MiddleRight; }
+            var col = new DataGridViewTextBoxColumn { HeaderText = name, FillWeight = weight, MinimumWidth = Dpi.S(min) };
+            col.SortMode = DataGridViewColumnSortMode.NotSortable;
+            if (right) { col.DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleRight; col.HeaderCell.Style.Alignment = DataGridViewContentAlignment.MiddleRight; }
             _grid.Columns.Add(col);
         }
     }

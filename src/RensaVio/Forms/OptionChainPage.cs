@@ -139,7 +139,7 @@ public sealed class OptionChainPage : Panel
         head.SelectionForeColor = head.ForeColor;
         head.Alignment = DataGridViewContentAlignment.MiddleCenter;
         head.WrapMode = DataGridViewTriState.False;
-        head.Padding = new System.Windows.Forms.Padding(S(4), 0, S(4), 0);
+        head.Padding = new Padding(S(4), 0, S(4), 0);
 
         var cell = _grid.DefaultCellStyle;
         cell.BackColor = Color.White;
@@ -147,7 +147,7 @@ public sealed class OptionChainPage : Panel
         cell.SelectionBackColor = Color.FromArgb(214, 232, 252);
         cell.SelectionForeColor = Color.FromArgb(20, 24, 30);
         cell.Alignment = DataGridViewContentAlignment.MiddleCenter;
-        cell.Padding = new System.Windows.Forms.Padding(S(4), 0, S(4), 0);
+        cell.Padding = new Padding(S(4), 0, S(4), 0);
 
         foreach (var name in new[] { "Call Volume", "Call Change%", "Call LTP", "Strike", "Put LTP", "Put Change%", "Put Volume" })
             _grid.Columns.Add(new DataGridViewTextBoxColumn

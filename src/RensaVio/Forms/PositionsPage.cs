@@ -18,7 +18,7 @@ public sealed class PositionsPage : ReportPageBase
     // Filters by Username, Exchange and Symbol - exchanges are the known markets,
     // symbols come from the data itself.
     private readonly ComboBox _user = MakeCombo(), _exchange = MakeCombo(), _symbol = MakeCombo();
-    private System.Drawing.Bitmap? _viewIcon;
+    private Bitmap? _viewIcon;
     private const string AllExchanges = "All Exchanges", AllSymbols = "All Symbols";
     private double? _bookTotal;                  // /all-positions total_profit, filter-independent
     private List<PositionGroup> _raw = new();    // unclipped groups backing the Username/Exchange/Symbol filters

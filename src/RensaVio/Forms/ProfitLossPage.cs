@@ -20,10 +20,10 @@ public sealed class ProfitLossPage : ReportPageBase
 
     private readonly ComboBox _user = MakeCombo();
     private readonly ToggleSwitch _auto = new();
-    private readonly Label _autoLabel = new() { Text = "Auto Refresh", AutoSize = false, TextAlign = System.Drawing.ContentAlignment.MiddleLeft, BackColor = System.Drawing.Color.Transparent };
+    private readonly Label _autoLabel = new() { Text = "Auto Refresh", AutoSize = false, TextAlign = ContentAlignment.MiddleLeft, BackColor = Color.Transparent };
     private readonly System.Windows.Forms.Timer _timer = new() { Interval = 5000 };
     private readonly UserOption _allUsers = new(0, "All Users");
-    private readonly System.Drawing.Font _totalFont = Theme.Ui(9f, System.Drawing.FontStyle.Bold | System.Drawing.FontStyle.Italic);
+    private readonly Font _totalFont = Theme.Ui(9f, FontStyle.Bold | FontStyle.Italic);
 
     public ProfitLossPage(ApiClient api, Session session) : base(api, session)
     {
@@ -34,7 +34,7 @@ public sealed class ProfitLossPage : ReportPageBase
             _autoLabel.SetBounds(S(4), y + S(2), S(92), S(24));
             _auto.SetBounds(S(4) + S(94), y + S(4), S(38), S(20));
         };
-        _autoLabel.Font = Theme.Ui(8.5f, System.Drawing.FontStyle.Bold);
+        _autoLabel.Font = Theme.Ui(8.5f, FontStyle.Bold);
         FilterPanel.Controls.Add(_autoLabel);
         FilterPanel.Controls.Add(_auto);
         Build();
@@ -42,10 +42,10 @@ public sealed class ProfitLossPage : ReportPageBase
         SetItems(_user, new[] { _allUsers });
         for (int c = 1; c < Grid.Columns.Count; c++)
         {
-            Grid.Columns[c].DefaultCellStyle.Alignment = System.Windows.Forms.DataGridViewContentAlignment.MiddleRight;
-            Grid.Columns[c].HeaderCell.Style.Alignment = System.Windows.Forms.DataGridViewContentAlignment.MiddleRight;
+            Grid.Columns[c].DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleRight;
+            Grid.Columns[c].HeaderCell.Style.Alignment = DataGridViewContentAlignment.MiddleRight;
         }
-        Grid.AlternatingRowsDefaultCellStyle.BackColor = System.Drawing.Color.FromArgb(240, 240, 240);
+        Grid.AlternatingRowsDefaultCellStyle.BackColor = Color.FromArgb(240, 240, 240);
 
         _timer.Tick += async (_, _) => { if (!Busy && Visible) await ViewAsync(); };
         _auto.CheckedChanged += async (_, _) => { _timer.Enabled = _auto.Checked; if (_auto.Checked) await ViewAsync(); };
@@ -134,13 +134,13 @@ public sealed class ProfitLossPage : ReportPageBase
         var row = Grid.Rows[i];
         if (isTotal)
         {
-            row.DefaultCellStyle.BackColor = System.Drawing.Color.FromArgb(205, 205, 205);
+            row.DefaultCellStyle.BackColor = Color.FromArgb(205, 205, 205);
             row.DefaultCellStyle.SelectionBackColor = row.DefaultCellStyle.BackColor;
             row.DefaultCellStyle.Font = _totalFont;
         }
         else
         {
-            row.DefaultCellStyle.BackColor = i % 2 == 1 ? System.Drawing.Color.FromArgb(240, 240, 240) : System.Drawing.Color.White;
+            row.DefaultCellStyle.BackColor = i % 2 == 1 ? Color.FromArgb(240, 240, 240) : Color.White;
         }
         for (int c = 1; c <= 3; c++)
         {

@@ -16,29 +16,29 @@ public sealed class ScriptMasterPage : ReportPageBase
 
     private readonly bool _userDetails;
 
-    private readonly System.Windows.Forms.ComboBox _exchange = MakeCombo(false);
-    private readonly System.Windows.Forms.TextBox _search = new() { BorderStyle = System.Windows.Forms.BorderStyle.FixedSingle, BackColor = System.Drawing.Color.White };
-    private readonly System.Windows.Forms.ComboBox _attribute = MakeCombo(false);
-    private readonly System.Windows.Forms.RadioButton _na = new() { Text = "Not Applicable", Checked = true, BackColor = System.Drawing.Color.Transparent };
-    private readonly System.Windows.Forms.RadioButton _yes = new() { Text = "Yes", BackColor = System.Drawing.Color.Transparent };
-    private readonly System.Windows.Forms.RadioButton _no = new() { Text = "No", BackColor = System.Drawing.Color.Transparent };
-    private readonly System.Windows.Forms.TextBox _delay = new() { BorderStyle = System.Windows.Forms.BorderStyle.FixedSingle, BackColor = System.Drawing.Color.White };
-    private readonly System.Windows.Forms.Button _save = new() { Text = "Save" };
-    private readonly System.Windows.Forms.Button _apply = new() { Text = "Apply" };
-    private readonly System.Windows.Forms.Button _update = new() { Text = "Update" };
-    private readonly System.Windows.Forms.Button _all = new() { Text = "Update To All" };
-    private readonly System.Windows.Forms.Label _attrHead;
-    private readonly System.Windows.Forms.Label _attrLabel;
-    private readonly System.Windows.Forms.Label _delayHead;
-    private readonly System.Windows.Forms.Label _allowLabel;
-    private readonly System.Windows.Forms.Label _delayLabel;
+    private readonly ComboBox _exchange = MakeCombo(false);
+    private readonly TextBox _search = new() { BorderStyle = BorderStyle.FixedSingle, BackColor = Color.White };
+    private readonly ComboBox _attribute = MakeCombo(false);
+    private readonly RadioButton _na = new() { Text = "Not Applicable", Checked = true, BackColor = Color.Transparent };
+    private readonly RadioButton _yes = new() { Text = "Yes", BackColor = Color.Transparent };
+    private readonly RadioButton _no = new() { Text = "No", BackColor = Color.Transparent };
+    private readonly TextBox _delay = new() { BorderStyle = BorderStyle.FixedSingle, BackColor = Color.White };
+    private readonly Button _save = new() { Text = "Save" };
+    private readonly Button _apply = new() { Text = "Apply" };
+    private readonly Button _update = new() { Text = "Update" };
+    private readonly Button _all = new() { Text = "Update To All" };
+    private readonly Label _attrHead;
+    private readonly Label _attrLabel;
+    private readonly Label _delayHead;
+    private readonly Label _allowLabel;
+    private readonly Label _delayLabel;
 
-    private readonly System.Collections.Generic.List<ScriptRow> _rows = new();
+    private readonly List<ScriptRow> _rows = new();
     private bool _headChecked;
 
-    private System.Collections.Generic.Dictionary<string, string> _attributes =
+    private Dictionary<string, string> _attributes =
         new(System.StringComparer.OrdinalIgnoreCase);
-    private System.Collections.Generic.Dictionary<string, string> _delays =
+    private Dictionary<string, string> _delays =
         new(System.StringComparer.OrdinalIgnoreCase);
 
     protected override string ReportTitle => "Script Master";
@@ -67,9 +67,9 @@ public sealed class ScriptMasterPage : ReportPageBase
         AddField("Search :", _search);
         StatusGap = 340;
 
-        var view = new System.Windows.Forms.Button { Text = "View" };
-        Style(view, System.Drawing.Color.FromArgb(34, 160, 64), System.Drawing.Color.White);
-        foreach (var c in new System.Windows.Forms.Control[]
+        var view = new Button { Text = "View" };
+        Style(view, Color.FromArgb(34, 160, 64), Color.White);
+        foreach (var c in new Control[]
         {
             view, _attrHead, _attrLabel, _attribute, _allowLabel, _na, _yes, _no, _save,
             _delayHead, _delayLabel, _delay, _apply, _update, _all,
@@ -87,10 +87,10 @@ public sealed class ScriptMasterPage : ReportPageBase
         ViewButton.Visible = false;
         ClearButton.Visible = false;
 
-        Style(_save, System.Drawing.Color.FromArgb(255, 128, 0), System.Drawing.Color.White);
-        Style(_apply, System.Drawing.Color.FromArgb(34, 160, 64), System.Drawing.Color.White);
-        Style(_update, System.Drawing.Color.FromArgb(34, 160, 64), System.Drawing.Color.White);
-        Style(_all, System.Drawing.Color.FromArgb(32, 122, 214), System.Drawing.Color.White);
+        Style(_save, Color.FromArgb(255, 128, 0), Color.White);
+        Style(_apply, Color.FromArgb(34, 160, 64), Color.White);
+        Style(_update, Color.FromArgb(34, 160, 64), Color.White);
+        Style(_all, Color.FromArgb(32, 122, 214), Color.White);
         _save.Click += async (_, _) => await SaveAttributeAsync();
         _apply.Click += (_, _) => ApplyDelay(false);
         _update.Click += async (_, _) => await SaveDelayAsync(false);
@@ -103,9 +103,9 @@ public sealed class ScriptMasterPage : ReportPageBase
         {
             _exchange.SelectedItem = nse;
         }
-        Grid.Columns[0].DefaultCellStyle.Alignment = System.Windows.Forms.DataGridViewContentAlignment.MiddleCenter;
-        Grid.Columns[4].DefaultCellStyle.Alignment = System.Windows.Forms.DataGridViewContentAlignment.MiddleRight;
-        Grid.Columns[7].DefaultCellStyle.Alignment = System.Windows.Forms.DataGridViewContentAlignment.MiddleRight;
+        Grid.Columns[0].DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleCenter;
+        Grid.Columns[4].DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleRight;
+        Grid.Columns[7].DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleRight;
         Grid.CellPainting += PaintCheck;
         Grid.CellClick += (_, e) =>
         {
@@ -125,14 +125,14 @@ public sealed class ScriptMasterPage : ReportPageBase
         if (Preview) Show(Sample());
     }
 
-    protected override System.Threading.Tasks.Task StartAsync()
+    protected override Task StartAsync()
     {
-        if (_userDetails) return System.Threading.Tasks.Task.CompletedTask;
+        if (_userDetails) return Task.CompletedTask;
         if (Preview) Show(Sample());
         return ViewAsync();
     }
 
-    protected override async System.Threading.Tasks.Task ViewAsync()
+    protected override async Task ViewAsync()
     {
         if (Busy) return;
         Busy = true;
@@ -144,7 +144,7 @@ public sealed class ScriptMasterPage : ReportPageBase
             if (Preview)
             {
                 var sample = string.Equals(exchange, "OTHERS", System.StringComparison.OrdinalIgnoreCase)
-                    ? Sample() : new System.Collections.Generic.List<ScriptRow>();
+                    ? Sample() : new List<ScriptRow>();
                 if (search.Length > 0)
                     sample = sample.Where(r => r.Script.Contains(search, System.StringComparison.OrdinalIgnoreCase)).ToList();
                 Show(sample);
@@ -155,7 +155,7 @@ public sealed class ScriptMasterPage : ReportPageBase
             var query = "api/market/live?watchlist=0&slim=0&include_sgx=1&limit=8000&category="
                         + System.Uri.EscapeDataString(exchange);
             using var document = await Api.GetJsonAsync(query);
-            var list = new System.Collections.Generic.List<ScriptRow>();
+            var list = new List<ScriptRow>();
             if (document.RootElement.TryGetProperty("data", out var data) && data.ValueKind == System.Text.Json.JsonValueKind.Array)
             {
                 foreach (var row in data.EnumerateArray())
@@ -219,7 +219,7 @@ public sealed class ScriptMasterPage : ReportPageBase
         return true;
     }
 
-    private async System.Threading.Tasks.Task SaveAttributeAsync()
+    private async Task SaveAttributeAsync()
     {
         if (Preview) return;
         var targets = _rows.Any(r => r.Checked) ? _rows.Where(r => r.Checked).ToList() : _rows.ToList();
@@ -259,7 +259,7 @@ public sealed class ScriptMasterPage : ReportPageBase
         finally { Busy = false; }
     }
 
-    private async System.Threading.Tasks.Task SaveDelayAsync(bool all)
+    private async Task SaveDelayAsync(bool all)
     {
         if (Preview) return;
         if (!ApplyDelay(all)) return;   // nothing to save without a delay
@@ -282,7 +282,7 @@ public sealed class ScriptMasterPage : ReportPageBase
         finally { Busy = false; }
     }
 
-    private async System.Threading.Tasks.Task LoadSettingsAsync()
+    private async Task LoadSettingsAsync()
     {
         using var document = await Api.GetJsonAsync("api/settings/script_master");
         var root = document.RootElement;
@@ -293,13 +293,13 @@ public sealed class ScriptMasterPage : ReportPageBase
         _delays = Map(node, "delays");
     }
 
-    private async System.Threading.Tasks.Task SaveMapsAsync()
+    private async Task SaveMapsAsync()
     {
         await Api.PostJsonAsync("api/settings/script_master",
             new { value = new { attributes = _attributes, delays = _delays } });
     }
 
-    private void Show(System.Collections.Generic.List<ScriptRow> rows)
+    private void Show(List<ScriptRow> rows)
     {
         _rows.Clear();
         _rows.AddRange(rows);
@@ -310,9 +310,9 @@ public sealed class ScriptMasterPage : ReportPageBase
             var index = Grid.Rows.Add("", r.Exchange, r.Script, r.Expiry, r.Lot, r.Attribute, r.Allow, r.Delay);
             Grid.Rows[index].Tag = r;
             if (r.Attribute.Equals("Fully", System.StringComparison.OrdinalIgnoreCase))
-                Grid.Rows[index].Cells[5].Style.ForeColor = System.Drawing.Color.FromArgb(30, 150, 60);
+                Grid.Rows[index].Cells[5].Style.ForeColor = Color.FromArgb(30, 150, 60);
             else if (r.Attribute.Equals("Close", System.StringComparison.OrdinalIgnoreCase))
-                Grid.Rows[index].Cells[5].Style.ForeColor = System.Drawing.Color.FromArgb(200, 120, 0);
+                Grid.Rows[index].Cells[5].Style.ForeColor = Color.FromArgb(200, 120, 0);
         }
         Grid.ClearSelection();
         Grid.InvalidateColumn(0);
@@ -346,7 +346,7 @@ public sealed class ScriptMasterPage : ReportPageBase
         _all.SetBounds(fx, y, fw, S(26));
     }
 
-    private void PaintCheck(object? sender, System.Windows.Forms.DataGridViewCellPaintingEventArgs e)
+    private void PaintCheck(object? sender, DataGridViewCellPaintingEventArgs e)
     {
         if (e.ColumnIndex != 0 || e.Graphics is null) return;
         e.PaintBackground(e.CellBounds, true);
@@ -360,15 +360,15 @@ public sealed class ScriptMasterPage : ReportPageBase
             check = _headChecked;
         }
         var size = S(13);
-        var box = new System.Drawing.Rectangle(
+        var box = new Rectangle(
             e.CellBounds.X + (e.CellBounds.Width - size) / 2,
             e.CellBounds.Y + (e.CellBounds.Height - size) / 2, size, size);
-        System.Windows.Forms.ControlPaint.DrawCheckBox(e.Graphics, box,
-            check ? System.Windows.Forms.ButtonState.Checked : System.Windows.Forms.ButtonState.Normal);
+        ControlPaint.DrawCheckBox(e.Graphics, box,
+            check ? ButtonState.Checked : ButtonState.Normal);
         e.Handled = true;
     }
 
-    private static System.Collections.Generic.List<ScriptRow> Sample() =>
+    private static List<ScriptRow> Sample() =>
         new()
         {
             new ScriptRow { Exchange = "OTHERS", Script = "DOW", Expiry = "12/18/2026", Lot = "1.000", Attribute = "Fully", Allow = "Yes", Delay = "1" },
@@ -384,9 +384,9 @@ public sealed class ScriptMasterPage : ReportPageBase
             ? date.ToString("M/d/yyyy", System.Globalization.CultureInfo.InvariantCulture) : raw;
     }
 
-    private static System.Collections.Generic.Dictionary<string, string> Map(System.Text.Json.JsonElement obj, string name)
+    private static Dictionary<string, string> Map(System.Text.Json.JsonElement obj, string name)
     {
-        var map = new System.Collections.Generic.Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase);
+        var map = new Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase);
         if (!obj.TryGetProperty(name, out var inner) || inner.ValueKind != System.Text.Json.JsonValueKind.Object) return map;
         foreach (var prop in inner.EnumerateObject())
         {
@@ -420,30 +420,30 @@ public sealed class ScriptMasterPage : ReportPageBase
             ? p : 0;
     }
 
-    private static System.Windows.Forms.Label Head(string text) => new()
+    private static Label Head(string text) => new()
     {
         Text = text,
-        TextAlign = System.Drawing.ContentAlignment.MiddleLeft,
-        Font = Theme.Ui(8.5f, System.Drawing.FontStyle.Bold),
-        BackColor = System.Drawing.Color.FromArgb(210, 210, 210),
+        TextAlign = ContentAlignment.MiddleLeft,
+        Font = Theme.Ui(8.5f, FontStyle.Bold),
+        BackColor = Color.FromArgb(210, 210, 210),
     };
 
-    private static System.Windows.Forms.Label Lab(string text) => new()
+    private static Label Lab(string text) => new()
     {
         Text = text,
-        Font = Theme.Ui(8.5f, System.Drawing.FontStyle.Bold),
-        TextAlign = System.Drawing.ContentAlignment.MiddleRight,
-        BackColor = System.Drawing.Color.Transparent,
+        Font = Theme.Ui(8.5f, FontStyle.Bold),
+        TextAlign = ContentAlignment.MiddleRight,
+        BackColor = Color.Transparent,
     };
 
-    private static void Style(System.Windows.Forms.Button b, System.Drawing.Color back, System.Drawing.Color fore)
+    private static void Style(Button b, Color back, Color fore)
     {
-        b.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
+        b.FlatStyle = FlatStyle.Flat;
         b.FlatAppearance.BorderSize = 0;
         b.BackColor = back;
         b.ForeColor = fore;
-        b.Font = Theme.Ui(8.5f, System.Drawing.FontStyle.Bold);
-        b.Cursor = System.Windows.Forms.Cursors.Hand;
+        b.Font = Theme.Ui(8.5f, FontStyle.Bold);
+        b.Cursor = Cursors.Hand;
         b.UseVisualStyleBackColor = false;
     }
 

@@ -18,7 +18,7 @@ namespace RensaVio.Forms;
 /// Each entry is shown as label(person) + read-only input(share).
 /// Rows are kept in the order they arrive.
 /// </summary>
-public sealed class ShareDetailsPage : System.Windows.Forms.Panel
+public sealed class ShareDetailsPage : Panel
 {
     private readonly ApiClient _api;
     private readonly bool _preview;
@@ -30,17 +30,17 @@ public sealed class ShareDetailsPage : System.Windows.Forms.Panel
         _api = api;
         _preview = preview;
         _user = user;
-        Dock = System.Windows.Forms.DockStyle.Fill;
-        BackColor = System.Drawing.Color.White;
+        Dock = DockStyle.Fill;
+        BackColor = Color.White;
         Font = Theme.Ui(9f);
-        Padding = new System.Windows.Forms.Padding(Dpi.S(10));
+        Padding = new Padding(Dpi.S(10));
         var plBox = Box("P & L Sharing", _pl);
         var brkBox = Box("Brk Sharing", _brk);
-        plBox.Dock = System.Windows.Forms.DockStyle.Top;
+        plBox.Dock = DockStyle.Top;
         plBox.Height = Dpi.S(150);
-        brkBox.Dock = System.Windows.Forms.DockStyle.Top;
+        brkBox.Dock = DockStyle.Top;
         brkBox.Height = Dpi.S(150);
-        _status.Dock = System.Windows.Forms.DockStyle.Top;
+        _status.Dock = DockStyle.Top;
         _status.Height = Dpi.S(24);
         Controls.Add(_status);
         Controls.Add(brkBox);
@@ -56,14 +56,14 @@ public sealed class ShareDetailsPage : System.Windows.Forms.Panel
 
     private readonly FlowLayoutPanel _pl = Row();
     private readonly FlowLayoutPanel _brk = Row();
-    private readonly System.Windows.Forms.Label _status = new()
+    private readonly Label _status = new()
     {
         AutoSize = false,
-        TextAlign = System.Drawing.ContentAlignment.MiddleCenter,
-        ForeColor = System.Drawing.Color.FromArgb(170, 30, 30)
+        TextAlign = ContentAlignment.MiddleCenter,
+        ForeColor = Color.FromArgb(170, 30, 30)
     };
 
-    private async System.Threading.Tasks.Task LoadAsync()
+    private async Task LoadAsync()
     {
         if (_busy)
         {
@@ -84,7 +84,7 @@ public sealed class ShareDetailsPage : System.Windows.Forms.Panel
             FillSlots(_pl, Read(root, "pl_sharing"));
             FillSlots(_brk, Read(root, "brokerage_sharing"));
         }
-        catch (Exception ex) when (ex is ApiException or System.Net.Http.HttpRequestException or System.Threading.Tasks.TaskCanceledException)
+        catch (Exception ex) when (ex is ApiException or System.Net.Http.HttpRequestException or TaskCanceledException)
         {
             _status.Text = ex is ApiException ae ? ae.Message : "Cannot reach the server.";
             FillSlots(_pl, []);
@@ -102,29 +102,29 @@ public sealed class ShareDetailsPage : System.Windows.Forms.Panel
         host.Controls.Clear();
         foreach (var s in slots)
         {
-            var tile = new System.Windows.Forms.Panel
+            var tile = new Panel
             {
                 Width = Dpi.S(168),
                 Height = Dpi.S(72),
-                Margin = new System.Windows.Forms.Padding(Dpi.S(8), Dpi.S(8), Dpi.S(16), Dpi.S(8)),
-                BackColor = System.Drawing.Color.White
+                Margin = new Padding(Dpi.S(8), Dpi.S(8), Dpi.S(16), Dpi.S(8)),
+                BackColor = Color.White
             };
-            var caption = new System.Windows.Forms.Label
+            var caption = new Label
             {
                 Text = s.Person,
                 AutoSize = false,
                 Font = Theme.Ui(8.5f),
-                ForeColor = System.Drawing.Color.FromArgb(60, 64, 72)
+                ForeColor = Color.FromArgb(60, 64, 72)
             };
             caption.SetBounds(0, 0, tile.Width, Dpi.S(20));
-            var box = new System.Windows.Forms.TextBox
+            var box = new TextBox
             {
                 Text = s.Share,
                 ReadOnly = true,
-                BorderStyle = System.Windows.Forms.BorderStyle.FixedSingle,
-                BackColor = System.Drawing.Color.FromArgb(245, 246, 248),
+                BorderStyle = BorderStyle.FixedSingle,
+                BackColor = Color.FromArgb(245, 246, 248),
                 Font = Theme.Ui(9f),
-                TextAlign = System.Windows.Forms.HorizontalAlignment.Left
+                TextAlign = HorizontalAlignment.Left
             };
             box.SetBounds(0, Dpi.S(24), Dpi.S(118), Dpi.S(26));
             tile.Controls.Add(caption);
@@ -182,25 +182,25 @@ public sealed class ShareDetailsPage : System.Windows.Forms.Panel
             _ => ""
         } : "";
 
-    private static System.Windows.Forms.FlowLayoutPanel Row() => new()
+    private static FlowLayoutPanel Row() => new()
     {
-        Dock = System.Windows.Forms.DockStyle.Fill,
-        FlowDirection = System.Windows.Forms.FlowDirection.LeftToRight,
+        Dock = DockStyle.Fill,
+        FlowDirection = FlowDirection.LeftToRight,
         WrapContents = true,
-        Padding = new System.Windows.Forms.Padding(Dpi.S(8)),
-        BackColor = System.Drawing.Color.White
+        Padding = new Padding(Dpi.S(8)),
+        BackColor = Color.White
     };
 
-    private static System.Windows.Forms.GroupBox Box(string title, System.Windows.Forms.Control body)
+    private static GroupBox Box(string title, Control body)
     {
-        var g = new System.Windows.Forms.GroupBox
+        var g = new GroupBox
         {
             Text = title,
             Font = Theme.Ui(8.5f, FontStyle.Bold),
-            ForeColor = System.Drawing.Color.FromArgb(40, 44, 52),
-            Padding = new System.Windows.Forms.Padding(Dpi.S(8))
+            ForeColor = Color.FromArgb(40, 44, 52),
+            Padding = new Padding(Dpi.S(8))
         };
-        body.Dock = System.Windows.Forms.DockStyle.Fill;
+        body.Dock = DockStyle.Fill;
         g.Controls.Add(body);
         return g;
     }

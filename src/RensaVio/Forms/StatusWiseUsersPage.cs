@@ -32,10 +32,10 @@ public sealed class StatusWiseUsersPage : ReportPageBase
         ("Status", 8f, 80)
     ];
 
-    private readonly System.Windows.Forms.ComboBox _type = MakeCombo(editable: false);
-    private readonly System.Windows.Forms.ComboBox _user = MakeCombo(editable: false);
-    private readonly System.Windows.Forms.ComboBox _exchange = MakeCombo(editable: false);
-    private readonly System.Windows.Forms.ComboBox _on = MakeCombo(editable: false);
+    private readonly ComboBox _type = MakeCombo(editable: false);
+    private readonly ComboBox _user = MakeCombo(editable: false);
+    private readonly ComboBox _exchange = MakeCombo(editable: false);
+    private readonly ComboBox _on = MakeCombo(editable: false);
     private List<UserListRow> _all = new();
 
     public StatusWiseUsersPage(ApiClient api, Session session)
@@ -51,7 +51,7 @@ public sealed class StatusWiseUsersPage : ReportPageBase
         SetItems(_user, new[] { "All Admin / Master" }, null);
         SetItems(_exchange, RejectionData.KnownExchanges.Prepend("Any Exchange").ToArray(), null);
         SetItems(_on, new[] { "On", "Off" }, null);
-        Grid.Columns[0].DefaultCellStyle.Alignment = System.Windows.Forms.DataGridViewContentAlignment.MiddleCenter;
+        Grid.Columns[0].DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleCenter;
         Grid.CellPainting += PaintCheck;
         Grid.CellClick += (_, e) =>
         {
@@ -60,7 +60,7 @@ public sealed class StatusWiseUsersPage : ReportPageBase
                 return;
             }
             p.Checked = !p.Checked;
-            _headChecked = Grid.Rows.Cast<System.Windows.Forms.DataGridViewRow>().All(r => r.Tag is Pick q && q.Checked);
+            _headChecked = Grid.Rows.Cast<DataGridViewRow>().All(r => r.Tag is Pick q && q.Checked);
             Grid.InvalidateColumn(0);
         };
         Grid.ColumnHeaderMouseClick += (_, e) =>
@@ -70,7 +70,7 @@ public sealed class StatusWiseUsersPage : ReportPageBase
                 return;
             }
             _headChecked = !_headChecked;
-            foreach (System.Windows.Forms.DataGridViewRow row in Grid.Rows)
+            foreach (DataGridViewRow row in Grid.Rows)
             {
                 if (row.Tag is Pick p)
                 {
@@ -82,7 +82,7 @@ public sealed class StatusWiseUsersPage : ReportPageBase
         SetRecords(0);
     }
 
-    protected override async System.Threading.Tasks.Task StartAsync()
+    protected override async Task StartAsync()
     {
         // Reloading the user list keeps the current username choice.
         try
@@ -105,7 +105,7 @@ public sealed class StatusWiseUsersPage : ReportPageBase
         }
     }
 
-    protected override async System.Threading.Tasks.Task ViewAsync()
+    protected override async Task ViewAsync()
     {
         if (Busy)
         {
@@ -166,13 +166,13 @@ public sealed class StatusWiseUsersPage : ReportPageBase
         _ => false
     };
 
-    private async System.Threading.Tasks.Task<List<UserListRow>> FetchAsync()
+    private async Task<List<UserListRow>> FetchAsync()
     {
         using var doc = await Api.GetJsonAsync("api/admin/reports/user-list?scope=all");
         return UserListData.Parse(doc.RootElement);
     }
 
-    private void PaintCheck(object? sender, System.Windows.Forms.DataGridViewCellPaintingEventArgs e)
+    private void PaintCheck(object? sender, DataGridViewCellPaintingEventArgs e)
     {
         if (e.ColumnIndex != 0 || e.Graphics is null)
         {
@@ -183,9 +183,9 @@ public sealed class StatusWiseUsersPage : ReportPageBase
         var box = S(13);
         var r = new Rectangle(e.CellBounds.X + (e.CellBounds.Width - box) / 2,
             e.CellBounds.Y + (e.CellBounds.Height - box) / 2, box, box);
-        System.Windows.Forms.ControlPaint.DrawCheckBox(e.Graphics, r, on
-            ? System.Windows.Forms.ButtonState.Checked
-            : System.Windows.Forms.ButtonState.Normal);
+        ControlPaint.DrawCheckBox(e.Graphics, r, on
+            ? ButtonState.Checked
+            : ButtonState.Normal);
         e.Handled = true;
     }
 

@@ -37,8 +37,8 @@ public sealed class TradesPage : ReportPageBase
 
     readonly Label _visLabel = new()
     {
-        Text = "Column Visibility :", AutoSize = false, TextAlign = System.Drawing.ContentAlignment.MiddleLeft,
-        BackColor = System.Drawing.Color.Transparent
+        Text = "Column Visibility :", AutoSize = false, TextAlign = ContentAlignment.MiddleLeft,
+        BackColor = Color.Transparent
     };
     readonly CheckBox _showIp = MakeCheck("IP Address");
     readonly CheckBox _showDevice = MakeCheck("DeviceId");
@@ -58,7 +58,7 @@ public sealed class TradesPage : ReportPageBase
             _showIp.SetBounds(S(28), y + S(28), S(110), S(24));
             _showDevice.SetBounds(S(28) + S(112), y + S(28), S(100), S(24));
         };
-        _visLabel.Font = Theme.Ui(8.5f, System.Drawing.FontStyle.Bold);
+        _visLabel.Font = Theme.Ui(8.5f, FontStyle.Bold);
         FilterPanel.Controls.AddRange([_visLabel, _showIp, _showDevice]);
         Build();
 
@@ -83,7 +83,7 @@ public sealed class TradesPage : ReportPageBase
 
     static CheckBox MakeCheck(string text) => new()
     {
-        Text = text, AutoSize = false, BackColor = System.Drawing.Color.Transparent, Font = Theme.Ui()
+        Text = text, AutoSize = false, BackColor = Color.Transparent, Font = Theme.Ui()
     };
 
     static DateTimePicker MakeDate() => new()
@@ -200,7 +200,7 @@ public sealed class TradesPage : ReportPageBase
                 Dash(r.Method), Dash(r.IpAddress), Dash(r.DeviceId));
             var row = Grid.Rows[idx];
             row.Cells[3].Style.ForeColor = r.Type == "BUY" ? Theme.Up : Theme.Down;
-            row.Cells[3].Style.Font = Theme.Ui(9f, System.Drawing.FontStyle.Bold);
+            row.Cells[3].Style.Font = Theme.Ui(9f, FontStyle.Bold);
             if (r.Deal is { } d)
                 if (Math.Abs(d) > 1e-6) row.Cells[8].Style.ForeColor = d > 0 ? Theme.Up : Theme.Down;
         }

@@ -103,9 +103,9 @@ public sealed class UserDetailsCreditPage : ReportPageBase
         };
     }
 
-    protected override async System.Threading.Tasks.Task StartAsync() => await ViewAsync();
+    protected override async Task StartAsync() => await ViewAsync();
 
-    protected override async System.Threading.Tasks.Task ViewAsync()
+    protected override async Task ViewAsync()
     {
         if (Busy) return;
         Busy = true;
@@ -158,7 +158,7 @@ public sealed class UserDetailsCreditPage : ReportPageBase
     /// <summary>Applies a credit or debit through the existing coins endpoint and
     /// refreshes the ledger, so the new row and the running balance come back
     /// straight from the backend rather than being invented here.</summary>
-    private async System.Threading.Tasks.Task SubmitAsync()
+    private async Task SubmitAsync()
     {
         if (Preview) { SetStatus("Credit updated.", false); return; }
         if (!long.TryParse(_amount.Text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out long coins) || coins < 1)

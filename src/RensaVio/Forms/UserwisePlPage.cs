@@ -57,7 +57,7 @@ public sealed class UserwisePlPage : ReportPageBase
         SetRecords(0);
     }
 
-    protected override async System.Threading.Tasks.Task StartAsync()
+    protected override async Task StartAsync()
     {
         try
         {
@@ -67,7 +67,7 @@ public sealed class UserwisePlPage : ReportPageBase
         catch (Exception ex) when (IsNetworkError(ex)) { SetStatus(ErrorText(ex), error: true); }
     }
 
-    protected override async System.Threading.Tasks.Task ViewAsync()
+    protected override async Task ViewAsync()
     {
         if (Busy) return;
         Busy = true;
